@@ -1,0 +1,165 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using EvleBex.Core.Guncelleme;
+
+namespace EvleBex.Core.Ayar;
+
+/// <summary>
+/// <c>ayarlar.json</c>: servis, konsol ve kurulumun ortak ayarları. Anahtarlar özellik adlarının
+/// küçük harf alt çizgili biçimidir (<c>WebGecitPortaldan</c> → <c>web_gecit_portaldan</c>);
+/// sözlük anahtarları olduğu gibi kalır. Bu sınıfın bilmediği anahtarlar yazarken korunur.
+/// </summary>
+public sealed class Ayarlar
+{
+    private static readonly JsonSerializerOptions Secenekler = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
+        WriteIndented = true,
+        ReadCommentHandling = JsonCommentHandling.Skip,
+        AllowTrailingCommas = true,
+        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower) },
+    };
+
+    /// <summary>Çalışan ürünün sürümü.</summary>
+    public static string Surum { get; } = typeof(Ayarlar).Assembly.GetName().Version!.ToString(3);
+
+    /// <summary>EvleBex ailesinin ortak veri klasörü (%ProgramData%\Progress\EvleBex).</summary>
+    public static string VarsayilanKlasor { get; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Progress", "EvleBex");
+
+    public string VeriKlasoru { get; set; } = VarsayilanKlasor;
+
+    // Portal
+    public bool WebAcik { get; set; } = true;
+    public int WebPort { get; set; } = 8443;
+    public string WebAdres { get; set; } = "hepsi";
+    public string WebKapsam { get; set; } = "LocalSubnet";
+    public int WebOturumDakika { get; set; } = 480;
+    public int WebAzamiOturum { get; set; } = 2;
+    public string DilKodu { get; set; } = "otomatik";
+    public string Yayinci { get; set; } = "EvleBex Web";
+    public string WebLogo { get; set; } = "";
+    public string WebSunucuAdi { get; set; } = "";
+    public string WebSertifika { get; set; } = "";
+    public string WebAgGecidi { get; set; } = "";
+
+    // Tarayıcıda açma (RD web geçidi)
+    public bool WebTarayici { get; set; } = true;
+    public bool WebYeniSekme { get; set; }
+    public bool WebSekmeKapaninca { get; set; } = true;
+    public bool WebDosyaIndir { get; set; } = true;
+    public bool WebGecitPortaldan { get; set; } = true;
+    public string? WebGecitAdresi { get; set; }
+    public string WebGecitKonak { get; set; } = "";
+    public int WebGecitPort { get; set; } = 443;
+    public string WebGecitYol { get; set; } = "/Myrtille/";
+    public string WebGecitSunucu { get; set; } = "";
+    public bool WebAyrinti { get; set; }
+    public int WebUyandirmaSaniye { get; set; } = 90;
+
+    /// <summary>Kişi ya da grup → o kişinin kendi bilgisayarı.</summary>
+    public Dictionary<string, string> WebMakineler { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Bilgisayar adı → MAC adresi (uyandırma için).</summary>
+    public Dictionary<string, string> WebMakineMac { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Uygulama takma adı → girebilecek kişi ve gruplar; yoksa herkes.</summary>
+    public Dictionary<string, string[]> WebYetkiler { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+
+    // İkinci adım
+    /// <summary>"kayitliysa", "secili" ya da "zorunlu".</summary>
+    public string WebIkinciAdim { get; set; } = "kayitliysa";
+    public string[]? WebIkinciAdimKimler { get; set; }
+    public bool Devredisi { get; set; }
+    public string[] MuafHesaplar { get; set; } = [];
+
+    [JsonIgnore] public bool IkinciAdimZorunlu => WebIkinciAdim == "zorunlu";
+    [JsonIgnore] public bool IkinciAdimSecili => WebIkinciAdim == "secili";
+
+    // Saldırı koruması
+    public bool SaldiriKorumasi { get; set; } = true;
+    public bool YerelAgiMuafTut { get; set; } = true;
+    public int BasarisizEsik { get; set; } = 5;
+    public int SayimDakika { get; set; } = 10;
+    public int EngelDakika { get; set; } = 15;
+
+    // Oturum bekçisi: bu kadar dakika boşta ya da kopuk kalan oturum kapatılır; 0 = kapalı.
+    public int OturumBostaDakika { get; set; }
+    public int OturumKopukDakika { get; set; }
+
+    // Lisans, deneme ve güncelleme
+    public string LisansAnahtar { get; set; } = "";
+    [JsonIgnore] public bool Kurulu => !string.IsNullOrWhiteSpace(LisansAnahtar);
+    public int BildirimDakika { get; set; } = 360;
+    public GuncellemeKipi GuncellemeKipi { get; set; } = GuncellemeKipi.Otomatik;
+    public int GuncellemeSaat { get; set; } = 24;
+    public string LisansAdresi { get; set; } = "https://lisans.evlebex.com.tr/api/eldatia/dogrula";
+    public string BildirimAdresi { get; set; } = "https://lisans.evlebex.com.tr/api/eldatia/deneme";
+    public string GuncellemeAdresi { get; set; } = "https://guncelleme.evlebex.com.tr/eldatia/duyuru.json";
+
+    /// <summary>Yönetim konsolunun parolası: tuzlu özet, düz parola hiç saklanmaz.</summary>
+    public string YonetimParolasi { get; set; } = "";
+
+    /// <summary>Bu sınıfın tanımadığı anahtarlar; dosyaya aynen geri yazılır.</summary>
+    [JsonExtensionData] public Dictionary<string, JsonElement>? Diger { get; set; }
+
+    /// <summary>Ayar dosyasını okur; dosya yoksa varsayılanlar döner, okunamıyorsa hata fırlatır.</summary>
+    public static Ayarlar Oku(string yol)
+    {
+        if (!File.Exists(yol)) return new Ayarlar();
+        return JsonSerializer.Deserialize<Ayarlar>(File.ReadAllText(yol), Secenekler) ?? new Ayarlar();
+    }
+
+    /// <summary>Hiç hata fırlatmaz: dosya bozuksa varsayılanlar ve bir uyarı döner.</summary>
+    public static Ayarlar Oku(string yol, out string? uyari)
+    {
+        uyari = null;
+        try { return Oku(yol); }
+        catch (Exception e)
+        {
+            uyari = $"Ayar dosyasi okunamadi ({yol}): {e.Message}. Varsayilan ayarlar kullaniliyor.";
+            return new Ayarlar();
+        }
+    }
+
+    public void Yaz(string yol)
+    {
+        var klasor = Path.GetDirectoryName(Path.GetFullPath(yol));
+        if (!string.IsNullOrEmpty(klasor)) Directory.CreateDirectory(klasor);
+        var gecici = yol + ".yeni";
+        File.WriteAllText(gecici, JsonSerializer.Serialize(this, Secenekler));
+        if (File.Exists(yol)) File.Replace(gecici, yol, null);
+        else File.Move(gecici, yol);
+    }
+
+    /// <summary>
+    /// Henüz ikinci adıma kaydolmamış bir kullanıcı kaydolmaya zorlanmalı mı? Acil durum anahtarı
+    /// ve muaf hesaplar kimseyi zorlamaz.
+    /// </summary>
+    public bool IkinciAdimGerekli(string kullanici, IReadOnlyList<string> gruplar)
+    {
+        if (Devredisi || Kurtarma.KayitDefterindenKapatilmis() || Muaf(kullanici)) return false;
+        if (IkinciAdimZorunlu) return true;
+        if (!IkinciAdimSecili) return false;
+        return (WebIkinciAdimKimler ?? []).Any(k => Ayni(k, kullanici) || gruplar.Any(g => Ayni(k, g)));
+    }
+
+    /// <summary>İkinci adım sorulmayan ve oturum sınırına girmeyen hesap mı?</summary>
+    public bool Muaf(string kullanici) => MuafHesaplar.Any(m => Ayni(m, kullanici));
+
+    /// <summary>Kişinin kendi bilgisayarı: önce kişi adına, sonra gruplarına bakılır; yoksa null.</summary>
+    public string? MakineBul(string kullanici, IReadOnlyList<string> gruplar)
+    {
+        foreach (var aday in new[] { kullanici }.Concat(gruplar))
+            foreach (var kv in WebMakineler)
+                if (Ayni(kv.Key, aday) && !string.IsNullOrWhiteSpace(kv.Value))
+                    return kv.Value.Trim();
+        return null;
+    }
+
+    public string? MacBul(string makine) =>
+        WebMakineMac.TryGetValue(makine, out var mac) && !string.IsNullOrWhiteSpace(mac) ? mac.Trim() : null;
+
+    private static bool Ayni(string a, string b) =>
+        Kurtarma.Sadelestir(a).Equals(Kurtarma.Sadelestir(b), StringComparison.OrdinalIgnoreCase);
+}

@@ -1,0 +1,44 @@
+#!/usr/bin/env bash
+# Builds everything: the win32 stand-in (stubs/lib), every project of EvleBex.slnx and the
+# installer's package (paket/: the three programs side by side).
+#   ./derle.sh        build
+#   ./derle.sh test   build, then run every test (exit code non-zero when any test fails)
+set -euo pipefail
+cd "$(dirname "$0")"
+kok="$PWD"
+
+if [ -f stubs/win32/win32.c ]; then
+    mkdir -p stubs/lib
+    for ad in advapi32 kernel32 netapi32 wtsapi32; do
+        gcc -shared -fPIC -O2 -Wall -o "stubs/lib/lib$ad.dll.so" stubs/win32/win32.c
+    done
+fi
+
+dotnet build EvleBex.slnx -nologo -v q -clp:ErrorsOnly
+
+# The installer's package: the service (its apphost named EldaTia.Servis.exe, as on Windows),
+# the console and the installer in one folder.
+rm -rf paket && mkdir -p paket
+for cikti in 002_EvleBex/bin/Debug/net10.0 003_EvleBex/bin/Debug/net48 001_EvleBexKurulum/bin/Debug/net48; do
+    [ -d "$cikti" ] && cp -r "$cikti"/. paket/
+done
+[ -f paket/EldaTia.Servis ] && mv paket/EldaTia.Servis paket/EldaTia.Servis.exe
+
+[ "${1:-}" = test ] || exit 0
+
+# Tests see the stand-ins: the win32 library, the Windows commands, their own fake Windows state
+# and registry folder, and an address service that is this machine.
+gecici="$(mktemp -d)"
+export LD_LIBRARY_PATH="$kok/stubs/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export PATH="$kok/stubs/bin:$PATH"
+export EVLEBEX_WINDOWS="$gecici/windows" MONO_REGISTRY_PATH="$gecici/kayit" EVLEBEX_DIS_ADRES="http://127.0.0.1:9/ip"
+mkdir -p "$EVLEBEX_WINDOWS" "$MONO_REGISTRY_PATH"
+
+sonuc=0
+dotnet test tests/EvleBex.Tests --no-build -nologo || sonuc=1
+if [ -f tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll ]; then
+    export MONO_IOMAP=all
+    xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+        tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll -noshadow || sonuc=1
+fi
+exit $sonuc
