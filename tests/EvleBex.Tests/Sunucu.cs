@@ -1,0 +1,52 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace EvleBex.Tests;
+
+/// <summary>The stand-in servers (stubs/Sunucular), started once per test run on free loopback ports
+/// and stopped when the test process ends.</summary>
+internal static class Sunucu
+{
+    private static readonly Lazy<(int Http, int Https, string Klasor)> Calisan = new(Baslat);
+
+    public static int Http => Calisan.Value.Http;
+    public static int Https => Calisan.Value.Https;
+    public static string Klasor => Calisan.Value.Klasor;
+    public static string HttpAdres => $"http://127.0.0.1:{Http}";
+    public static string HttpsAdres => $"https://127.0.0.1:{Https}";
+
+    private static (int, int, string) Baslat()
+    {
+        var dll = Path.Combine(Ortam.Kok, "stubs/Sunucular/bin/Debug/net10.0/Sunucular.dll");
+        var (http, https, klasor) = (BosPort(), BosPort(), Ortam.GeciciKlasor("sunucular"));
+        var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { dll, "--http", $"{http}", "--https", $"{https}", "--klasor", klasor })
+            bilgi.ArgumentList.Add(a);
+        var surec = Process.Start(bilgi)!;
+        surec.OutputDataReceived += (_, _) => { };
+        surec.ErrorDataReceived += (_, _) => { };
+        surec.BeginOutputReadLine();
+        surec.BeginErrorReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { surec.Kill(true); } catch { } };
+
+        using var istemci = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        for (var bitis = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < bitis; Thread.Sleep(200))
+        {
+            if (surec.HasExited) throw new InvalidOperationException($"Sunucular kapandi ({surec.ExitCode}): {dll}");
+            try { istemci.GetStringAsync($"http://127.0.0.1:{http}/ip").GetAwaiter().GetResult(); return (http, https, klasor); }
+            catch (HttpRequestException) { }
+            catch (TaskCanceledException) { }
+        }
+        throw new TimeoutException("Sunucular yanit vermedi: " + dll);
+    }
+
+    private static int BosPort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+}
