@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using EvleBex.Core.Ayar;
 
@@ -24,4 +25,58 @@ public class AyarlarTests
         Assert.Equal(1, json["baska_urunun_ayari"]!["a"]!.GetValue<int>());
         Assert.Equal("PC-ALI", Ayarlar.Oku(yol).MakineBul("firma\\ALI", []));
     }
+
+    [Fact]
+    public void Oku_DosyaYoksaVarsayilanlar_BozuksaUyari()
+    {
+        var yol = Path.Combine(Ortam.GeciciKlasor(), "ayarlar.json");
+        var a = Ayarlar.Oku(yol);
+        Assert.Equal((8443, true, true, true, "hepsi", "LocalSubnet", 2, "kayitliysa", "otomatik", "/Myrtille/"),
+            (a.WebPort, a.WebAcik, a.WebTarayici, a.WebGecitPortaldan, a.WebAdres, a.WebKapsam, a.WebAzamiOturum,
+             a.WebIkinciAdim, a.DilKodu, a.WebGecitYol));
+        Assert.InRange(a.WebOturumDakika, 5, 1440);
+        Assert.NotEmpty(a.Yayinci);
+
+        File.WriteAllText(yol, """{ "web_port": 9443, """);
+        Assert.ThrowsAny<JsonException>(() => Ayarlar.Oku(yol));
+        Assert.Equal(8443, Ayarlar.Oku(yol, out var uyari).WebPort);
+        Assert.Contains(yol, uyari);
+    }
+
+    [Fact]
+    public void IkinciAdimGerekli_KipeGrubaVeMuafaGore()
+    {
+        var a = new Ayarlar { MuafHesaplar = ["FIRMA\\yonetici"], WebIkinciAdimKimler = ["Muhasebe", "veli"] };
+        Assert.False(a.IkinciAdimGerekli("ali", ["Muhasebe"]));
+        a.WebIkinciAdim = "secili";
+        Assert.True(a.IkinciAdimGerekli("ali", ["FIRMA\\Muhasebe"]));
+        Assert.True(a.IkinciAdimGerekli("FIRMA\\Veli", []));
+        Assert.False(a.IkinciAdimGerekli("ayse", ["Satis"]));
+        a.WebIkinciAdim = "zorunlu";
+        Assert.True(a.IkinciAdimGerekli("ayse", []));
+        Assert.False(a.IkinciAdimGerekli("Yonetici", []));
+        a.Devredisi = true;
+        Assert.False(a.IkinciAdimGerekli("ayse", []));
+    }
+
+    [Fact]
+    public void IkinciAdimGerekli_KayitDefterindekiAcilDurumAnahtari()
+    {
+        var a = new Ayarlar { WebIkinciAdim = "zorunlu" };
+        var anahtar = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!,
+            "LocalMachine/software/solrovex/evlebex");
+        Directory.CreateDirectory(anahtar);
+        try
+        {
+            File.WriteAllText(Path.Combine(anahtar, "values.xml"), """<values><value name="Devredisi" type="int">1</value></values>""");
+            Assert.False(a.IkinciAdimGerekli("ali", []));
+            File.WriteAllText(Path.Combine(anahtar, "values.xml"), """<values><value name="Devredisi" type="int">0</value></values>""");
+            Assert.True(a.IkinciAdimGerekli("ali", []));
+        }
+        finally { Directory.Delete(anahtar, true); }
+    }
+
+    [Fact]
+    public void Sadelestir_AlanOnekiVeHarfBuyuklugunuAtar() =>
+        Assert.Equal(Kurtarma.Sadelestir("ahmet"), Kurtarma.Sadelestir("FIRMA\\Ahmet"));
 }
