@@ -150,8 +150,10 @@ internal static class GecitRolu
     {
         var ad = kullanici[(kullanici.LastIndexOf('\\') + 1)..];
         var dosya = Path.Combine(Windows, "hesaplar");
-        return File.Exists(dosya) && File.ReadAllLines(dosya).Select(s => s.Split(':'))
-            .Any(p => p.Length >= 2 && p[0].Equals(ad, StringComparison.OrdinalIgnoreCase) && p[1] == parola);
+        // The password may hold ':' itself: the name ends at the first one, the groups start after the last.
+        return File.Exists(dosya) && File.ReadAllLines(dosya).Any(s => s.IndexOf(':') is var i and > 0
+            && s.LastIndexOf(':') is var j && s[..i].Equals(ad, StringComparison.OrdinalIgnoreCase)
+            && (j > i ? s[(i + 1)..j] : s[(i + 1)..]) == parola);
     }
 
     /// <summary>oturumlar: one line per session, id|user|state|logon|disconnect|lastinput.</summary>

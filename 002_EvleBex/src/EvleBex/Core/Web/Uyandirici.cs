@@ -18,7 +18,7 @@ public static class Uyandirici
         var hex = string.Concat(parcalar);
         if (hex.Length != 12 || !hex.All(Uri.IsHexDigit)) return null;
         // Separators, when used, must split the address into equal groups (6×2 or 3×4).
-        if (parcalar.Length > 1 && parcalar.Any(p => p.Length != 12 / parcalar.Length)) return null;
+        if (parcalar.Length is not (1 or 3 or 6) || parcalar.Any(p => p.Length != 12 / parcalar.Length)) return null;
         return Enumerable.Range(0, 6).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
     }
 
