@@ -17,8 +17,9 @@ var yapici = WebApplication.CreateBuilder();
 yapici.Logging.ClearProviders();
 yapici.WebHost.ConfigureKestrel(k =>
 {
-    k.Listen(IPAddress.Loopback, http);
+    // https is bound first, so once http answers (what callers wait for) both listen.
     k.Listen(IPAddress.Loopback, https, l => l.UseHttps(KendiSertifikasi()));
+    k.Listen(IPAddress.Loopback, http);
 });
 var app = yapici.Build();
 app.UseWebSockets();

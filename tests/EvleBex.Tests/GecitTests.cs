@@ -82,10 +82,29 @@ public class GecitTests
     [InlineData("*", "any")]
     public void Duzelt_Kapsam(string girilen, string beklenen) => Assert.Equal(beklenen, PortalDuvari.Duzelt(girilen));
 
-    private static string Netsh(string ad)
+    [Fact]
+    public void GecitServisi_IkiServisDeGerekir_DurmusOlanCalismiyor()
     {
-        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("netsh.exe",
-            $"advfirewall firewall show rule name=\"{ad}\"") { RedirectStandardOutput = true })!;
+        try
+        {
+            Calistir("sc.exe", "create Myrtille.Services binPath= \"/bin/true\"");
+            Assert.False(GecitServisi.Kurulu);
+            Calistir("sc.exe", "create Myrtille.Admin.Services binPath= \"/bin/true\"");
+            Assert.True(GecitServisi.Kurulu);
+            Assert.False(GecitServisi.Calisiyor);
+        }
+        finally
+        {
+            Calistir("sc.exe", "delete Myrtille.Services");
+            Calistir("sc.exe", "delete Myrtille.Admin.Services");
+        }
+    }
+
+    private static string Netsh(string ad) => Calistir("netsh.exe", $"advfirewall firewall show rule name=\"{ad}\"");
+
+    private static string Calistir(string dosya, string argumanlar)
+    {
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dosya, argumanlar) { RedirectStandardOutput = true })!;
         var cikti = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return cikti;
