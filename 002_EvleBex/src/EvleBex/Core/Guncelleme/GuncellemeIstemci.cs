@@ -42,10 +42,10 @@ public sealed class GuncellemeIstemci(Ayarlar ayar, Action<string> gunluk) : IDi
         }
         gunluk($"Guncelleme: yeni surum {duyuru.Surum} indiriliyor.");
         var klasor = Path.Combine(Path.GetTempPath(), Urun.Kod + "-guncelleme");
-        Directory.CreateDirectory(klasor);
         var dosya = Path.Combine(klasor, Path.GetFileName(duyuru.Adres!.LocalPath) is { Length: > 0 } ad ? ad : "kurulum.exe");
         try
         {
+            Directory.CreateDirectory(klasor);
             await IndirAsync(duyuru.Adres, dosya, ilerleme, iptal).ConfigureAwait(false);
             ilerleme?.Report(new GuncellemeIlerleme("Doğrulanıyor", 100));
             string ozet;
