@@ -1,0 +1,29 @@
+namespace EvleBex.Kurulum;
+
+/// <summary>
+/// EldaTia.Kurulum.exe: argümansız sihirbaz; /kaldir [/veriyisil], /denetim; başka argümanlarla
+/// konsoldan kurulum (/hedef: /veri: /port: /ad: /kapsam: /anahtar: /sessiz).
+/// </summary>
+internal static class Program
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        if (args.Length == 0) return Sihirbaz.Calistir();
+        var s = Secenekler.Ayir(args, out var kip, out var hata);
+        if (hata is not null)
+        {
+            Ortak.Hata(hata);
+            Ortak.Yaz("Kullanim: EldaTia.Kurulum.exe [/hedef:klasor] [/veri:klasor] [/port:8443] [/ad:dis-adres]");
+            Ortak.Yaz("          [/kapsam:any|LocalSubnet] [/anahtar:lisans] [/sessiz]");
+            Ortak.Yaz("          EldaTia.Kurulum.exe /kaldir [/veriyisil]  |  /denetim");
+            return 2;
+        }
+        return kip switch
+        {
+            "kaldir" => Kaldirma.Calistir(s),
+            "denetim" => Denetim.Calistir(s),
+            _ => Kurulum.Calistir(s),
+        };
+    }
+}
