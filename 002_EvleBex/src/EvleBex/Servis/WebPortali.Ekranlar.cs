@@ -522,7 +522,7 @@ internal sealed partial class WebPortali
 
             _gunluk.Yaz($"Portal: {oturum.Kullanici} icin dosya hazir, " +
                         $"indiriliyor: {dosya.Item2}");
-            return Results.Json(new { anahtar = dosya.Item1, ad = dosya.Item2 });
+            return Results.Json(new { kimlik = dosya.Item1, ad = dosya.Item2 });
         }
         catch (Exception hata)
         {
