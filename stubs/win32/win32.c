@@ -313,10 +313,11 @@ BOOL WTSEnumerateSessionsW(void *sunucu, DWORD ayrik, DWORD surum, WTS_SESSION_I
                            DWORD *adet)
 {
     (void)sunucu; (void)ayrik; (void)surum;
-    char **s, *adlar[4096];
-    Oturum o[4096];
+    char **s;
     int n = oku("oturumlar", &s), m = 0;
-    for (int i = 0; i < n && m < 4096; i++) {
+    Oturum *o = malloc((n + 1) * sizeof(Oturum));
+    char **adlar = malloc((n + 1) * sizeof(char *));
+    for (int i = 0; i < n; i++) {
         if (!oturum(s[i], &o[m])) continue;
         adlar[m] = malloc(32);
         snprintf(adlar[m], 32, o[m].durum == WTSActive ? "RDP-Tcp#%u" : "", o[m].id);
@@ -330,6 +331,8 @@ BOOL WTSEnumerateSessionsW(void *sunucu, DWORD ayrik, DWORD surum, WTS_SESSION_I
         free(adlar[i]);
     }
     *adet = m;
+    free(o);
+    free(adlar);
     birak(s, n);
     return 1;
 }
