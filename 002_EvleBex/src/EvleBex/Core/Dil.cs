@@ -70,6 +70,10 @@ public static partial class Dil
     private static readonly Dictionary<string, string> PortalMetinleri = new()
     {
         ["Uygulamalarınıza girmek için oturum açın."] = "Sign in to reach your applications.",
+        ["Bu sunucuda zaten açık bir Windows oturumunuz var ve sunucu her kullanıcıya tek oturum izni veriyor.\n" +
+         "Uygulama açılmayabilir ya da diğer oturumunuza bağlanabilir. Diğer oturumu kapatıp yeniden deneyin."] =
+            "You already have a Windows session on this server, and the server allows one session per user.\n" +
+            "The application may not open, or may connect to your other session. Close the other session and try again.",
         ["Kullanıcı adı"] = "User name",
         ["Parola"] = "Password",
         ["Doğrulama kodu"] = "Verification code",
