@@ -518,11 +518,11 @@ internal sealed partial class WebPortali
         // Sign-in, enrolment and app listing; the gateway paths are served by the proxy, not these
         // routes.
         uygulama.MapGet("/", Liste);
-        uygulama.MapPost("/giris", Giris);
+        uygulama.MapPost("/giris", (Delegate)Giris);
         uygulama.MapGet("/kayit", KayitGoster);
-        uygulama.MapPost("/kayit", KayitTamamla);
-        uygulama.MapPost("/gecit-durum", GecitDurumu);
-        uygulama.MapPost("/oturum-birak", OturumBirak);
+        uygulama.MapPost("/kayit", (Delegate)KayitTamamla);
+        uygulama.MapPost("/gecit-durum", (Delegate)GecitDurumu);
+        uygulama.MapPost("/oturum-birak", (Delegate)OturumBirak);
         uygulama.MapGet("/dosya-var", DosyaVar);
         uygulama.MapGet("/dosya-al", DosyaAl);
         uygulama.MapPost("/cikis", Cikis);

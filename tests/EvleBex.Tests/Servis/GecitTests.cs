@@ -1,0 +1,203 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using EvleBex.Core.Ayar;
+
+namespace EvleBex.Tests.Servis;
+
+/// <summary>
+/// Opening apps, the gateway through the portal, tab sessions and file downloads: the portal with a
+/// certificate issued by a test CA that this run trusts, and the gateway stand-in of stubs/Sunucular.
+/// </summary>
+public class GecitTests
+{
+    private static void Gecitli(Ayarlar a)
+    {
+        (a.WebTarayici, a.WebGecitPortaldan, a.WebGecitPort, a.WebSunucuAdi) = (true, true, Sunucu.Https, "127.0.0.1");
+    }
+
+    /// <summary>The portal with a trusted certificate, a user and one app; the user signed in with a gateway hash.</summary>
+    private static async Task<(AcikPortal P, string Cerez, IDisposable Temizlik)> Hazirla(string ad, Action<Ayarlar>? ayarla = null)
+    {
+        var ca = TestCa.Kur();
+        var hesap = WindowsSatiri.Hesap(ad, "Gizli.123");
+        var yayin = new Yayin(("defter" + ad, true));
+        var p = AcikPortal.Baslat(a => { Gecitli(a); ayarla?.Invoke(a); }, veri => ca.SunucuSertifikasi(veri));
+        var (_, cerez) = await p.Giris(ad, "Gizli.123");
+        return (p, cerez!, new Temiz(p, yayin, hesap, ca));
+    }
+
+    [Fact]
+    public async Task UygulamaAc_BilinmeyenYasak_RdpVeSertifikaUyarisi()
+    {
+        using var hesap = WindowsSatiri.Hesap("hakan", "Gizli.123");
+        using var yayin = new Yayin(("acik1", true), ("yasak1", true));
+        using var p = AcikPortal.Baslat(a => a.WebYetkiler = new() { ["yasak1"] = ["baskasi"] });
+        var (_, cerez) = await p.Giris("hakan", "Gizli.123");
+
+        Assert.Equal(HttpStatusCode.NotFound, (await p.Al("/ac/yokboyle", cerez)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await p.Al("/ac/yasak1", cerez)).StatusCode);
+        var rdp = await p.Al("/ac/acik1", cerez);
+        Assert.Equal("application/x-rdp", rdp.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("hakan", await rdp.Content.ReadAsStringAsync());
+
+        p.Degistir(a => a.WebTarayici = true);
+        Assert.Contains("güvenilir bir sertifika kullanmıyor", await AcikPortal.Metin(p.Al("/ac/acik1", cerez)));
+    }
+
+    [Fact]
+    public async Task UygulamaAc_Guvenilir_GecitSayfasi_YonlendirmeVeOzetsizRdp()
+    {
+        var (p, cerez, temizlik) = await Hazirla("ilker");
+        using var _ = temizlik;
+
+        var sayfa = await AcikPortal.Metin(p.Al("/ac/defterilker", cerez));
+        Assert.Contains("<iframe id=\"gecit\"", sayfa);
+        Assert.Matches("\"kullanici\":\"ilker\",\"ozet\":\"[^\"]+\"", sayfa);
+
+        p.Degistir(a => a.WebGecitPortaldan = false);
+        sayfa = await AcikPortal.Metin(p.Al("/ac/defterilker", cerez));
+        Assert.Contains("window.location.replace(u)", sayfa);
+        Assert.DoesNotContain("<iframe", sayfa);
+
+        p.Degistir(a => a.WebGecitPort = AcikPortal.BosPort());
+        var (_, ozetsiz) = await p.Giris("ilker", "Gizli.123");
+        Assert.Equal("application/x-rdp", (await p.Al("/ac/defterilker", ozetsiz)).Content.Headers.ContentType?.MediaType);
+        Assert.Contains("gecitten parola ozeti alinamadi", p.Gunluk);
+    }
+
+    [Fact]
+    public async Task Gecit_PortaldanVekil_OturumsuzReddedilir_WebSocket101()
+    {
+        var (p, cerez, temizlik) = await Hazirla("jale");
+        using var _ = temizlik;
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await p.Al("/Myrtille/")).StatusCode);
+        var yonlenen = await p.Al("/Myrtille/", kabul: "text/html");
+        Assert.Equal("/", yonlenen.Headers.Location?.ToString());
+
+        var gecit = await p.Al("/Myrtille/", cerez);
+        Assert.Contains("(S(", gecit.Headers.Location?.ToString());
+        var form = await p.Al(gecit.Headers.Location!.ToString().Replace(p.Adres, ""), cerez);
+        Assert.Contains("id=\"mainForm\"", await form.Content.ReadAsStringAsync());
+
+        using var soket = new ClientWebSocket();
+        soket.Options.SetRequestHeader("Cookie", "evlebex_portal=" + cerez);
+        soket.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+        soket.Options.CollectHttpResponseDetails = true;
+        await soket.ConnectAsync(new Uri($"wss://127.0.0.1:{p.Port}/Myrtille/(S(deneme))/handlers/SocketHandler.ashx"), default);
+        Assert.Equal(WebSocketState.Open, soket.State);
+        Assert.Equal(101, (int)soket.HttpStatusCode);
+    }
+
+    [Fact]
+    public async Task Sekme_YeniOturumlaEslesir_BirakilincaKapanir()
+    {
+        var (p, cerez, temizlik) = await Hazirla("kaan");
+        using var _ = temizlik;
+        var jeton = Jeton(await AcikPortal.Metin(p.Al("/ac/defterkaan", cerez)));
+        var simdi = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        using var oturum = WindowsSatiri.Oturum(81, "kaan", "Active", simdi + 1, 0, simdi + 1);
+
+        await p.Gonder("/gecit-durum", new StringContent(JsonSerializer.Serialize(new { gecikme = 6000, jeton })), cerez);
+        Assert.Contains("Portal: kaan sekmesi oturum #81 ile eslesti", p.Gunluk);
+
+        Assert.Equal(HttpStatusCode.OK, (await p.Gonder("/oturum-birak", new StringContent(jeton), cerez)).StatusCode);
+        Assert.Contains("Portal: sekme kapandi, oturum #81 kapatildi (kaan).", p.Gunluk);
+        Assert.False(WindowsSatiri.Var("oturumlar", "81|kaan"));
+    }
+
+    [Fact]
+    public async Task Dosya_UygulamaAcildiktanSonraKaydedilen_BirKezIner()
+    {
+        var profiller = Ortam.GeciciKlasor("profiller");
+        var belgeler = Directory.CreateDirectory(Path.Combine(profiller, "leyla", "Documents")).FullName;
+        File.WriteAllText(Path.Combine(belgeler, "eski.txt"), "once");
+        using var profil = new ProfilKlasoru(profiller);
+        var (p, cerez, temizlik) = await Hazirla("leyla");
+        using var _ = temizlik;
+        var sayfa = await AcikPortal.Metin(p.Al("/ac/defterleyla", cerez));
+        Assert.Contains("var indirme = true;", sayfa);
+        var jeton = Jeton(sayfa);
+
+        File.WriteAllText(Path.Combine(belgeler, "rapor.xlsx"), "rapor");
+        await Task.Delay(2500);
+        using var var = JsonDocument.Parse(await AcikPortal.Metin(p.Al("/dosya-var?j=" + jeton, cerez)));
+        Assert.Equal("rapor.xlsx", var.RootElement.GetProperty("ad").GetString());
+        var kimlik = var.RootElement.GetProperty("kimlik").GetString();
+
+        var dosya = await p.Al($"/dosya-al?j={jeton}&k={Uri.EscapeDataString(kimlik!)}", cerez);
+        Assert.Equal("rapor", await dosya.Content.ReadAsStringAsync());
+        Assert.Equal("{}", await AcikPortal.Metin(p.Al("/dosya-var?j=" + jeton, cerez)));
+    }
+
+    private static string Jeton(string sayfa) => Regex.Match(sayfa, "var jeton = \"([0-9a-f]+)\";").Groups[1].Value;
+
+    private sealed class Temiz(params IDisposable[] hepsi) : IDisposable
+    {
+        public void Dispose() { foreach (var d in hepsi) d.Dispose(); }
+    }
+}
+
+/// <summary>A test certificate authority that this run's certificate chains trust (the user's Root store),
+/// removed again on dispose; it issues the portal's certificate for 127.0.0.1.</summary>
+internal sealed class TestCa : IDisposable
+{
+    private readonly X509Certificate2 _ca;
+    private readonly RSA _anahtar = RSA.Create(2048);
+
+    private TestCa()
+    {
+        var istek = new CertificateRequest("CN=EvleBex Test CA", _anahtar, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        istek.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        istek.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        _ca = istek.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var kok = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        kok.Open(OpenFlags.ReadWrite);
+        kok.Add(X509CertificateLoader.LoadCertificate(_ca.RawData));
+    }
+
+    public static TestCa Kur() => new();
+
+    public void SunucuSertifikasi(string veri)
+    {
+        using var rsa = RSA.Create(2048);
+        var istek = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddIpAddress(IPAddress.Loopback);
+        san.AddDnsName("localhost");
+        istek.CertificateExtensions.Add(san.Build());
+        istek.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        using var sertifika = istek.Create(_ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(90), [1, 2, 3, 4]);
+        using var tam = sertifika.CopyWithPrivateKey(rsa);
+        File.WriteAllBytes(Path.Combine(veri, "web-sertifika.pfx"), tam.Export(X509ContentType.Pfx));
+    }
+
+    public void Dispose()
+    {
+        using var kok = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        kok.Open(OpenFlags.ReadWrite);
+        kok.Remove(_ca);
+        _ca.Dispose();
+        _anahtar.Dispose();
+    }
+}
+
+/// <summary>The profiles folder Windows records in the registry (ProfileList\ProfilesDirectory), for one test.</summary>
+internal sealed class ProfilKlasoru : IDisposable
+{
+    private readonly string _anahtar = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!,
+        "LocalMachine", "software", "microsoft", "windows nt", "currentversion", "profilelist");
+
+    public ProfilKlasoru(string profiller)
+    {
+        Directory.CreateDirectory(_anahtar);
+        File.WriteAllText(Path.Combine(_anahtar, "values.xml"),
+            $"""<values><value name="ProfilesDirectory" type="expand">{profiller}</value></values>""");
+    }
+
+    public void Dispose() => Directory.Delete(_anahtar, true);
+}

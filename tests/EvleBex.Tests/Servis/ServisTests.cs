@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using EldaTia.Servis;
+using EvleBex.Core;
+using EvleBex.Core.Ayar;
+using EvleBex.Core.Guncelleme;
+using EvleBex.Core.Lisans;
+
+namespace EvleBex.Tests.Servis;
+
+/// <summary>The service's background loops (WebServisi) and its <c>--deneme-bildir</c> mode.</summary>
+public class ServisTests
+{
+    private static (Ayarlar Ayar, string Yol) Hazirla(Action<Ayarlar>? ayarla = null)
+    {
+        var veri = Ortam.GeciciKlasor("servis");
+        var ayar = new Ayarlar
+        {
+            VeriKlasoru = veri, WebAcik = false, GuncellemeKipi = GuncellemeKipi.Kapali,
+            LisansAdresi = Sunucu.HttpAdres + "/api/eldatia/dogrula",
+            BildirimAdresi = Sunucu.HttpAdres + "/api/eldatia/deneme",
+            GuncellemeAdresi = Sunucu.HttpAdres + "/eldatia/duyuru.json",
+        };
+        ayarla?.Invoke(ayar);
+        var yol = Path.Combine(veri, "ayarlar.json");
+        ayar.Yaz(yol);
+        return (ayar, yol);
+    }
+
+    /// <summary>Runs WebServisi until every expected line is in servis.log (or the time is up) and returns the log.</summary>
+    private static async Task<string> Calistir(Ayarlar ayar, string yol, int saniye, params string[] beklenen)
+    {
+        var gunlukYolu = Path.Combine(ayar.VeriKlasoru, "servis.log");
+        using var servis = new WebServisi(ayar, new Gunluk(gunlukYolu, false), yol);
+        await servis.StartAsync(CancellationToken.None);
+        string Oku() => File.Exists(gunlukYolu) ? File.ReadAllText(gunlukYolu) : "";
+        for (var bitis = DateTime.UtcNow.AddSeconds(saniye); DateTime.UtcNow < bitis && !beklenen.All(Oku().Contains);)
+            await Task.Delay(250);
+        await servis.StopAsync(CancellationToken.None);
+        return Oku();
+    }
+
+    [Fact]
+    public async Task Donguler_Deneme_Bildirim_GuncellemeKapali_Sinir_Bekci()
+    {
+        var simdi = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        using var s1 = WindowsSatiri.Oturum(71, "fatma", "Active", simdi - 3000, 0, simdi);
+        using var s2 = WindowsSatiri.Oturum(72, "fatma", "Active", simdi - 2000, 0, simdi);
+        using var s3 = WindowsSatiri.Oturum(73, "fatma", "Active", simdi - 1000, 0, simdi);
+        using var bosta = WindowsSatiri.Oturum(74, "gul", "Active", simdi - 5000, 0, simdi - 3600);
+        var (ayar, yol) = Hazirla(a => (a.WebAzamiOturum, a.OturumBostaDakika) = (2, 30));
+
+        var gunluk = await Calistir(ayar, yol, 70, "#71", "#74", "Guncelleme denetimi kapali.");
+
+        Assert.Contains("--- EvleBex Web basladi", gunluk);
+        Assert.Contains(Deneme.Kur(ayar).Durum(DateTimeOffset.Now).Mesaj, gunluk);
+        Assert.Contains("Guncelleme denetimi kapali.", gunluk);
+        var kimlik = KisaKimlik.Uret(CihazParmakIzi.Uret(Path.Combine(ayar.VeriKlasoru, "cihaz.kimlik")));
+        Assert.Contains(File.ReadLines(Path.Combine(Sunucu.Klasor, "deneme-bildirimleri.txt")), s => s.Contains(kimlik) && s.Contains("durum"));
+        Assert.False(WindowsSatiri.Var("oturumlar", "71|fatma"));
+        Assert.True(WindowsSatiri.Var("oturumlar", "72|fatma") && WindowsSatiri.Var("oturumlar", "73|fatma"));
+        Assert.False(WindowsSatiri.Var("oturumlar", "74|gul"));
+        Assert.Contains("--- EvleBex Web durdu (durdurma istendi)", gunluk);
+    }
+
+    [Fact]
+    public async Task Lisans_AnahtarlaSunucuReddeder()
+    {
+        var (ayar, yol) = Hazirla(a => a.LisansAnahtar = "TSG-0000-0000-0000");
+
+        var gunluk = await Calistir(ayar, yol, 30, "Lisans: ");
+
+        Assert.Contains("calisabilir: False", gunluk);
+    }
+
+    [Fact]
+    public void DenemeBildir_AliciAlirsa0_YoksaIki()
+    {
+        var (_, yol) = Hazirla();
+        Assert.Equal(0, Calistir(yol));
+        var (_, kapali) = Hazirla(a => a.BildirimAdresi = $"http://127.0.0.1:{AcikPortal.BosPort()}/api/eldatia/deneme");
+        Assert.Equal(2, Calistir(kapali));
+
+        static int Calistir(string ayarYolu)
+        {
+            var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (var a in new[] { Path.Combine(Ortam.Kok, "002_EvleBex/bin/Debug/net10.0/EldaTia.Servis.dll"), "--deneme-bildir", "kurulum", "--ayar", ayarYolu })
+                bilgi.ArgumentList.Add(a);
+            using var surec = Process.Start(bilgi)!;
+            surec.StandardOutput.ReadToEnd();
+            surec.WaitForExit();
+            return surec.ExitCode;
+        }
+    }
+}
