@@ -88,7 +88,7 @@ public sealed class GenelSekmesi : UserControl
     public void Tazele()
     {
         var ayar = Oku();
-        _servis.Text = "Servis: " + ServisDurumu();
+        _servis.Text = Dil.Al("Servis: ") + ServisDurumu();
         _servis.ForeColor = ServisCalisiyor() ? Color.SeaGreen : Color.Firebrick;
         _surum.Text = Dil.Al("Sürüm: {0}   (ürün: {1})", Ayarlar.Surum, Urun.Ad);
         _surum.ForeColor = Color.DimGray;
@@ -111,8 +111,8 @@ public sealed class GenelSekmesi : UserControl
         // each refresh.
         if (sorun != null) _durum(sorun);
 
-        _lisans.Text = ayar.Kurulu ? "Lisans: " + ayar.LisansAnahtar
-            : "Lisans: anahtar yok — " + Deneme.Kur(ayar).Durum(DateTimeOffset.Now).Mesaj;
+        _lisans.Text = ayar.Kurulu ? Dil.Al("Lisans: ") + ayar.LisansAnahtar
+            : Dil.Al("Lisans: anahtar yok — ") + Deneme.Kur(ayar).Durum(DateTimeOffset.Now).Mesaj;
         // A failure to produce the installation ID shows only the exception type on the label, so
         // the rest of the refresh is unaffected.
         try
@@ -146,7 +146,7 @@ public sealed class GenelSekmesi : UserControl
             using var sc = new ServiceController(Urun.ServisAdi);
             // Only the running state goes through translation; stopped is a fixed word and other
             // states show the enum name in lower case, for example "startpending".
-            return sc.Status switch { ServiceControllerStatus.Running => Dil.Al("çalışıyor"), ServiceControllerStatus.Stopped => "durdu", _ => sc.Status.ToString().ToLowerInvariant() };
+            return sc.Status switch { ServiceControllerStatus.Running => Dil.Al("çalışıyor"), ServiceControllerStatus.Stopped => Dil.Al("durdu"), _ => sc.Status.ToString().ToLowerInvariant() };
         }
         catch (Exception) { return Dil.Al("kurulu değil"); }
     }

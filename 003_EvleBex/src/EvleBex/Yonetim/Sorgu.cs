@@ -11,7 +11,7 @@ public static class Sorgu
         using Form pencere = new()
         {
             Text = baslik,
-            StartPosition = FormStartPosition.CenterParent,
+            StartPosition = FormStartPosition.CenterScreen,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MinimizeBox = false,
             MaximizeBox = false,
@@ -28,7 +28,7 @@ public static class Sorgu
         FlowLayoutPanel dugmeler = new() { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false, Margin = new Padding(0) };
         dugmeler.Controls.AddRange([tamam, iptal]);
         FlowLayoutPanel govde = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true };
-        govde.Controls.Add(new Label { Text = soru, AutoSize = true, MaximumSize = new Size(380, 0), Margin = new Padding(0, 0, 0, 6) });
+        govde.Controls.Add(new Label { Text = soru, AutoSize = true, Margin = new Padding(0, 0, 0, 6) });
         govde.Controls.Add(kutu);
         govde.Controls.Add(dugmeler);
         pencere.Controls.Add(govde);
