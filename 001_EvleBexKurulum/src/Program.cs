@@ -7,7 +7,7 @@ namespace EvleBex.Kurulum;
 internal static class Program
 {
     [STAThread]
-    static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         if (args.Length == 0) return Sihirbaz.Calistir();
         var s = Secenekler.Ayir(args, out var kip, out var hata);
