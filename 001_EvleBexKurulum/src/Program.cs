@@ -1,3 +1,5 @@
+using Microsoft.Win32;
+
 namespace EvleBex.Kurulum;
 
 /// <summary>
@@ -18,6 +20,13 @@ internal static class Program
             Ortak.Yaz("          [/kapsam:any|LocalSubnet] [/anahtar:lisans] [/sessiz]");
             Ortak.Yaz("          EldaTia.Kurulum.exe /kaldir [/veriyisil]  |  /denetim");
             return 2;
+        }
+        if (kip == "denetim")
+        {
+            // Yazılmayan klasörler, Kaldirma gibi, kurulumun kayıt defterine yazdıklarından.
+            using var k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Progress Bilisim\\EldaTia");
+            if (s.Hedef == Ortak.VarsayilanHedef) s.Hedef = k?.GetValue("Kurulum") as string ?? s.Hedef;
+            if (s.Veri == Ortak.VarsayilanVeri) s.Veri = k?.GetValue("Veri") as string ?? s.Veri;
         }
         return kip switch
         {
