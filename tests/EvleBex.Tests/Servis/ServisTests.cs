@@ -18,7 +18,7 @@ public class ServisTests
             VeriKlasoru = veri, WebAcik = false, GuncellemeKipi = GuncellemeKipi.Kapali,
             LisansAdresi = Sunucu.HttpAdres + "/api/eldatia/dogrula",
             BildirimAdresi = Sunucu.HttpAdres + "/api/eldatia/deneme",
-            GuncellemeAdresi = Sunucu.HttpAdres + "/eldatia/duyuru.json",
+            GuncellemeAdresi = Sunucu.HttpAdres + "/guncelleme/duyuru.json",
         };
         ayarla?.Invoke(ayar);
         var yol = Path.Combine(veri, "ayarlar.json");
