@@ -22,12 +22,11 @@ public class GecitTests
     /// <summary>The portal with a trusted certificate, a user and one app; the user signed in with a gateway hash.</summary>
     private static async Task<(AcikPortal P, string Cerez, IDisposable Temizlik)> Hazirla(string ad, Action<Ayarlar>? ayarla = null)
     {
-        var ca = TestCa.Kur();
         var hesap = WindowsSatiri.Hesap(ad, "Gizli.123");
         var yayin = new Yayin(("defter" + ad, true));
-        var p = AcikPortal.Baslat(a => { Gecitli(a); ayarla?.Invoke(a); }, veri => ca.SunucuSertifikasi(veri));
+        var p = AcikPortal.Baslat(a => { Gecitli(a); ayarla?.Invoke(a); }, TestSertifikasi.Yaz);
         var (_, cerez) = await p.Giris(ad, "Gizli.123");
-        return (p, cerez!, new Temiz(p, yayin, hesap, ca));
+        return (p, cerez!, new Temiz(p, yayin, hesap));
     }
 
     [Fact]
@@ -142,27 +141,10 @@ public class GecitTests
     }
 }
 
-/// <summary>A test certificate authority that this run's certificate chains trust (the user's Root store),
-/// removed again on dispose; it issues the portal's certificate for 127.0.0.1.</summary>
-internal sealed class TestCa : IDisposable
+/// <summary>The portal's certificate for 127.0.0.1, issued by the run's trusted test CA (TestKoku).</summary>
+internal static class TestSertifikasi
 {
-    private readonly X509Certificate2 _ca;
-    private readonly RSA _anahtar = RSA.Create(2048);
-
-    private TestCa()
-    {
-        var istek = new CertificateRequest("CN=EvleBex Test CA", _anahtar, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        istek.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        istek.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        _ca = istek.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-        using var kok = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        kok.Open(OpenFlags.ReadWrite);
-        kok.Add(X509CertificateLoader.LoadCertificate(_ca.RawData));
-    }
-
-    public static TestCa Kur() => new();
-
-    public void SunucuSertifikasi(string veri)
+    public static void Yaz(string veri)
     {
         using var rsa = RSA.Create(2048);
         var istek = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -171,18 +153,9 @@ internal sealed class TestCa : IDisposable
         san.AddDnsName("localhost");
         istek.CertificateExtensions.Add(san.Build());
         istek.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-        using var sertifika = istek.Create(_ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(90), [1, 2, 3, 4]);
+        using var sertifika = istek.Create(TestKoku.Ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(90), [1, 2, 3, 4]);
         using var tam = sertifika.CopyWithPrivateKey(rsa);
         File.WriteAllBytes(Path.Combine(veri, "web-sertifika.pfx"), tam.Export(X509ContentType.Pfx));
-    }
-
-    public void Dispose()
-    {
-        using var kok = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        kok.Open(OpenFlags.ReadWrite);
-        kok.Remove(_ca);
-        _ca.Dispose();
-        _anahtar.Dispose();
     }
 }
 
