@@ -272,5 +272,12 @@ public static partial class Dil
         ["Doğrulanıyor"] = "Verifying",
         ["İndiriliyor"] = "Downloading",
         ["Kurulum başlatılıyor"] = "Starting the installation",
+        ["Portalın sertifikası okunamadı."] = "The portal's certificate could not be read.",
+        ["Sertifika kendi imzalı: tarayıcı uyarı verir ve uygulamalar tarayıcıda açılmaz. Sertifika sekmesinden ücretsiz bir sertifika alın."] = "The certificate is self-signed: the browser warns and apps do not open in the browser. Get a free certificate on the Certificate tab.",
+        ["Sertifika güvenilir değil: tarayıcı uyarı verir ve uygulamalar tarayıcıda açılmaz."] = "The certificate is not trusted: the browser warns and apps do not open in the browser.",
+        ["Logo dosyası bulunamadı."] = "The logo file was not found.",
+        ["Logo en çok 512 KB olabilir."] = "The logo can be at most 512 KB.",
+        ["Logo PNG, JPG, GIF, WEBP ya da SVG olmalı."] = "The logo must be PNG, JPG, GIF, WEBP or SVG.",
+        ["Logo dosyası okunamadı."] = "The logo file could not be read.",
     };
 }
