@@ -146,7 +146,7 @@ public sealed class GenelSekmesi : UserControl
             using var sc = new ServiceController(Urun.ServisAdi);
             // Only the running state goes through translation; stopped is a fixed word and other
             // states show the enum name in lower case, for example "startpending".
-            return sc.Status switch { ServiceControllerStatus.Running => Dil.Al("çalışıyor"), ServiceControllerStatus.Stopped => Dil.Al("durdu"), _ => sc.Status.ToString().ToLowerInvariant() };
+            return sc.Status switch { ServiceControllerStatus.Running => Dil.Al("çalışıyor"), ServiceControllerStatus.Stopped => "durdu", _ => sc.Status.ToString().ToLowerInvariant() };
         }
         catch (Exception) { return Dil.Al("kurulu değil"); }
     }
