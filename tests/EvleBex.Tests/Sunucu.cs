@@ -19,7 +19,7 @@ internal static class Sunucu
     private static (int, int, string) Baslat()
     {
         var dll = Path.Combine(Ortam.Kok, "stubs/Sunucular/bin/Debug/net10.0/Sunucular.dll");
-        var (http, https, klasor) = (BosPort(), BosPort(), Ortam.GeciciKlasor("sunucular"));
+        var (http, https, klasor) = (Ortam.BosPort(), Ortam.BosPort(), Ortam.GeciciKlasor("sunucular"));
         var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { dll, "--http", $"{http}", "--https", $"{https}", "--klasor", klasor })
             bilgi.ArgumentList.Add(a);
@@ -39,14 +39,5 @@ internal static class Sunucu
             catch (TaskCanceledException) { }
         }
         throw new TimeoutException("Sunucular yanit vermedi: " + dll);
-    }
-
-    private static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

@@ -32,7 +32,7 @@ internal sealed class AcikPortal : IDisposable
     {
         Veri = Ortam.GeciciKlasor("portal");
         AyarYolu = Path.Combine(Veri, "ayarlar.json");
-        Port = BosPort();
+        Port = Ortam.BosPort();
         Ayar = new Ayarlar
         {
             VeriKlasoru = Veri, WebPort = Port, WebAdres = "yerel", WebTarayici = false,
@@ -99,15 +99,6 @@ internal sealed class AcikPortal : IDisposable
 
     public static async Task<string> Metin(HttpResponseMessage yanit) =>
         WebUtility.HtmlDecode(await yanit.Content.ReadAsStringAsync());
-
-    public static int BosPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     public void Dispose()
     {

@@ -62,7 +62,7 @@ public class GecitTests
         Assert.Contains("window.location.replace(u)", sayfa);
         Assert.DoesNotContain("<iframe", sayfa);
 
-        p.Degistir(a => a.WebGecitPort = AcikPortal.BosPort());
+        p.Degistir(a => a.WebGecitPort = Ortam.BosPort());
         var (_, ozetsiz) = await p.Giris("ilker", "Gizli.123");
         Assert.Equal("application/x-rdp", (await p.Al("/ac/defterilker", ozetsiz)).Content.Headers.ContentType?.MediaType);
         Assert.Contains("gecitten parola ozeti alinamadi", p.Gunluk);

@@ -32,8 +32,8 @@ public class PortalTests
     [Fact]
     public void PortalKapaliysa_IkiKuralDaKalkar()
     {
-        PortalDuvari.Ac(AcikPortal.BosPort(), _ => { }, "LocalSubnet");
-        PortalDuvari.GecitAc(AcikPortal.BosPort(), _ => { }, "LocalSubnet");
+        PortalDuvari.Ac(Ortam.BosPort(), _ => { }, "LocalSubnet");
+        PortalDuvari.GecitAc(Ortam.BosPort(), _ => { }, "LocalSubnet");
         using var p = AcikPortal.Baslat(a => a.WebAcik = false);
 
         Assert.True(p.Calisma.Wait(TimeSpan.FromSeconds(10)));

@@ -77,7 +77,7 @@ public class ServisTests
     {
         var (_, yol) = Hazirla();
         Assert.Equal(0, Calistir(yol));
-        var (_, kapali) = Hazirla(a => a.BildirimAdresi = $"http://127.0.0.1:{AcikPortal.BosPort()}/api/eldatia/deneme");
+        var (_, kapali) = Hazirla(a => a.BildirimAdresi = $"http://127.0.0.1:{Ortam.BosPort()}/api/eldatia/deneme");
         Assert.Equal(2, Calistir(kapali));
 
         static int Calistir(string ayarYolu)
