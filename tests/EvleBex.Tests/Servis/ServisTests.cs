@@ -91,4 +91,39 @@ public class ServisTests
             return surec.ExitCode;
         }
     }
+
+    [Fact]
+    public void Kurulum_ServisiBaslatir_DenetimPortuVeHttp11Gorur()
+    {
+        var (ayar, _) = Hazirla(a => a.WebAcik = true);
+        var port = Ortam.BosPort();
+        try
+        {
+            Assert.Equal(0, Kurulum($"/hedef:{Path.Combine(ayar.VeriKlasoru, "program")}", $"/veri:{ayar.VeriKlasoru}",
+                $"/port:{port}", "/ad:127.0.0.1", "/kapsam:any", "/sessiz"));
+            for (var bitis = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < bitis && !Dinleniyor(port);) Thread.Sleep(250);
+            Assert.Equal(1, Kurulum("/denetim"));
+            var rapor = File.ReadAllText(Path.Combine(ayar.VeriKlasoru, "denetim.log"));
+            Assert.Contains($"[ TAMAM ]  {port} portu dinleniyor.", rapor);
+            Assert.Contains("[ TAMAM ]  TLS protokolu: http/1.1", rapor);
+        }
+        finally { Kurulum("/kaldir"); }
+
+        static bool Dinleniyor(int port)
+        {
+            try { using var t = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }
+
+        int Kurulum(params string[] args)
+        {
+            var bilgi = new ProcessStartInfo("mono") { RedirectStandardOutput = true, WorkingDirectory = ayar.VeriKlasoru };
+            bilgi.ArgumentList.Add(Path.Combine(Ortam.Kok, "paket/EldaTia.Kurulum.exe"));
+            foreach (var a in args) bilgi.ArgumentList.Add(a);
+            using var surec = Process.Start(bilgi)!;
+            surec.StandardOutput.ReadToEnd();
+            surec.WaitForExit();
+            return surec.ExitCode;
+        }
+    }
 }
