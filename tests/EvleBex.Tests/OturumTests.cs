@@ -116,6 +116,7 @@ public class OturumTests
     [Fact]
     public void DosyaKapisi_SonradanYazilanDosyaYalnizSekmesineBirKezSunulur()
     {
+        var simdi = DateTimeOffset.Now;   // file times are compared with the real clock
         var profiller = Ortam.GeciciKlasor();
         var belgeler = Directory.CreateDirectory(Path.Combine(profiller, "ayse", "Documents")).FullName;
         var yol = Deger(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", "ProfilesDirectory", "expand", profiller);
@@ -127,17 +128,17 @@ public class OturumTests
             var kapi = new DosyaKapisi();
             var klasorler = DosyaKapisi.Klasorler("FIRMA\\Ayse");
             Assert.Equal([belgeler], klasorler);
-            Assert.True(kapi.Ac("s1", "ayse", klasorler, Simdi.AddMinutes(-1)));
-            kapi.Ac("s2", "ayse", klasorler, Simdi.AddMinutes(-1));
+            Assert.True(kapi.Ac("s1", "ayse", klasorler, simdi.AddMinutes(-1)));
+            kapi.Ac("s2", "ayse", klasorler, simdi.AddMinutes(-1));
             File.WriteAllText(Path.Combine(belgeler, "rapor.xlsx"), "x");
 
-            var (anahtar, ad) = kapi.Siradaki("s1", "ayse", Simdi.AddSeconds(5))!.Value;
+            var (anahtar, ad) = kapi.Siradaki("s1", "ayse", simdi.AddSeconds(5))!.Value;
             Assert.Equal("rapor.xlsx", ad);
-            Assert.Null(kapi.Siradaki("s1", "ayse", Simdi.AddSeconds(5)));
+            Assert.Null(kapi.Siradaki("s1", "ayse", simdi.AddSeconds(5)));
             Assert.Equal(Path.Combine(belgeler, "rapor.xlsx"), kapi.Yol("s1", "ayse", anahtar));
             Assert.Null(kapi.Yol("s2", "ayse", anahtar));
             Assert.Null(kapi.Yol("s1", "veli", anahtar));
-            Assert.Null(kapi.Siradaki("s2", "veli", Simdi.AddSeconds(5)));
+            Assert.Null(kapi.Siradaki("s2", "veli", simdi.AddSeconds(5)));
         }
         finally { Directory.Delete(yol, true); }
     }
