@@ -43,6 +43,7 @@ internal sealed class Secenekler
                 default: hata ??= "Tanınmayan ya da eksik argüman: " + arg; break;
             }
         }
+        if (s.VeriyiSil && kip != "kaldir") hata ??= "/veriyisil yalnizca /kaldir ile kullanilir.";
         return s;
     }
 }
