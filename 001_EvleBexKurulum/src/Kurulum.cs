@@ -55,6 +55,9 @@ internal static class Kurulum
         try
         {
             Directory.CreateDirectory(veri);
+            // Kullanıcı kayıtları ve sertifika burada: klasörü yalnız SYSTEM ve Administrators okur.
+            if (Ortak.Calistir("icacls.exe", $"\"{veri}\" /inheritance:r /grant:r *S-1-5-18:(OI)(CI)F *S-1-5-32-544:(OI)(CI)F", 60000).cikis != 0)
+                Ortak.Uyari("Veri klasorunun izinleri daraltilamadi: " + veri);
             a = Ayarlar.Oku(ayarYolu);
             a.VeriKlasoru = veri;
             a.WebPort = s.Port;
