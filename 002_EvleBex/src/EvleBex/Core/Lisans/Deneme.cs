@@ -43,6 +43,6 @@ public sealed class DenemeDurumu(DateTimeOffset bitis, int kalanGun)
 
     /// <summary>Günlüğe ve konsola yazılan durum.</summary>
     public string Mesaj => Doldu
-        ? $"Deneme suresi doldu ({Bitis:dd.MM.yyyy}); portal acik kalir, lisans anahtari girin."
-        : $"Deneme suresi: {KalanGun} gun kaldi (bitis {Bitis:dd.MM.yyyy}).";
+        ? Dil.Al("Deneme suresi doldu ({0:dd.MM.yyyy}); portal acik kalir, lisans anahtari girin.", Bitis)
+        : Dil.Al("Deneme suresi: {0} gun kaldi (bitis {1:dd.MM.yyyy}).", KalanGun, Bitis);
 }

@@ -34,18 +34,18 @@ public static class Sertifika
     public static string? Uyari(Bilgi? bilgi)
     {
         if (bilgi == null)
-            return "Portalın sertifikası okunamadı.";
+            return Dil.Al("Portalın sertifikası okunamadı.");
         var sorunlar = new List<string>();
         if (bilgi.KendiImzali)
-            sorunlar.Add("Sertifika kendi imzalı: tarayıcı uyarı verir ve uygulamalar tarayıcıda açılmaz. Sertifika sekmesinden ücretsiz bir sertifika alın.");
+            sorunlar.Add(Dil.Al("Sertifika kendi imzalı: tarayıcı uyarı verir ve uygulamalar tarayıcıda açılmaz. Sertifika sekmesinden ücretsiz bir sertifika alın."));
         else if (!bilgi.Guvenilir)
-            sorunlar.Add("Sertifika güvenilir değil: tarayıcı uyarı verir ve uygulamalar tarayıcıda açılmaz.");
+            sorunlar.Add(Dil.Al("Sertifika güvenilir değil: tarayıcı uyarı verir ve uygulamalar tarayıcıda açılmaz."));
         if (bilgi.Bitis <= DateTime.Now)
-            sorunlar.Add($"Sertifikanın süresi {bilgi.Bitis:dd.MM.yyyy} tarihinde doldu.");
+            sorunlar.Add(Dil.Al("Sertifikanın süresi {0:dd.MM.yyyy} tarihinde doldu.", bilgi.Bitis));
         else if (bilgi.Bitis <= DateTime.Now.AddDays(30))
-            sorunlar.Add($"Sertifikanın süresi {bilgi.Bitis:dd.MM.yyyy} tarihinde doluyor.");
+            sorunlar.Add(Dil.Al("Sertifikanın süresi {0:dd.MM.yyyy} tarihinde doluyor.", bilgi.Bitis));
         if (bilgi.UyusmayanAd != null)
-            sorunlar.Add($"Sertifika {bilgi.UyusmayanAd} adını kapsamıyor ({bilgi.Ad}); tarayıcı ad uyuşmuyor diye uyarır.");
+            sorunlar.Add(Dil.Al("Sertifika {0} adını kapsamıyor ({1}); tarayıcı ad uyuşmuyor diye uyarır.", bilgi.UyusmayanAd, bilgi.Ad));
         return sorunlar.Count == 0 ? null : string.Join(" ", sorunlar);
     }
 
