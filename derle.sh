@@ -35,10 +35,14 @@ export EVLEBEX_WINDOWS="$gecici/windows" MONO_REGISTRY_PATH="$gecici/kayit" EVLE
 mkdir -p "$EVLEBEX_WINDOWS" "$MONO_REGISTRY_PATH"
 
 sonuc=0
-dotnet test tests/EvleBex.Tests --no-build -nologo || sonuc=1
+dotnet test tests/EvleBex.Tests --no-build -nologo | tee "$gecici/net.txt" || sonuc=1
 if [ -f tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll ]; then
     export MONO_IOMAP=all
     xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-        tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll -noshadow || sonuc=1
+        tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll -noshadow | tee "$gecici/mono.txt" || sonuc=1
 fi
+# One closing line for both runners: "Tests: N passed, N failed".
+awk '/^(Passed|Failed)! / { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Passed:") g += $(i+1); if ($i == "Failed:") k += $(i+1) } }
+     /Total: [0-9]+, Errors:/ { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Errors:" || $i == "Failed:") h += $(i+1) } g += t - h; k += h; h = 0 }
+     END { printf "Tests: %d passed, %d failed\n", g, k }' "$gecici"/*.txt || true
 exit $sonuc
