@@ -7,7 +7,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Win32;
 
-internal enum RegistryValueKind { Unknown = 0, String = 1, ExpandString = 2, Binary = 3, DWord = 4, MultiString = 7, QWord = 11 }
+internal enum RegistryValueKind { String = 1, DWord = 4 }
 
 internal static class Registry
 {
@@ -50,30 +50,15 @@ internal sealed class RegistryKey : IDisposable
     public string[] GetSubKeyNames() => Directory.Exists(_klasor)
         ? Directory.GetDirectories(_klasor).Select(Path.GetFileName).ToArray()! : [];
 
-    public string[] GetValueNames() => Degerler().Elements("value").Select(d => (string)d.Attribute("name")!).ToArray();
-
     public object? GetValue(string ad, object? varsayilan = null)
     {
         var d = Bul(Degerler(), ad);
         if (d == null) return varsayilan;
-        return (string?)d.Attribute("type") switch
-        {
-            "int" => int.Parse(d.Value),
-            "qword" => long.Parse(d.Value),
-            "string-array" => d.Elements("string").Select(s => s.Value).ToArray(),
-            "bytearray" => Convert.FromBase64String(d.Value),
-            _ => d.Value,
-        };
+        return (string?)d.Attribute("type") == "int" ? int.Parse(d.Value) : d.Value;
     }
 
-    public void SetValue(string ad, object deger) => SetValue(ad, deger, deger switch
-    {
-        int => RegistryValueKind.DWord,
-        long => RegistryValueKind.QWord,
-        string[] => RegistryValueKind.MultiString,
-        byte[] => RegistryValueKind.Binary,
-        _ => RegistryValueKind.String,
-    });
+    public void SetValue(string ad, object deger) =>
+        SetValue(ad, deger, deger is int ? RegistryValueKind.DWord : RegistryValueKind.String);
 
     public void SetValue(string ad, object deger, RegistryValueKind tur)
     {
@@ -81,30 +66,9 @@ internal sealed class RegistryKey : IDisposable
         var kok = Degerler();
         Bul(kok, ad)?.Remove();
         var d = new XElement("value", new XAttribute("name", ad));
-        switch (tur)
-        {
-            case RegistryValueKind.DWord: d.Add(new XAttribute("type", "int"), Convert.ToInt32(deger).ToString()); break;
-            case RegistryValueKind.QWord: d.Add(new XAttribute("type", "qword"), Convert.ToInt64(deger).ToString()); break;
-            case RegistryValueKind.MultiString:
-                d.Add(new XAttribute("type", "string-array"), ((string[])deger).Select(s => new XElement("string", s))); break;
-            case RegistryValueKind.Binary: d.Add(new XAttribute("type", "bytearray"), Convert.ToBase64String((byte[])deger)); break;
-            case RegistryValueKind.ExpandString: d.Add(new XAttribute("type", "expand"), deger.ToString()); break;
-            default: d.Add(new XAttribute("type", "string"), deger.ToString()); break;
-        }
+        if (tur == RegistryValueKind.DWord) d.Add(new XAttribute("type", "int"), Convert.ToInt32(deger).ToString());
+        else d.Add(new XAttribute("type", "string"), deger.ToString());
         kok.Add(d);
-        Kaydet(kok);
-    }
-
-    public void DeleteValue(string ad, bool throwOnMissingValue = true)
-    {
-        var kok = Degerler();
-        var d = Bul(kok, ad);
-        if (d == null)
-        {
-            if (throwOnMissingValue) throw new ArgumentException("Deger yok: " + ad);
-            return;
-        }
-        d.Remove();
         Kaydet(kok);
     }
 
@@ -118,8 +82,6 @@ internal sealed class RegistryKey : IDisposable
         Directory.CreateDirectory(_klasor);
         kok.Save(Dosya);
     }
-
-    public void Close() { }
 
     public void Dispose() { }
 }

@@ -7,7 +7,7 @@ namespace EvleBex.Core.Web;
 internal static class Komut
 {
     /// <summary>Çıkış kodu ve çıktı; komut bulunamaz ya da süre dolarsa kod -1.</summary>
-    public static (int Kod, string Cikti) Calistir(string dosya, string argumanlar, int zamanAsimiMs = 60000)
+    public static (int Kod, string Cikti) Calistir(string dosya, string argumanlar)
     {
         try
         {
@@ -20,7 +20,7 @@ internal static class Komut
             })!;
             var hata = surec.StandardError.ReadToEndAsync();
             var cikti = surec.StandardOutput.ReadToEndAsync();
-            if (!surec.WaitForExit(zamanAsimiMs))
+            if (!surec.WaitForExit(60000))
             {
                 try { surec.Kill(); } catch (InvalidOperationException) { }
                 return (-1, "");

@@ -12,23 +12,24 @@ public static class Marka
     public static string? Logo(Ayarlar ayar)
     {
         var dosya = (ayar.WebLogo ?? "").Trim();
-        if (dosya.Length == 0 || Sorun(dosya) != null) return null;
-        try
-        {
-            var bayt = File.ReadAllBytes(dosya);
-            return "data:" + Tur(bayt) + ";base64," + Convert.ToBase64String(bayt);
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+        return dosya.Length > 0 && Oku(dosya, out var bayt) == null
+            ? "data:" + Tur(bayt!) + ";base64," + Convert.ToBase64String(bayt!)
+            : null;
     }
 
     /// <summary>Dosya logo olarak kullanılabiliyorsa null, yoksa nedeni.</summary>
-    public static string? Sorun(string dosya)
+    public static string? Sorun(string dosya) => Oku(dosya, out _);
+
+    /// <summary>Dosyayı okur; kullanılamıyorsa nedeni döner ve <paramref name="bayt"/> null kalır.</summary>
+    private static string? Oku(string dosya, out byte[]? bayt)
     {
+        bayt = null;
         try
         {
             if (string.IsNullOrWhiteSpace(dosya) || !File.Exists(dosya)) return "Logo dosyası bulunamadı.";
             if (new FileInfo(dosya).Length > EnCok) return "Logo en çok 512 KB olabilir.";
-            return Tur(File.ReadAllBytes(dosya)) == null ? "Logo PNG, JPG, GIF, WEBP ya da SVG olmalı." : null;
+            bayt = File.ReadAllBytes(dosya);
+            return Tur(bayt) == null ? "Logo PNG, JPG, GIF, WEBP ya da SVG olmalı." : null;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {

@@ -6,8 +6,8 @@ namespace EvleBex.Core.Web;
 /// </summary>
 public static class PortalDuvari
 {
-    internal const string PortalKurali = "EvleBex Web - web portali";
-    internal const string GecitKurali = "EvleBex Web - web gecidi";
+    private const string PortalKurali = "EvleBex Web - web portali";
+    private const string GecitKurali = "EvleBex Web - web gecidi";
 
     /// <summary>Portal portunun kuralını kurar ya da yeniler.</summary>
     public static void Ac(int port, Action<string> gunluk, string kapsam) => KuralAc(PortalKurali, port, gunluk, kapsam);
