@@ -1,7 +1,7 @@
 // STAND-IN: the public outside-address services (api.ipify.org and the like) that DisAdres asks.
 namespace Sunucular;
 
-/// <summary>Outside-address echo: answers the caller's address as plain text, like a public address service.</summary>
+/// <summary>Dış adres yankısı: soranın adresini, genel adres servisleri gibi düz metin olarak döner.</summary>
 internal static class AdresRolu
 {
     public static void Ekle(WebApplication app) =>

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 namespace Sunucular;
 
-/// <summary>Licence server (always refuses), trial notification receiver and update server.</summary>
+/// <summary>Lisans sunucusu (hep reddeder), deneme bildirimi alıcısı ve güncelleme sunucusu.</summary>
 internal static class LisansRolu
 {
     public static void Ekle(WebApplication app, string klasor)

@@ -121,7 +121,6 @@ public static partial class Dil
         ["Konsol için bir parola belirleyin.\r\nBundan sonra konsol her açılışta bu parolayı sorar."] = "Set a password for the console.\r\nFrom now on the console asks for it every time it opens.",
         ["Konsol parolasını yazın."] = "Type the console password.",
         ["Yeni parola"] = "New password",
-        ["Parola"] = "Password",
         ["Yeni parola (tekrar)"] = "New password (again)",
         ["Tamam"] = "OK",
         ["Parola yanlış."] = "Wrong password.",

@@ -43,7 +43,7 @@ public sealed class Ayarlar
     public string WebSertifika { get; set; } = "";
     public string WebAgGecidi { get; set; } = "";
 
-    // Tarayıcıda açma (RD web geçidi)
+    // Running in the browser (RD web gateway)
     public bool WebTarayici { get; set; } = true;
     public bool WebYeniSekme { get; set; }
     public bool WebSekmeKapaninca { get; set; } = true;
@@ -66,7 +66,7 @@ public sealed class Ayarlar
     /// <summary>Uygulama takma adı → girebilecek kişi ve gruplar; yoksa herkes.</summary>
     public Dictionary<string, string[]> WebYetkiler { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
 
-    // İkinci adım
+    // Second step
     /// <summary>"kayitliysa", "secili" ya da "zorunlu".</summary>
     public string WebIkinciAdim { get; set; } = "kayitliysa";
     public string[]? WebIkinciAdimKimler { get; set; }
@@ -76,18 +76,18 @@ public sealed class Ayarlar
     [JsonIgnore] public bool IkinciAdimZorunlu => WebIkinciAdim == "zorunlu";
     [JsonIgnore] public bool IkinciAdimSecili => WebIkinciAdim == "secili";
 
-    // Saldırı koruması
+    // Attack protection
     public bool SaldiriKorumasi { get; set; } = true;
     public bool YerelAgiMuafTut { get; set; } = true;
     public int BasarisizEsik { get; set; } = 5;
     public int SayimDakika { get; set; } = 10;
     public int EngelDakika { get; set; } = 15;
 
-    // Oturum bekçisi: bu kadar dakika boşta ya da kopuk kalan oturum kapatılır; 0 = kapalı.
+    // Session watcher: a session idle or disconnected this many minutes is logged off; 0 = off.
     public int OturumBostaDakika { get; set; }
     public int OturumKopukDakika { get; set; }
 
-    // Lisans, deneme ve güncelleme
+    // Licence, trial and updates
     public string LisansAnahtar { get; set; } = "";
     [JsonIgnore] public bool Kurulu => !string.IsNullOrWhiteSpace(LisansAnahtar);
     public int BildirimDakika { get; set; } = 360;

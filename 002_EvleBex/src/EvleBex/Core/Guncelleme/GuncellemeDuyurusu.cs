@@ -29,12 +29,12 @@ public sealed class GuncellemeDuyurusu
         {
             Surum = Al("surum") ?? "",
             Notlar = Al("notlar"),
-            Adres = Uri.TryCreate(duyuruAdresi, Al("adres") ?? "", out var a) && Al("adres") is { Length: > 0 } ? a : null,
+            Adres = Al("adres") is { Length: > 0 } yol && Uri.TryCreate(duyuruAdresi, yol, out var a) ? a : null,
             Sha256 = (Al("sha256") ?? "").Trim().ToLowerInvariant(),
         };
     }
 
-    // "1.2" ile "1.2.0.0" aynı sayılsın diye eksik parçalar 0 olur.
+    // Missing parts become 0, so "1.2" and "1.2.0.0" compare equal.
     private static Version? Surumu(string metin) => Version.TryParse(metin?.Trim(), out var v)
         ? new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0)) : null;
 }

@@ -23,7 +23,7 @@ public sealed class GuncellemeIstemci(Ayarlar ayar, Action<string> gunluk) : IDi
             yanit.EnsureSuccessStatusCode();
             return GuncellemeDuyurusu.Oku(await yanit.Content.ReadAsStringAsync().ConfigureAwait(false), adres);
         }
-        // HttpClient'ın zaman aşımı da burada biter; yalnız çağıranın iptali yukarı gider.
+        // HttpClient's timeout also ends here; only the caller's cancellation goes up.
         catch (Exception e) when (!iptal.IsCancellationRequested)
         {
             gunluk("Guncelleme duyurusu alinamadi: " + e.Message);

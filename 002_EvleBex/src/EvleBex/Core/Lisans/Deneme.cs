@@ -10,7 +10,7 @@ namespace EvleBex.Core.Lisans;
 /// </summary>
 public sealed class Deneme
 {
-    public const int Gun = 14;
+    private const int Gun = 14;
 
     private readonly string _dosya;
 
@@ -28,7 +28,7 @@ public sealed class Deneme
             File.WriteAllText(_dosya, baslangic.ToString("o", CultureInfo.InvariantCulture));
         }
         var bitis = baslangic.AddDays(Gun);
-        // Saat geri alınsa da kalan gün deneme süresini aşmaz.
+        // Even if the clock is set back, the days left never exceed the trial period.
         var kalan = Math.Min(Gun, (int)Math.Ceiling((bitis - simdi).TotalDays));
         return new DenemeDurumu(bitis, Math.Max(0, kalan));
     }

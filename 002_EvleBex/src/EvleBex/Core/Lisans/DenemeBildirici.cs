@@ -1,6 +1,4 @@
 using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using EvleBex.Core.Ayar;
 using EvleBex.Core.Depo;
 
@@ -22,26 +20,23 @@ public sealed class DenemeBildirici : IDisposable
     public async Task<bool> BildirAsync(Ayarlar ayar, KullaniciDeposu? depo, DateTimeOffset simdi, string olay, CancellationToken iptal)
     {
         var durum = Deneme.Kur(ayar).Durum(simdi);
-        var govde = JsonSerializer.Serialize(new Dictionary<string, object?>
+        var govde = new Dictionary<string, object?>
         {
-            ["urun"] = Urun.Kod,
-            ["kurulum"] = CihazParmakIzi.KurulumKimligi(ayar),
-            ["olay"] = DenemeOlay.Duzelt(olay),
-            ["surum"] = Ayarlar.Surum,
+            ["olay"] = olay,
             ["zaman"] = simdi.ToString("o"),
             ["kalan_gun"] = durum.KalanGun,
             ["doldu"] = durum.Doldu,
-            ["kullanici"] = depo?.Hepsi().Count(),
-        });
+        };
         try
         {
-            using var yanit = await _istemci.PostAsync(ayar.BildirimAdresi,
-                new StringContent(govde, Encoding.UTF8, "application/json"), iptal).ConfigureAwait(false);
+            using var yanit = await LisansYonetici.GonderAsync(_istemci, ayar.BildirimAdresi, ayar, depo, govde, iptal).ConfigureAwait(false);
             return yanit.IsSuccessStatusCode;
         }
-        catch (HttpRequestException) { return false; }
-        // HttpClient zaman aşımını da iptal gibi bildirir; yalnız çağıranın iptali yukarı gider.
-        catch (TaskCanceledException) when (!iptal.IsCancellationRequested) { return false; }
+        // HttpClient reports its timeout as a cancellation too; only the caller's cancellation goes up.
+        catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !iptal.IsCancellationRequested)
+        {
+            return false;
+        }
     }
 
     public void Dispose() => _istemci.Dispose();

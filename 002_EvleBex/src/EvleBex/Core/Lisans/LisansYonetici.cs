@@ -29,18 +29,10 @@ public sealed class LisansYonetici : IDisposable
     public async Task<LisansSonucu> DogrulaAsync(bool zorla, CancellationToken iptal = default)
     {
         if (!_ayar.Kurulu) return new LisansSonucu("anahtar yok", false, null, "Lisans anahtari girilmemis.");
-        var govde = JsonSerializer.Serialize(new Dictionary<string, object?>
-        {
-            ["anahtar"] = _ayar.LisansAnahtar.Trim(),
-            ["urun"] = Urun.Kod,
-            ["kurulum"] = CihazParmakIzi.KurulumKimligi(_ayar),
-            ["surum"] = Ayarlar.Surum,
-            ["kullanici"] = _depo.Hepsi().Count(),
-        });
+        var govde = new Dictionary<string, object?> { ["anahtar"] = _ayar.LisansAnahtar.Trim() };
         try
         {
-            using var yanit = await _istemci.PostAsync(_ayar.LisansAdresi,
-                new StringContent(govde, Encoding.UTF8, "application/json"), iptal).ConfigureAwait(false);
+            using var yanit = await GonderAsync(_istemci, _ayar.LisansAdresi, _ayar, _depo, govde, iptal).ConfigureAwait(false);
             var metin = await yanit.Content.ReadAsStringAsync().ConfigureAwait(false);
             LisansCevabi cevap;
             try { cevap = LisansCevabi.Oku(metin); }
@@ -54,6 +46,20 @@ public sealed class LisansYonetici : IDisposable
         {
             return new LisansSonucu("sunucuya ulasilamadi", false, null, "Lisans sunucusuna ulasilamadi: " + e.Message);
         }
+    }
+
+    /// <summary>
+    /// Gövdeye kurulumun kimlik alanlarını (ürün, kurulum, sürüm, kullanıcı sayısı) ekler ve adrese JSON
+    /// olarak gönderir; lisans denetimi ve deneme bildirimi aynı alanları gönderir.
+    /// </summary>
+    internal static Task<HttpResponseMessage> GonderAsync(HttpClient istemci, string adres, Ayarlar ayar,
+        KullaniciDeposu? depo, Dictionary<string, object?> govde, CancellationToken iptal)
+    {
+        govde["urun"] = Urun.Kod;
+        govde["kurulum"] = CihazParmakIzi.KurulumKimligi(ayar);
+        govde["surum"] = Ayarlar.Surum;
+        govde["kullanici"] = depo?.Hepsi().Count();
+        return istemci.PostAsync(adres, new StringContent(JsonSerializer.Serialize(govde), Encoding.UTF8, "application/json"), iptal);
     }
 
     public void Dispose() => _istemci.Dispose();

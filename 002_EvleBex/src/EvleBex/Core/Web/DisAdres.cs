@@ -14,7 +14,7 @@ public static class DisAdres
     public static async Task<string?> BulAsync()
     {
         var liste = Environment.GetEnvironmentVariable("EVLEBEX_DIS_ADRES") is { Length: > 0 } ortam
-            ? ortam.Split([';', ',', ' '], StringSplitOptions.RemoveEmptyEntries)
+            ? ortam.Split([';'], StringSplitOptions.RemoveEmptyEntries)
             : Servisler;
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
         foreach (var servis in liste)
