@@ -16,7 +16,6 @@
  * (x64) layouts, times are FILETIME ticks (100 ns since 1601).
  */
 #include <errno.h>
-#include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -113,22 +112,19 @@ static size_t u16(const char *s, WCHAR *w, size_t yer)
 }
 
 /*
- * Builds a NetApi/WTS buffer: an array of `adet` records of `boy` bytes, followed by the UTF-16
- * copies of metinler[i], whose addresses go into the pointer field at offset `alan` of record i.
- * One block, so NetApiBufferFree/WTSFreeMemory is a free().
+ * Builds a level-0 NetApi buffer: an array of `adet` LPWSTR followed by the UTF-16 copies of
+ * metinler[i] (never more units than UTF-8 bytes). One block, so NetApiBufferFree is a free().
  */
-static unsigned char *dizi(int adet, size_t boy, size_t alan, char **metinler)
+static unsigned char *dizi(int adet, char **metinler)
 {
-    size_t toplam = adet * boy;
-    for (int i = 0; i < adet; i++) toplam += (strlen(metinler[i]) * 2 + 2) * sizeof(WCHAR);
-    unsigned char *tampon = calloc(1, toplam + 8), *bos = tampon + adet * boy;
+    size_t toplam = adet * sizeof(WCHAR *);
+    for (int i = 0; i < adet; i++) toplam += (strlen(metinler[i]) + 1) * sizeof(WCHAR);
+    WCHAR **tampon = calloc(1, toplam + 8), *bos = (WCHAR *)(tampon + adet);
     for (int i = 0; i < adet; i++) {
-        WCHAR *w = (WCHAR *)bos;
-        size_t n = u16(metinler[i], w, strlen(metinler[i]) * 2 + 2);
-        memcpy(tampon + i * boy + alan, &w, sizeof w);
-        bos += (n + 1) * sizeof(WCHAR);
+        tampon[i] = bos;
+        bos += u16(metinler[i], bos, strlen(metinler[i]) + 1) + 1;
     }
-    return tampon;
+    return (unsigned char *)tampon;
 }
 
 /* ---- accounts ---- */
@@ -160,7 +156,7 @@ BOOL LogonUserW(const WCHAR *kullanici, const WCHAR *alan, const WCHAR *parola, 
     char **s, *ad = u8(kullanici), *gizli = u8(parola), *a, *p, *g;
     int n = oku("hesaplar", &s), tamam = 0;
     for (int i = 0; i < n && !tamam; i++)
-        tamam = hesap(s[i], &a, &p, &g) && *ad && !strcasecmp(a, sade(ad)) && !strcmp(p, gizli);
+        tamam = hesap(s[i], &a, &p, &g) && *ad && !strcasecmp(a, ad) && !strcmp(p, gizli);
     birak(s, n);
     free(ad);
     free(gizli);
@@ -193,12 +189,12 @@ static int gruplar(const char *kim, unsigned char **tampon, int *bulundu)
         if (!hesap(s[i], &a, &p, &g)) continue;
         if (kim && strcasecmp(a, kim)) continue;
         *bulundu = 1;
-        for (char *t = strtok(g, ","); t && adet < 4000; t = strtok(NULL, ","))
+        for (char *t = strtok(g, ","); t && adet < 4096; t = strtok(NULL, ","))
             if (*t) ekle(liste, &adet, t);
     }
     if (!kim) m = oku("gruplar", &e);
-    for (int i = 0; i < m && adet < 4000; i++) ekle(liste, &adet, e[i]);
-    *tampon = dizi(adet, sizeof(void *), 0, liste);
+    for (int i = 0; i < m && adet < 4096; i++) ekle(liste, &adet, e[i]);
+    *tampon = dizi(adet, liste);
     birak(s, n);
     if (!kim) birak(e, m);
     return adet;
@@ -213,7 +209,7 @@ DWORD NetUserEnum(const WCHAR *sunucu, DWORD duzey, DWORD suzgec, unsigned char 
     int n = oku("hesaplar", &s), adet = 0;
     for (int i = 0; i < n && adet < 4096; i++)
         if (hesap(s[i], &a, &p, &g)) adlar[adet++] = a;
-    *tampon = dizi(adet, sizeof(void *), 0, adlar);
+    *tampon = dizi(adet, adlar);
     *okunan = *toplam = adet;
     if (devam) *devam = 0;
     birak(s, n);
@@ -258,7 +254,7 @@ DWORD NetApiBufferFree(void *tampon)
 /* ---- sessions ---- */
 
 enum { WTSActive = 0, WTSDisconnected = 4 };
-enum { WTSUserName = 5, WTSDomainName = 7, WTSConnectState = 8, WTSSessionInfo = 24 };
+enum { WTSUserName = 5, WTSSessionInfo = 24 };
 
 typedef struct {
     DWORD SessionId;
@@ -315,24 +311,14 @@ BOOL WTSEnumerateSessionsW(void *sunucu, DWORD ayrik, DWORD surum, WTS_SESSION_I
     (void)sunucu; (void)ayrik; (void)surum;
     char **s;
     int n = oku("oturumlar", &s), m = 0;
-    Oturum *o = malloc((n + 1) * sizeof(Oturum));
-    char **adlar = malloc((n + 1) * sizeof(char *));
+    Oturum o;
+    *tampon = calloc(n + 1, sizeof(WTS_SESSION_INFOW));
     for (int i = 0; i < n; i++) {
-        if (!oturum(s[i], &o[m])) continue;
-        adlar[m] = malloc(32);
-        snprintf(adlar[m], 32, o[m].durum == WTSActive ? "RDP-Tcp#%u" : "", o[m].id);
-        m++;
-    }
-    *tampon = (WTS_SESSION_INFOW *)dizi(m, sizeof(WTS_SESSION_INFOW),
-                                        offsetof(WTS_SESSION_INFOW, pWinStationName), adlar);
-    for (int i = 0; i < m; i++) {
-        (*tampon)[i].SessionId = o[i].id;
-        (*tampon)[i].State = o[i].durum;
-        free(adlar[i]);
+        if (!oturum(s[i], &o)) continue;
+        (*tampon)[m].SessionId = o.id;
+        (*tampon)[m++].State = o.durum;
     }
     *adet = m;
-    free(o);
-    free(adlar);
     birak(s, n);
     return 1;
 }
@@ -342,24 +328,14 @@ BOOL WTSQuerySessionInformationW(void *sunucu, DWORD kimlik, int sinif, void **t
     (void)sunucu;
     Oturum o;
     if (!oturum_bul(kimlik, &o)) return HATA(ERROR_NOT_FOUND);
-    if (sinif == WTSUserName || sinif == WTSDomainName) {
-        const char *metin = sinif == WTSUserName ? o.kullanici : "";
-        size_t yer = strlen(metin) + 1;
+    if (sinif == WTSUserName) {
+        size_t yer = strlen(o.kullanici) + 1;
         *tampon = malloc(yer * sizeof(WCHAR));
-        *boy = (u16(metin, *tampon, yer) + 1) * sizeof(WCHAR);
-    } else if (sinif == WTSConnectState) {
-        *tampon = malloc(sizeof(int));
-        *(int *)*tampon = o.durum;
-        *boy = sizeof(int);
+        *boy = (u16(o.kullanici, *tampon, yer) + 1) * sizeof(WCHAR);
     } else if (sinif == WTSSessionInfo) {
         WTSINFOW *b = calloc(1, sizeof(WTSINFOW));
         b->State = o.durum;
         b->SessionId = o.id;
-        if (o.durum == WTSActive) {
-            char ad[32];
-            snprintf(ad, sizeof ad, "RDP-Tcp#%u", o.id);
-            u16(ad, b->WinStationName, 32);
-        }
         u16(o.kullanici, b->UserName, 21);
         b->ConnectTime = b->LogonTime = dosya_zamani(o.giris);
         b->DisconnectTime = dosya_zamani(o.kopus);

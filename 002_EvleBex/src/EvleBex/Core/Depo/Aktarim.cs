@@ -51,7 +51,7 @@ public static class Aktarim
             Kullanicilar = kapsam.HasFlag(Kapsam.Kullanicilar) ? depo.Hepsi().ToList() : [],
         };
         var duz = JsonSerializer.SerializeToUtf8Bytes(icerik);
-        var tuz = Rastgele(16);
+        var tuz = RandomNumberGenerator.GetBytes(16);
         var (sifreAnahtari, imzaAnahtari) = Anahtarlar(sifre, tuz);
         using var aes = Aes.Create();
         aes.Key = sifreAnahtari;
@@ -117,13 +117,5 @@ public static class Aktarim
     {
         using var pbkdf2 = new Rfc2898DeriveBytes(sifre, tuz, Tur);
         return (pbkdf2.GetBytes(32), pbkdf2.GetBytes(32));
-    }
-
-    private static byte[] Rastgele(int boy)
-    {
-        var b = new byte[boy];
-        using var r = RandomNumberGenerator.Create();
-        r.GetBytes(b);
-        return b;
     }
 }

@@ -85,17 +85,12 @@ public sealed class Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
     /// <summary>"1234-5678" biçiminde rastgele yedek kod.</summary>
     private static string YedekKodUret()
     {
-        var b = new byte[4];
-        using (var r = RandomNumberGenerator.Create()) r.GetBytes(b);
-        var sayi = (BitConverter.ToUInt32(b, 0) % 100_000_000).ToString("D8");
+        var sayi = RandomNumberGenerator.GetInt32(100_000_000).ToString("D8");
         return sayi.Substring(0, 4) + "-" + sayi.Substring(4);
     }
 
-    private static string Sade(string kod) => new((kod ?? "").Where(char.IsDigit).ToArray());
+    private static string Sade(string kod) => new(kod.Where(char.IsDigit).ToArray());
 
-    private static string Ozet(string kod)
-    {
-        using var sha = SHA256.Create();
-        return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(Sade(kod))));
-    }
+    private static string Ozet(string kod) =>
+        Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Sade(kod))));
 }

@@ -26,7 +26,7 @@ public static class WindowsGiris
             return new Sonuc(false, []);
         CloseHandle(belirtec);
 
-        // Gruplar okunamazsa giriş yine geçerlidir; grup kuralları bu kişiye uymaz.
+        // The logon stands even when the groups cannot be read; group rules then match no one.
         try
         {
             return new Sonuc(true, WindowsHesaplari.Adlar(

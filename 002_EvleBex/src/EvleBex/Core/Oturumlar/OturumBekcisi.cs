@@ -7,24 +7,15 @@ namespace EvleBex.Core.Oturumlar;
 /// duran oturumları kapatır; 0 o denetimi kapatır. Etkin görünen oturumun boşta süresi son
 /// girdiden sayılır.
 /// </summary>
-public sealed class OturumBekcisi
+public sealed class OturumBekcisi(Ayarlar ayar, Action<string> gunluk)
 {
-    private Ayarlar _ayar;
-    private readonly Action<string> _gunluk;
-
-    public OturumBekcisi(Ayarlar ayar, Action<string> gunluk)
-    {
-        _ayar = ayar;
-        _gunluk = gunluk;
-    }
-
     /// <summary>Yeni ayarları bir sonraki denetimden başlayarak kullanır.</summary>
-    public void AyarYenile(Ayarlar ayar) => _ayar = ayar;
+    public void AyarYenile(Ayarlar yeni) => ayar = yeni;
 
     /// <summary>Bir tur: süresi dolan oturumları kapatır ve günlüğe yazar.</summary>
     public void Denetle()
     {
-        int bosta = _ayar.OturumBostaDakika, kopuk = _ayar.OturumKopukDakika;
+        int bosta = ayar.OturumBostaDakika, kopuk = ayar.OturumKopukDakika;
         if (bosta <= 0 && kopuk <= 0) return;
         DateTimeOffset simdi = DateTimeOffset.Now;
         foreach (OturumBilgisi o in OturumServisi.Listele())
@@ -33,9 +24,8 @@ public sealed class OturumBekcisi
                 ? kopuk > 0 && o.KopmaZamani <= simdi.AddMinutes(-kopuk) ? $"{kopuk} dakikadan uzun suredir kopuk" : null
                 : bosta > 0 && o.SonGirdi <= simdi.AddMinutes(-bosta) ? $"{bosta} dakikadan uzun suredir bosta" : null;
             if (neden == null) continue;
-            _gunluk(OturumServisi.Kapat(o.Kimlik)
-                ? $"Oturum bekcisi: #{o.Kimlik} ({o.Kullanici}) {neden}, kapatildi."
-                : $"Oturum bekcisi: #{o.Kimlik} ({o.Kullanici}) {neden}, kapatilamadi.");
+            gunluk($"Oturum bekcisi: #{o.Kimlik} ({o.Kullanici}) {neden}, " +
+                   (OturumServisi.Kapat(o.Kimlik) ? "kapatildi." : "kapatilamadi."));
         }
     }
 }

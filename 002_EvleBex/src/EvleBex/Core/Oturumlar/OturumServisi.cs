@@ -29,7 +29,7 @@ public static class OturumServisi
                 string? kullanici = Sor(o.SessionId, WTSUserName, Marshal.PtrToStringUni);
                 WTSINFOW? bilgi = Sor(o.SessionId, WTSSessionInfo,
                     p => (WTSINFOW?)Marshal.PtrToStructure<WTSINFOW>(p));
-                // Sorulurken kapanan oturum listeye girmez.
+                // A session that ends while it is being queried is left out.
                 if (string.IsNullOrEmpty(kullanici) || bilgi == null) continue;
                 liste.Add(new OturumBilgisi(o.SessionId, kullanici!, o.State == WTSDisconnected,
                     Zaman(bilgi.Value.LogonTime), Zaman(bilgi.Value.DisconnectTime),

@@ -42,7 +42,7 @@ public sealed class DosyaKapisi
     public bool Ac(string sekme, string kullanici, IReadOnlyList<string> klasorler, DateTimeOffset simdi)
     {
         lock (_kilit)
-            _sekmeler[sekme] = new Sekme { Kullanici = kullanici, Klasorler = klasorler, Acilis = simdi };
+            _sekmeler[sekme] = new Sekme { Kullanici = Kurtarma.Sadelestir(kullanici), Klasorler = klasorler, Acilis = simdi };
         return klasorler.Count > 0 || Profiller() != null;
     }
 
@@ -65,8 +65,8 @@ public sealed class DosyaKapisi
     {
         lock (_kilit)
         {
-            if (!_sekmeler.TryGetValue(jeton, out Sekme? s) || !Ayni(s.Kullanici, kullanici)) return null;
-            // Profil ilk oturumda oluşur; klasörler o zamana dek boş kalabilir.
+            if (!_sekmeler.TryGetValue(jeton, out Sekme? s) || s.Kullanici != Kurtarma.Sadelestir(kullanici)) return null;
+            // The profile is created at the first logon, so the folders may be missing until then.
             if (s.Klasorler.Count == 0) s.Klasorler = Klasorler(s.Kullanici);
             FileInfo? dosya = s.Klasorler
                 .Where(Directory.Exists)
@@ -90,8 +90,8 @@ public sealed class DosyaKapisi
     public string? Yol(string jeton, string kullanici, string anahtar)
     {
         lock (_kilit)
-            return _sekmeler.TryGetValue(jeton, out Sekme? s) && Ayni(s.Kullanici, kullanici)
-                   && s.Anahtarlar.TryGetValue(anahtar ?? "", out string? yol)
+            return _sekmeler.TryGetValue(jeton, out Sekme? s) && s.Kullanici == Kurtarma.Sadelestir(kullanici)
+                   && s.Anahtarlar.TryGetValue(anahtar, out string? yol)
                 ? yol
                 : null;
     }
@@ -111,6 +111,4 @@ public sealed class DosyaKapisi
             ? Environment.ExpandEnvironmentVariables(yol)
             : null;
     }
-
-    private static bool Ayni(string a, string b) => Kurtarma.Sadelestir(a) == Kurtarma.Sadelestir(b);
 }

@@ -54,7 +54,7 @@ public sealed class PortalOturumIzi
                 return false;
             }
 
-            // Adaylar: sekmeden sonra beliren, başka sekmeye verilmemiş oturumlar.
+            // Candidates: sessions that appeared after the tab and belong to no other tab.
             var adaylar = oturumlar
                 .Where(o => Ayni(o.Kullanici, s.Kullanici) && !s.Onceki.Contains(o.Kimlik)
                             && (o.Giris == null || o.Giris >= s.Acilis.AddSeconds(-5))
@@ -78,7 +78,7 @@ public sealed class PortalOturumIzi
     {
         lock (_kilit)
         {
-            // Eşleşme haberi gelmeden kapanan sekme için son bir kez bakılır.
+            // A tab that closes before its match was learned gets one last look.
             bool eslesti = Ogren(jeton, oturumlar, out uint kimlik, out string durum) || durum == "biliniyor";
             _sekmeler.Remove(jeton);
             return eslesti ? kimlik : null;

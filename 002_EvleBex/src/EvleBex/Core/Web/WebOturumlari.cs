@@ -35,9 +35,7 @@ public sealed class WebOturumlari(int dakika)
     /// <summary>Yeni oturum açar ve çerez anahtarını döner; <paramref name="simdi"/> boşsa şimdiki zaman.</summary>
     public string Ac(string kullanici, IReadOnlyList<string> gruplar, DateTimeOffset? simdi, string? parolaOzeti, bool kayitBekliyor)
     {
-        var b = new byte[32];
-        using (var r = RandomNumberGenerator.Create()) r.GetBytes(b);
-        var anahtar = BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
+        var anahtar = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         _oturumlar[anahtar] = new Oturum(kullanici, gruplar, simdi ?? DateTimeOffset.Now, parolaOzeti, kayitBekliyor);
         return anahtar;
     }
