@@ -141,25 +141,22 @@ public sealed class Ayarlar
         if (Devredisi || Kurtarma.KayitDefterindenKapatilmis() || Muaf(kullanici)) return false;
         if (IkinciAdimZorunlu) return true;
         if (!IkinciAdimSecili) return false;
-        return (WebIkinciAdimKimler ?? []).Any(k => Ayni(k, kullanici) || gruplar.Any(g => Ayni(k, g)));
+        return (WebIkinciAdimKimler ?? []).Any(k => Kurtarma.AyniKisi(k, kullanici) || gruplar.Any(g => Kurtarma.AyniKisi(k, g)));
     }
 
     /// <summary>İkinci adım sorulmayan ve oturum sınırına girmeyen hesap mı?</summary>
-    public bool Muaf(string kullanici) => MuafHesaplar.Any(m => Ayni(m, kullanici));
+    public bool Muaf(string kullanici) => MuafHesaplar.Any(m => Kurtarma.AyniKisi(m, kullanici));
 
     /// <summary>Kişinin kendi bilgisayarı: önce kişi adına, sonra gruplarına bakılır; yoksa null.</summary>
     public string? MakineBul(string kullanici, IReadOnlyList<string> gruplar)
     {
         foreach (var aday in new[] { kullanici }.Concat(gruplar))
             foreach (var kv in WebMakineler)
-                if (Ayni(kv.Key, aday) && !string.IsNullOrWhiteSpace(kv.Value))
+                if (Kurtarma.AyniKisi(kv.Key, aday) && !string.IsNullOrWhiteSpace(kv.Value))
                     return kv.Value.Trim();
         return null;
     }
 
     public string? MacBul(string makine) =>
         WebMakineMac.TryGetValue(makine, out var mac) && !string.IsNullOrWhiteSpace(mac) ? mac.Trim() : null;
-
-    private static bool Ayni(string a, string b) =>
-        Kurtarma.Sadelestir(a).Equals(Kurtarma.Sadelestir(b), StringComparison.OrdinalIgnoreCase);
 }

@@ -19,6 +19,9 @@ public static class Kurtarma
         return ad.ToLowerInvariant();
     }
 
+    /// <summary>İki ad, sadeleştirilince aynı kişi ya da grup mu?</summary>
+    public static bool AyniKisi(string a, string b) => Sadelestir(a) == Sadelestir(b);
+
     /// <summary>HKLM\SOFTWARE\SolroVex\EvleBex altında Devredisi sıfırdan farklıysa true.</summary>
     public static bool KayitDefterindenKapatilmis()
     {

@@ -29,7 +29,7 @@ public sealed class PortalOturumIzi
             {
                 Kullanici = kullanici,
                 Acilis = simdi,
-                Onceki = [.. oturumlar.Where(o => Ayni(o.Kullanici, kullanici)).Select(o => o.Kimlik)],
+                Onceki = [.. oturumlar.Where(o => Kurtarma.AyniKisi(o.Kullanici, kullanici)).Select(o => o.Kimlik)],
             };
     }
 
@@ -56,7 +56,7 @@ public sealed class PortalOturumIzi
 
             // Candidates: sessions that appeared after the tab and belong to no other tab.
             var adaylar = oturumlar
-                .Where(o => Ayni(o.Kullanici, s.Kullanici) && !s.Onceki.Contains(o.Kimlik)
+                .Where(o => Kurtarma.AyniKisi(o.Kullanici, s.Kullanici) && !s.Onceki.Contains(o.Kimlik)
                             && (o.Giris == null || o.Giris >= s.Acilis.AddSeconds(-5))
                             && !_sekmeler.Values.Any(d => d.Kimlik == o.Kimlik))
                 .ToList();
@@ -87,7 +87,7 @@ public sealed class PortalOturumIzi
 
     /// <summary>Kimlik hâlâ o kullanıcının oturumu mu? (Oturum kimlikleri yeniden kullanılabilir.)</summary>
     public static bool Kapatilabilir(IReadOnlyList<OturumBilgisi> oturumlar, uint kimlik, string kullanici) =>
-        oturumlar.Any(o => o.Kimlik == kimlik && Ayni(o.Kullanici, kullanici));
+        oturumlar.Any(o => o.Kimlik == kimlik && Kurtarma.AyniKisi(o.Kullanici, kullanici));
 
     /// <summary>
     /// Sekmesi kapanma haberi vermeden giden, eşleşmiş oturumlardan sabır süresinden uzun süredir
@@ -101,7 +101,7 @@ public sealed class PortalOturumIzi
             foreach (var (jeton, s) in _sekmeler.Where(x => x.Value.Kimlik != null).ToList())
             {
                 OturumBilgisi? o = oturumlar.FirstOrDefault(x => x.Kimlik == s.Kimlik);
-                if (o == null || !Ayni(o.Kullanici, s.Kullanici))
+                if (o == null || !Kurtarma.AyniKisi(o.Kullanici, s.Kullanici))
                     _sekmeler.Remove(jeton);
                 else if (o.Kopuk && o.KopmaZamani <= DateTimeOffset.Now - sabir)
                 {
@@ -112,6 +112,4 @@ public sealed class PortalOturumIzi
         }
         return sonuc;
     }
-
-    private static bool Ayni(string a, string b) => Kurtarma.Sadelestir(a) == Kurtarma.Sadelestir(b);
 }
