@@ -25,7 +25,7 @@ internal static class Kurulum
         var ayarYolu = Path.Combine(veri, "ayarlar.json");
 
         Ortak.Adim("Servis durduruluyor");
-        if (Ortak.ServisVar() && Ortak.Sc("query EldaTia").cikti.Contains("RUNNING", StringComparison.OrdinalIgnoreCase))
+        if (Ortak.Sc("query EldaTia").cikti.Contains("RUNNING", StringComparison.OrdinalIgnoreCase))
         {
             Ortak.Sc("stop EldaTia");
             Ortak.Yaz(Ortak.ServisDurmasiniBekle(TimeSpan.FromSeconds(45))
@@ -55,7 +55,7 @@ internal static class Kurulum
         try
         {
             Directory.CreateDirectory(veri);
-            // Kullanıcı kayıtları ve sertifika burada: klasörü yalnız SYSTEM ve Administrators okur.
+            // User records and the certificate live here, so only SYSTEM and Administrators may read it.
             if (Ortak.Calistir("icacls.exe", $"\"{veri}\" /inheritance:r /grant:r *S-1-5-18:(OI)(CI)F *S-1-5-32-544:(OI)(CI)F", 60000).cikis != 0)
                 Ortak.Uyari("Veri klasorunun izinleri daraltilamadi: " + veri);
             a = Ayarlar.Oku(ayarYolu);
@@ -175,14 +175,14 @@ internal static class Kurulum
             y.Write(0x4C);
             y.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
             y.Write(0x02 | 0x10 | 0x20 | 0x80); // HasLinkInfo, HasWorkingDir, HasArguments, IsUnicode
-            y.Write(new byte[4 + 3 * 8 + 4 + 4]); // öznitelikler, zamanlar, boyut, simge
+            y.Write(new byte[4 + 3 * 8 + 4 + 4]); // attributes, times, size, icon
             y.Write(1); // SW_SHOWNORMAL
             y.Write(new byte[2 + 2 + 4 + 4]);
             var yerel = Encoding.Default.GetBytes(exe + "\0");
             const int baslik = 0x1C, cilt = 17;
             foreach (var n in new[] { baslik + cilt + yerel.Length + 1, baslik, 1, baslik, baslik + cilt, 0, baslik + cilt + yerel.Length })
                 y.Write(n);
-            foreach (var n in new[] { cilt, 3, 0, 0x10 }) y.Write(n); // VolumeID: sabit disk, etiketsiz
+            foreach (var n in new[] { cilt, 3, 0, 0x10 }) y.Write(n); // VolumeID: fixed disk, no label
             y.Write((byte)0);
             y.Write(yerel);
             y.Write((byte)0);
@@ -251,7 +251,7 @@ internal static class Kurulum
             }
         }
 
-        // Türkçe kültürde "CONNECTING" büyük harfe "CONNECTİNG" olur; istemci ASCII bekliyor.
+        // Under a Turkish culture "connecting" upper-cases to "CONNECTİNG"; the client expects ASCII.
         Dosya("Default.aspx", m => m.Replace(".ToUpper()", ".ToUpperInvariant()"));
         Dosya("web.config", m =>
         {
@@ -263,7 +263,7 @@ internal static class Kurulum
                         + Regex.Replace(g.Value.Substring(14), @"\s+(ui)?culture=""[^""]*""", "", RegexOptions.IgnoreCase))
                     : m.Replace("<system.web>", "<system.web>\r\n    <globalization culture=\"en-US\" uiCulture=\"en-US\" />");
             }
-            // Sekme kapanınca oturum bir dakikada düşsün (milisaniye).
+            // A closed tab drops its session within a minute (milliseconds).
             return m.Contains("\"ClientIdleTimeout\"")
                 ? Regex.Replace(m, @"(key=""ClientIdleTimeout""\s+value="")0*("")", "${1}60000$2")
                 : m.Replace("<appSettings>", "<appSettings>\r\n    <add key=\"ClientIdleTimeout\" value=\"60000\" />");

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security.Principal;
+using EvleBex.Core.Ayar;
 
 namespace EvleBex.Kurulum;
 
@@ -21,7 +22,7 @@ internal static class Ortak
     public static string BaslatKlasoru { get; internal set; } =
         Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
 
-    public static string Surum { get; } = typeof(Ortak).Assembly.GetName().Version!.ToString(3);
+    public static string Surum => Ayarlar.Surum;
 
     /// <summary>Çıktıyı sihirbazın günlük kutusuna verir; null: yeniden konsola.</summary>
     public static void CiktiHedefi(Action<string>? hedef)

@@ -23,7 +23,7 @@ internal static class Program
         }
         if (kip == "denetim")
         {
-            // Yazılmayan klasörler, Kaldirma gibi, kurulumun kayıt defterine yazdıklarından.
+            // Folders not given on the command line come, as in Kaldirma, from what the install wrote to the registry.
             using var k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Progress Bilisim\\EldaTia");
             if (s.Hedef == Ortak.VarsayilanHedef) s.Hedef = k?.GetValue("Kurulum") as string ?? s.Hedef;
             if (s.Veri == Ortak.VarsayilanVeri) s.Veri = k?.GetValue("Veri") as string ?? s.Veri;

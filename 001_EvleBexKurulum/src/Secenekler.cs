@@ -40,7 +40,7 @@ internal sealed class Secenekler
                 case "anahtar" when deger is not null: s.LisansAnahtari = deger; break;
                 case "port" when int.TryParse(deger, out var port) && port is > 0 and < 65536: s.Port = port; break;
                 case "kapsam" when deger is { Length: > 0 }: s.Kapsam = deger; break;
-                default: hata ??= "Tanınmayan ya da eksik argüman: " + arg; break;
+                default: hata ??= "Taninmayan ya da eksik arguman: " + arg; break;
             }
         }
         if (s.VeriyiSil && kip != "kaldir") hata ??= "/veriyisil yalnizca /kaldir ile kullanilir.";

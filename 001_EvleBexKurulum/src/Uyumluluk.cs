@@ -1,5 +1,4 @@
 using System.Net.Security;
-using System.Runtime.CompilerServices;
 
 namespace EvleBex.Kurulum
 {
@@ -16,16 +15,10 @@ namespace EvleBex.Kurulum
     /// <summary>.NET Framework 4.8'de olmayan denetim üyeleri.</summary>
     internal static class Uyumluluk
     {
-        static readonly ConditionalWeakTable<TextBox, string> Ipuclari = new();
-
-        /// <summary>Mono'nun TextBox'ında ipucu yazısı yok: metin yalnızca saklanır.</summary>
+        /// <summary>.NET Framework 4.8'in TextBox'ında ipucu yazısı yok: verilen metin gösterilmez.</summary>
         extension(TextBox k)
         {
-            public string PlaceholderText
-            {
-                get => Ipuclari.TryGetValue(k, out var m) ? m : "";
-                set { Ipuclari.Remove(k); Ipuclari.Add(k, value); }
-            }
+            public string PlaceholderText { set { } }
         }
 
         /// <summary>ALPN'siz TLS istemci el sıkışması; seçeneklerden yalnız ad kullanılır.</summary>

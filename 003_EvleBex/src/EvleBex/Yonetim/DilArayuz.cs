@@ -10,7 +10,7 @@ public static class DilArayuz
 {
     public static void Cevir(Control kok)
     {
-        // Kutulara yazılan değerler kullanıcının verisidir; çevrilmez.
+        // Values typed into boxes are the user's data and are not translated.
         if (kok is not (TextBoxBase or UpDownBase or ComboBox) && Dil.Al(kok.Text) is var metin && metin != kok.Text)
         {
             kok.Text = metin;
