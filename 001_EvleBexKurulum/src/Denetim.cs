@@ -424,7 +424,7 @@ internal static class Denetim
     /// <summary>
     /// Porta TCP baglanabildigine bakar. Baglanti en fazla 3 saniye beklenir.
     /// </summary>
-    private static bool PortDinleniyor(int port)
+    internal static bool PortDinleniyor(int port)
     {
         try
         {
@@ -641,7 +641,7 @@ internal static class Denetim
         }
     }
 
-    private static string? GecitKlasoru()
+    internal static string? GecitKlasoru()
     {
         foreach (var kok in new[]
         {
@@ -658,7 +658,7 @@ internal static class Denetim
         return null;
     }
 
-    private static int GecidinPortu()
+    internal static int GecidinPortu()
         => Kurulum.GecidinPortu(Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.Windows), "system32", "inetsrv"));
 

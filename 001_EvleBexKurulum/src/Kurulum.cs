@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -199,7 +198,7 @@ internal static class Kurulum
     /// <summary>Myrtille: yoksa paketten kurar, yamalar ve portunu ayara yazar; olmazsa söyleyip geçer.</summary>
     static void Gecit(Ayarlar a, string ayarYolu, string veri)
     {
-        var klasor = GecitKlasoru();
+        var klasor = Denetim.GecitKlasoru();
         if (klasor is null && Directory.GetFiles(Paket, "*Myrtille*.msi") is [var msi, ..])
         {
             var gunluk = Path.Combine(Ortak.VarsayilanVeri, "gecit-kurulum.log");
@@ -210,7 +209,7 @@ internal static class Kurulum
             Ortak.Yaz("Gecit kuruluyor: " + Path.GetFileName(msi));
             var (kod, cikti) = Ortak.Calistir("msiexec.exe", $"/i \"{msi}\" /qn /norestart /l*v \"{gunluk}\"", 1800000);
             if (kod != 0) Ortak.Uyari($"Gecit kurulamadi ({kod}): {cikti} Ayrinti: {gunluk}");
-            klasor = GecitKlasoru();
+            klasor = Denetim.GecitKlasoru();
         }
         if (klasor is null)
         {
@@ -219,16 +218,12 @@ internal static class Kurulum
         }
         Ortak.Yaz("Gecit: " + klasor);
         Yamala(klasor, veri);
-        var port = GecidinPortu(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "system32", "inetsrv"));
+        var port = Denetim.GecidinPortu();
         if (port == 0) { Ortak.Uyari("Gecit hicbir https portunda cevap vermedi; web_gecit_port degismedi."); return; }
         a.WebGecitPort = port;
         a.Yaz(ayarYolu);
         Ortak.Yaz("Gecit portu: " + port);
     }
-
-    static string? GecitKlasoru() => new[] { Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.ProgramFiles }
-        .Select(Environment.GetFolderPath).Where(k => k.Length > 0).Select(k => Path.Combine(k, "Myrtille"))
-        .FirstOrDefault(k => File.Exists(Path.Combine(k, "Default.aspx")));
 
     /// <summary>Geçit dosyalarını Denetim'in baktığı biçime getirir; yamalı dosyaya dokunmaz. Günlük: gecit-yama.log.</summary>
     internal static void Yamala(string klasor, string veri)
@@ -303,13 +298,6 @@ internal static class Kurulum
             .Where(b => "https".Equals((string?)b.Attribute("protocol"), StringComparison.OrdinalIgnoreCase))
             .Select(b => ((string?)b.Attribute("bindingInformation") ?? "").Split(':'))
             .Select(p => p.Length > 1 && int.TryParse(p[1], out var n) ? n : 0)
-            .FirstOrDefault(p => p > 0 && Cevapliyor(p));
-    }
-
-    static bool Cevapliyor(int port)
-    {
-        using var istemci = new TcpClient();
-        try { return istemci.ConnectAsync("127.0.0.1", port).Wait(3000); }
-        catch (Exception e) when (e is SocketException or AggregateException) { return false; }
+            .FirstOrDefault(p => p > 0 && Denetim.PortDinleniyor(p));
     }
 }
