@@ -7,12 +7,10 @@ set -euo pipefail
 cd "$(dirname "$0")"
 kok="$PWD"
 
-if [ -f stubs/win32/win32.c ]; then
-    mkdir -p stubs/lib
-    for ad in advapi32 kernel32 netapi32 wtsapi32; do
-        gcc -shared -fPIC -O2 -Wall -o "stubs/lib/lib$ad.dll.so" stubs/win32/win32.c
-    done
-fi
+mkdir -p stubs/lib
+for ad in advapi32 kernel32 netapi32 wtsapi32; do
+    gcc -shared -fPIC -O2 -Wall -o "stubs/lib/lib$ad.dll.so" stubs/win32/win32.c
+done
 
 dotnet build EvleBex.slnx -nologo -v q -clp:ErrorsOnly
 
@@ -20,9 +18,9 @@ dotnet build EvleBex.slnx -nologo -v q -clp:ErrorsOnly
 # the console and the installer in one folder.
 rm -rf paket && mkdir -p paket
 for cikti in 002_EvleBex/bin/Debug/net10.0 003_EvleBex/bin/Debug/net48 001_EvleBexKurulum/bin/Debug/net48; do
-    [ -d "$cikti" ] && cp -r "$cikti"/. paket/
+    cp -r "$cikti"/. paket/
 done
-[ -f paket/EldaTia.Servis ] && mv paket/EldaTia.Servis paket/EldaTia.Servis.exe
+mv paket/EldaTia.Servis paket/EldaTia.Servis.exe
 
 [ "${1:-}" = test ] || exit 0
 
@@ -36,11 +34,8 @@ mkdir -p "$EVLEBEX_WINDOWS" "$MONO_REGISTRY_PATH"
 
 sonuc=0
 dotnet test tests/EvleBex.Tests --no-build -nologo | tee "$gecici/net.txt" || sonuc=1
-if [ -f tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll ]; then
-    export MONO_IOMAP=all
-    xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-        tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll -noshadow | tee "$gecici/mono.txt" || sonuc=1
-fi
+MONO_IOMAP=all xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    tests/EvleBex.Tests.Mono/bin/Debug/net48/EvleBex.Tests.Mono.dll -noshadow | tee "$gecici/mono.txt" || sonuc=1
 # One closing line for both runners: "Tests: N passed, N failed".
 awk '/^(Passed|Failed)! / { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Passed:") g += $(i+1); if ($i == "Failed:") k += $(i+1) } }
      /Total: [0-9]+, Errors:/ { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Errors:" || $i == "Failed:") h += $(i+1) } g += t - h; k += h; h = 0 }

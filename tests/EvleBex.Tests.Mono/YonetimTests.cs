@@ -8,7 +8,7 @@ namespace EvleBex.Tests.Mono;
 
 public class YonetimTests
 {
-    private static IEnumerable<T> Bul<T>(Control kok) where T : Control =>
+    internal static IEnumerable<T> Bul<T>(Control kok) where T : Control =>
         kok.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(Bul<T>(c)));
 
     private static DialogResult Gir(ParolaPenceresi p, params string[] parolalar)

@@ -60,23 +60,6 @@ public class AyarlarTests
     }
 
     [Fact]
-    public void IkinciAdimGerekli_KayitDefterindekiAcilDurumAnahtari()
-    {
-        var a = new Ayarlar { WebIkinciAdim = "zorunlu" };
-        var anahtar = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!,
-            "LocalMachine/software/solrovex/evlebex");
-        Directory.CreateDirectory(anahtar);
-        try
-        {
-            File.WriteAllText(Path.Combine(anahtar, "values.xml"), """<values><value name="Devredisi" type="int">1</value></values>""");
-            Assert.False(a.IkinciAdimGerekli("ali", []));
-            File.WriteAllText(Path.Combine(anahtar, "values.xml"), """<values><value name="Devredisi" type="int">0</value></values>""");
-            Assert.True(a.IkinciAdimGerekli("ali", []));
-        }
-        finally { Directory.Delete(anahtar, true); }
-    }
-
-    [Fact]
     public void Sadelestir_AlanOnekiVeHarfBuyuklugunuAtar() =>
         Assert.Equal(Kurtarma.Sadelestir("ahmet"), Kurtarma.Sadelestir("FIRMA\\Ahmet"));
 }

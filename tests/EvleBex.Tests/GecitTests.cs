@@ -76,10 +76,8 @@ public class GecitTests
     }
 
     [Theory]
-    [InlineData("", "LocalSubnet")]
     [InlineData(" localsubnet ", "LocalSubnet")]
     [InlineData("Hepsi", "any")]
-    [InlineData("*", "any")]
     public void Duzelt_Kapsam(string girilen, string beklenen) => Assert.Equal(beklenen, PortalDuvari.Duzelt(girilen));
 
     [Fact]

@@ -76,11 +76,14 @@ public class IkinciAdimTests
         Assert.False(d.Sorulmali("ali"));
         ayar.Devredisi = false;
 
-        var anahtar = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!, "LocalMachine", "software", "solrovex", "evlebex");
-        Directory.CreateDirectory(anahtar);
-        File.WriteAllText(Path.Combine(anahtar, "values.xml"), """<values><value name="Devredisi" type="int">1</value></values>""");
-        try { Assert.False(d.Sorulmali("ali")); }
-        finally { Directory.Delete(anahtar, true); }
+        var a = new Ayarlar { WebIkinciAdim = "zorunlu" };
+        using (var w = new SahteWindows().Deger(@"SOFTWARE\Solrovex\EvleBex", "Devredisi", "int", "1"))
+        {
+            Assert.False(d.Sorulmali("ali"));
+            Assert.False(a.IkinciAdimGerekli("ali", []));
+            w.Deger(@"SOFTWARE\Solrovex\EvleBex", "Devredisi", "int", "0");
+            Assert.True(a.IkinciAdimGerekli("ali", []));
+        }
         Assert.True(d.Sorulmali("ali"));
     }
 

@@ -11,15 +11,6 @@ public class OturumTests
     private static OturumBilgisi O(uint id, string kim, int girisDk = -60, int? kopmaDk = null) =>
         new(id, kim, kopmaDk != null, Simdi.AddMinutes(girisDk), kopmaDk == null ? null : Simdi.AddMinutes(kopmaDk.Value), null);
 
-    /// <summary>Kayıt defterine (stand-in klasörü) tek değer yazar; silmek için dönen klasörü siler.</summary>
-    private static string Deger(string anahtar, string ad, string tur, string deger)
-    {
-        var yol = Path.Combine([Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!, "LocalMachine", .. anahtar.ToLowerInvariant().Split('\\')]);
-        Directory.CreateDirectory(yol);
-        File.WriteAllText(Path.Combine(yol, "values.xml"), $"""<values><value name="{ad}" type="{tur}">{deger}</value></values>""");
-        return yol;
-    }
-
     private static List<uint> Kalanlar() => [.. OturumServisi.Listele().Select(o => o.Kimlik)];
 
     [Fact]
@@ -85,15 +76,11 @@ public class OturumTests
     {
         List<OturumBilgisi> oturumlar = [O(3, "ayse")];
         const string Ts = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
-        var yol = Deger(Ts, "fSingleSessionPerUser", "int", "0");
-        try
-        {
-            Assert.Null(TekOturum.Engel("ayse", oturumlar));
-            Deger(Ts, "fSingleSessionPerUser", "int", "1");
-            Assert.NotNull(TekOturum.Engel("FIRMA\\AYSE", oturumlar));
-            Assert.Null(TekOturum.Engel("veli", oturumlar));
-        }
-        finally { Directory.Delete(yol, true); }
+        using var w = new SahteWindows().Deger(Ts, "fSingleSessionPerUser", "int", "0");
+        Assert.Null(TekOturum.Engel("ayse", oturumlar));
+        w.Deger(Ts, "fSingleSessionPerUser", "int", "1");
+        Assert.NotNull(TekOturum.Engel("FIRMA\\AYSE", oturumlar));
+        Assert.Null(TekOturum.Engel("veli", oturumlar));
     }
 
     [Fact]
@@ -119,27 +106,23 @@ public class OturumTests
         var simdi = DateTimeOffset.Now;   // file times are compared with the real clock
         var profiller = Ortam.GeciciKlasor();
         var belgeler = Directory.CreateDirectory(Path.Combine(profiller, "ayse", "Documents")).FullName;
-        var yol = Deger(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", "ProfilesDirectory", "expand", profiller);
-        try
-        {
-            var eski = Path.Combine(belgeler, "eski.txt");
-            File.WriteAllText(eski, "");
-            File.SetLastWriteTime(eski, DateTime.Now.AddMinutes(-5));
-            var kapi = new DosyaKapisi();
-            var klasorler = DosyaKapisi.Klasorler("FIRMA\\Ayse");
-            Assert.Equal([belgeler], klasorler);
-            Assert.True(kapi.Ac("s1", "ayse", klasorler, simdi.AddMinutes(-1)));
-            kapi.Ac("s2", "ayse", klasorler, simdi.AddMinutes(-1));
-            File.WriteAllText(Path.Combine(belgeler, "rapor.xlsx"), "x");
+        using var w = new SahteWindows().Deger(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", "ProfilesDirectory", "expand", profiller);
+        var eski = Path.Combine(belgeler, "eski.txt");
+        File.WriteAllText(eski, "");
+        File.SetLastWriteTime(eski, DateTime.Now.AddMinutes(-5));
+        var kapi = new DosyaKapisi();
+        var klasorler = DosyaKapisi.Klasorler("FIRMA\\Ayse");
+        Assert.Equal([belgeler], klasorler);
+        Assert.True(kapi.Ac("s1", "ayse", klasorler, simdi.AddMinutes(-1)));
+        kapi.Ac("s2", "ayse", klasorler, simdi.AddMinutes(-1));
+        File.WriteAllText(Path.Combine(belgeler, "rapor.xlsx"), "x");
 
-            var (anahtar, ad) = kapi.Siradaki("s1", "ayse", simdi.AddSeconds(5))!.Value;
-            Assert.Equal("rapor.xlsx", ad);
-            Assert.Null(kapi.Siradaki("s1", "ayse", simdi.AddSeconds(5)));
-            Assert.Equal(Path.Combine(belgeler, "rapor.xlsx"), kapi.Yol("s1", "ayse", anahtar));
-            Assert.Null(kapi.Yol("s2", "ayse", anahtar));
-            Assert.Null(kapi.Yol("s1", "veli", anahtar));
-            Assert.Null(kapi.Siradaki("s2", "veli", simdi.AddSeconds(5)));
-        }
-        finally { Directory.Delete(yol, true); }
+        var (anahtar, ad) = kapi.Siradaki("s1", "ayse", simdi.AddSeconds(5))!.Value;
+        Assert.Equal("rapor.xlsx", ad);
+        Assert.Null(kapi.Siradaki("s1", "ayse", simdi.AddSeconds(5)));
+        Assert.Equal(Path.Combine(belgeler, "rapor.xlsx"), kapi.Yol("s1", "ayse", anahtar));
+        Assert.Null(kapi.Yol("s2", "ayse", anahtar));
+        Assert.Null(kapi.Yol("s1", "veli", anahtar));
+        Assert.Null(kapi.Siradaki("s2", "veli", simdi.AddSeconds(5)));
     }
 }

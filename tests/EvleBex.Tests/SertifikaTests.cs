@@ -9,9 +9,11 @@ using EvleBex.Core.Web;
 namespace EvleBex.Tests;
 
 /// <summary>
-/// A test CA that only this test process trusts: before any test runs, .NET's per-user store
-/// folder is pointed at a temporary HOME (it is read once and cached) and the CA is added to that
-/// CurrentUser\Root store; HOME is restored at once. The machine's trust is never changed.
+/// Yalniz bu test surecinin guvendigi test koku.
+///
+/// Before any test runs, .NET's per-user store folder is pointed at a temporary HOME (it is read
+/// once and cached) and the CA is added to that CurrentUser\Root store; HOME is restored at once.
+/// The machine's trust is never changed.
 /// </summary>
 internal static class TestKoku
 {
@@ -63,10 +65,7 @@ public class SertifikaTests
     {
         var ayar = Ayar("PORTAL.firma.com");
         ayar.WebSertifika = "00 11 22";   // not in the machine store: the data folder's file is used
-        using var rsa = RSA.Create(2048);
-        using var s = Istek("portal.firma.com", rsa).Create(TestKoku.Ca, DateTimeOffset.Now.AddDays(-1),
-            DateTimeOffset.Now.AddYears(1), [1, 2, 3, 4]);
-        File.WriteAllBytes(Path.Combine(ayar.VeriKlasoru, "web-sertifika.pfx"), s.CopyWithPrivateKey(rsa).Export(X509ContentType.Pfx));
+        KoktenVerilmis(ayar.VeriKlasoru, "portal.firma.com");
 
         var bilgi = Sertifika.Bak(ayar)!;
         Assert.Equal("portal.firma.com", bilgi.Ad);
@@ -96,6 +95,14 @@ public class SertifikaTests
         Assert.Contains("PNG", Marka.Sorun(metin));
         Assert.Contains("512 KB", Marka.Sorun(buyuk));
         Assert.Contains("bulunamadı", Marka.Sorun(Path.Combine(klasor, "yok.png")));
+    }
+
+    /// <summary>Test kokunden verilmis sertifikayi anahtariyla veri klasorune yazar (web-sertifika.pfx).</summary>
+    internal static void KoktenVerilmis(string veri, string ad)
+    {
+        using var rsa = RSA.Create(2048);
+        using var s = Istek(ad, rsa).Create(TestKoku.Ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1), [1, 2, 3, 4]);
+        File.WriteAllBytes(Path.Combine(veri, "web-sertifika.pfx"), s.CopyWithPrivateKey(rsa).Export(X509ContentType.Pfx));
     }
 
     private static Ayarlar Ayar(string disAd) => new() { VeriKlasoru = Ortam.GeciciKlasor(), WebSunucuAdi = disAd };

@@ -4,16 +4,15 @@ using System.Net.Sockets;
 
 namespace EvleBex.Tests;
 
-/// <summary>The stand-in servers (stubs/Sunucular), started once per test run on free loopback ports
-/// and stopped when the test process ends.</summary>
+/// <summary>Stand-in sunucular (stubs/Sunucular): test calismasinda bir kez bos yerel portlarda
+/// baslar, test sureci bitince durur.</summary>
 internal static class Sunucu
 {
     private static readonly Lazy<(int Http, int Https, string Klasor)> Calisan = new(Baslat);
 
-    public static int Http => Calisan.Value.Http;
     public static int Https => Calisan.Value.Https;
     public static string Klasor => Calisan.Value.Klasor;
-    public static string HttpAdres => $"http://127.0.0.1:{Http}";
+    public static string HttpAdres => $"http://127.0.0.1:{Calisan.Value.Http}";
     public static string HttpsAdres => $"https://127.0.0.1:{Https}";
 
     private static (int, int, string) Baslat()

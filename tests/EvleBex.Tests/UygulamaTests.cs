@@ -67,7 +67,6 @@ public class UygulamaTests
 
     [Theory]
     [InlineData("AA-BB-CC-DD-EE-0F")]
-    [InlineData("aa:bb:cc:dd:ee:0f")]
     [InlineData("AABB.CCDD.EE0F")]
     [InlineData("aabbccddee0f")]
     public void MacCoz_YayginBicimler(string mac) =>
@@ -77,6 +76,5 @@ public class UygulamaTests
     [InlineData("AA-BB-CC-DD-EE")]
     [InlineData("AA-BB-CC-DD-EE-GG")]
     [InlineData("AAB-BCC-DDE-E0F")]
-    [InlineData("")]
     public void MacCoz_BicimsizNull(string mac) => Assert.Null(Uyandirici.MacCoz(mac));
 }

@@ -4,10 +4,11 @@ using EvleBex.Core.Oturumlar;
 
 namespace EvleBex.Tests;
 
-/// <summary>Sahte Windows'a yazılan hesap ve oturum satırları; test bitince geri alınır.</summary>
+/// <summary>Sahte Windows'a ve kayıt defterine yazılan satırlar, değerler; test bitince geri alınır.</summary>
 internal sealed class SahteWindows : IDisposable
 {
     private readonly List<(string Dosya, string? Eski)> _eski = [];
+    private readonly List<string> _anahtarlar = [];
 
     public SahteWindows Ekle(string dosya, params string[] satirlar)
     {
@@ -17,15 +18,30 @@ internal sealed class SahteWindows : IDisposable
         return this;
     }
 
-    public static string Oturum(uint id, string kim, bool kopuk, TimeSpan giris, TimeSpan kopma = default, TimeSpan son = default) =>
+    /// <summary>Oturum satırı; süreler şimdiden geriye, null: yok.</summary>
+    public static string Oturum(uint id, string kim, bool kopuk, TimeSpan giris, TimeSpan? kopma = null, TimeSpan? son = null) =>
         $"{id}|{kim}|{(kopuk ? "Disconnected" : "Active")}|{Saniye(giris)}|{Saniye(kopma)}|{Saniye(son)}";
 
-    private static long Saniye(TimeSpan once) => once == default ? 0 : DateTimeOffset.UtcNow.Add(-once).ToUnixTimeSeconds();
+    private static long Saniye(TimeSpan? once) => once == null ? 0 : DateTimeOffset.UtcNow.Add(-once.Value).ToUnixTimeSeconds();
+
+    public static bool Var(string dosya, string parca) =>
+        File.Exists(Path.Combine(Ortam.Windows, dosya)) && File.ReadAllText(Path.Combine(Ortam.Windows, dosya)).Contains(parca);
+
+    /// <summary>Kayıt defterine (stand-in klasörü) tek değer yazar; anahtar test bitince silinir.</summary>
+    public SahteWindows Deger(string anahtar, string ad, string tur, string deger)
+    {
+        var yol = Path.Combine([Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!, "LocalMachine", .. anahtar.ToLowerInvariant().Split('\\')]);
+        Directory.CreateDirectory(yol);
+        File.WriteAllText(Path.Combine(yol, "values.xml"), $"""<values><value name="{ad}" type="{tur}">{deger}</value></values>""");
+        _anahtarlar.Add(yol);
+        return this;
+    }
 
     public void Dispose()
     {
         foreach (var (dosya, eski) in _eski)
             if (eski == null) File.Delete(dosya); else File.WriteAllText(dosya, eski);
+        foreach (var anahtar in _anahtarlar.Where(Directory.Exists)) Directory.Delete(anahtar, true);
     }
 }
 

@@ -9,8 +9,8 @@ using EvleBex.Servis;
 namespace EvleBex.Tests.Servis;
 
 /// <summary>
-/// The real portal (WebPortali) on a free loopback port with its own data folder and settings file,
-/// and an HTTPS client that accepts its self-signed certificate and keeps cookies by hand.
+/// Bos bir yerel portta, kendi veri klasoru ve ayar dosyasiyla gercek portal (WebPortali); kendi
+/// imzali sertifikasini kabul eden, cerezi elle tasiyan bir HTTPS istemcisi.
 /// </summary>
 internal sealed class AcikPortal : IDisposable
 {
@@ -24,7 +24,7 @@ internal sealed class AcikPortal : IDisposable
         AllowAutoRedirect = false,
         UseCookies = false,
         SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true },
-    }) { BaseAddress = null, Timeout = TimeSpan.FromSeconds(30) };
+    }) { Timeout = TimeSpan.FromSeconds(30) };
 
     private readonly CancellationTokenSource _durdur = new();
 
@@ -45,7 +45,7 @@ internal sealed class AcikPortal : IDisposable
             .CalistirAsync(_durdur.Token);
     }
 
-    /// <summary>Starts the portal and waits until its port answers (or it has ended, e.g. when closed).</summary>
+    /// <summary>Portali baslatir, portu yanit verene (ya da portal bitene, orn. kapaliyken) kadar bekler.</summary>
     public static AcikPortal Baslat(Action<Ayarlar>? ayarla = null, Action<string>? hazirla = null)
     {
         var p = new AcikPortal(ayarla, hazirla);
@@ -60,7 +60,7 @@ internal sealed class AcikPortal : IDisposable
     public string Adres => $"https://127.0.0.1:{Port}";
     public string Gunluk => File.Exists(Path.Combine(Veri, "servis.log")) ? File.ReadAllText(Path.Combine(Veri, "servis.log")) : "";
 
-    /// <summary>Changes the settings file; most settings apply on the next request.</summary>
+    /// <summary>Ayar dosyasini degistirir; cogu ayar sonraki istekte gecerli olur.</summary>
     public void Degistir(Action<Ayarlar> degis) { degis(Ayar); Ayar.Yaz(AyarYolu); }
 
     public Task<HttpResponseMessage> Al(string yol, string? cerez = null, string dil = "tr", string? konak = null, string? kabul = null)
@@ -81,7 +81,7 @@ internal sealed class AcikPortal : IDisposable
         return Istemci.SendAsync(istek);
     }
 
-    /// <summary>Posts the sign-in form; the cookie is null when none was set.</summary>
+    /// <summary>Giris formunu gonderir; cerez konmadiysa null.</summary>
     public async Task<(HttpResponseMessage Yanit, string? Cerez)> Giris(string ad, string parola, string kod = "")
     {
         var yanit = await Gonder("/giris", new FormUrlEncodedContent(new Dictionary<string, string>
@@ -94,7 +94,7 @@ internal sealed class AcikPortal : IDisposable
             ? c.Select(x => Regex.Match(x, "^evlebex_portal=([^;]+)")).FirstOrDefault(m => m.Success)?.Groups[1].Value
             : null;
 
-    /// <summary>The page text with HTML entities decoded (the portal escapes Turkish letters too).</summary>
+    /// <summary>HTML varliklari cozulmus sayfa metni (portal Turkce harfleri de kacirir).</summary>
     public static async Task<string> Metin(Task<HttpResponseMessage> yanit) => await Metin(await yanit);
 
     public static async Task<string> Metin(HttpResponseMessage yanit) =>
@@ -105,36 +105,5 @@ internal sealed class AcikPortal : IDisposable
         _durdur.Cancel();
         try { Calisma.Wait(TimeSpan.FromSeconds(10)); } catch (AggregateException) { }
         Istemci.Dispose();
-    }
-}
-
-/// <summary>Lines a test adds to a file of the fake Windows state, removed again on dispose.</summary>
-internal sealed class WindowsSatiri : IDisposable
-{
-    private readonly string _dosya;
-    private readonly string _satir;
-
-    public WindowsSatiri(string dosya, string satir)
-    {
-        (_dosya, _satir) = (Path.Combine(Ortam.Windows, dosya), satir);
-        Directory.CreateDirectory(Ortam.Windows);
-        File.AppendAllText(_dosya, satir + "\n");
-    }
-
-    /// <summary>A local account: name, password, groups.</summary>
-    public static WindowsSatiri Hesap(string ad, string parola, string gruplar = "") =>
-        new("hesaplar", $"{ad}:{parola}:{gruplar}");
-
-    /// <summary>A logged-on session; times in Unix seconds.</summary>
-    public static WindowsSatiri Oturum(uint kimlik, string kullanici, string durum, long oturumAcma, long kopma = 0, long sonGirdi = 0) =>
-        new("oturumlar", $"{kimlik}|{kullanici}|{durum}|{oturumAcma}|{kopma}|{sonGirdi}");
-
-    public static bool Var(string dosya, string parca) =>
-        File.Exists(Path.Combine(Ortam.Windows, dosya)) && File.ReadAllText(Path.Combine(Ortam.Windows, dosya)).Contains(parca);
-
-    public void Dispose()
-    {
-        if (!File.Exists(_dosya)) return;
-        File.WriteAllLines(_dosya, File.ReadAllLines(_dosya).Where(s => s != _satir));
     }
 }

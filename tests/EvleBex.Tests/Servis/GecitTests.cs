@@ -1,30 +1,23 @@
 using System.Net;
 using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using EvleBex.Core.Ayar;
 
 namespace EvleBex.Tests.Servis;
 
 /// <summary>
-/// Opening apps, the gateway through the portal, tab sessions and file downloads: the portal with a
-/// certificate issued by a test CA that this run trusts, and the gateway stand-in of stubs/Sunucular.
+/// Uygulama acma, portal uzerinden gecit, sekme oturumlari ve dosya indirme: test kokunden verilmis
+/// sertifikali portal ve stubs/Sunucular'daki gecit.
 /// </summary>
 public class GecitTests
 {
-    private static void Gecitli(Ayarlar a)
+    /// <summary>Guvenilir sertifikali portal, bir kullanici ve bir uygulama; kullanici gecit ozetiyle girmis.</summary>
+    private static async Task<(AcikPortal P, string Cerez, IDisposable Temizlik)> Hazirla(string ad)
     {
-        (a.WebTarayici, a.WebGecitPortaldan, a.WebGecitPort, a.WebSunucuAdi) = (true, true, Sunucu.Https, "127.0.0.1");
-    }
-
-    /// <summary>The portal with a trusted certificate, a user and one app; the user signed in with a gateway hash.</summary>
-    private static async Task<(AcikPortal P, string Cerez, IDisposable Temizlik)> Hazirla(string ad, Action<Ayarlar>? ayarla = null)
-    {
-        var hesap = WindowsSatiri.Hesap(ad, "Gizli.123");
+        var hesap = new SahteWindows().Ekle("hesaplar", ad + ":Gizli.123:");
         var yayin = new Yayin(("defter" + ad, true));
-        var p = AcikPortal.Baslat(a => { Gecitli(a); ayarla?.Invoke(a); }, TestSertifikasi.Yaz);
+        var p = AcikPortal.Baslat(a => (a.WebTarayici, a.WebGecitPortaldan, a.WebGecitPort, a.WebSunucuAdi) = (true, true, Sunucu.Https, "127.0.0.1"),
+            v => SertifikaTests.KoktenVerilmis(v, "127.0.0.1"));
         var (_, cerez) = await p.Giris(ad, "Gizli.123");
         return (p, cerez!, new Temiz(p, yayin, hesap));
     }
@@ -32,7 +25,7 @@ public class GecitTests
     [Fact]
     public async Task UygulamaAc_BilinmeyenYasak_RdpVeSertifikaUyarisi()
     {
-        using var hesap = WindowsSatiri.Hesap("hakan", "Gizli.123");
+        using var hesap = new SahteWindows().Ekle("hesaplar", "hakan:Gizli.123:");
         using var yayin = new Yayin(("acik1", true), ("yasak1", true));
         using var p = AcikPortal.Baslat(a => a.WebYetkiler = new() { ["yasak1"] = ["baskasi"] });
         var (_, cerez) = await p.Giris("hakan", "Gizli.123");
@@ -98,15 +91,15 @@ public class GecitTests
         var (p, cerez, temizlik) = await Hazirla("kaan");
         using var _ = temizlik;
         var jeton = Jeton(await AcikPortal.Metin(p.Al("/ac/defterkaan", cerez)));
-        var simdi = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        using var oturum = WindowsSatiri.Oturum(81, "kaan", "Active", simdi + 1, 0, simdi + 1);
+        var sonra = TimeSpan.FromSeconds(-1);
+        using var oturum = new SahteWindows().Ekle("oturumlar", SahteWindows.Oturum(81, "kaan", false, sonra, son: sonra));
 
         await p.Gonder("/gecit-durum", new StringContent(JsonSerializer.Serialize(new { gecikme = 6000, jeton })), cerez);
         Assert.Contains("Portal: kaan sekmesi oturum #81 ile eslesti", p.Gunluk);
 
         Assert.Equal(HttpStatusCode.OK, (await p.Gonder("/oturum-birak", new StringContent(jeton), cerez)).StatusCode);
         Assert.Contains("Portal: sekme kapandi, oturum #81 kapatildi (kaan).", p.Gunluk);
-        Assert.False(WindowsSatiri.Var("oturumlar", "81|kaan"));
+        Assert.False(SahteWindows.Var("oturumlar", "81|kaan"));
     }
 
     [Fact]
@@ -115,7 +108,7 @@ public class GecitTests
         var profiller = Ortam.GeciciKlasor("profiller");
         var belgeler = Directory.CreateDirectory(Path.Combine(profiller, "leyla", "Documents")).FullName;
         File.WriteAllText(Path.Combine(belgeler, "eski.txt"), "once");
-        using var profil = new ProfilKlasoru(profiller);
+        using var profil = new SahteWindows().Deger(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", "ProfilesDirectory", "expand", profiller);
         var (p, cerez, temizlik) = await Hazirla("leyla");
         using var _ = temizlik;
         var sayfa = await AcikPortal.Metin(p.Al("/ac/defterleyla", cerez));
@@ -139,38 +132,4 @@ public class GecitTests
     {
         public void Dispose() { foreach (var d in hepsi) d.Dispose(); }
     }
-}
-
-/// <summary>The portal's certificate for 127.0.0.1, issued by the run's trusted test CA (TestKoku).</summary>
-internal static class TestSertifikasi
-{
-    public static void Yaz(string veri)
-    {
-        using var rsa = RSA.Create(2048);
-        var istek = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddIpAddress(IPAddress.Loopback);
-        san.AddDnsName("localhost");
-        istek.CertificateExtensions.Add(san.Build());
-        istek.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-        using var sertifika = istek.Create(TestKoku.Ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(90), [1, 2, 3, 4]);
-        using var tam = sertifika.CopyWithPrivateKey(rsa);
-        File.WriteAllBytes(Path.Combine(veri, "web-sertifika.pfx"), tam.Export(X509ContentType.Pfx));
-    }
-}
-
-/// <summary>The profiles folder Windows records in the registry (ProfileList\ProfilesDirectory), for one test.</summary>
-internal sealed class ProfilKlasoru : IDisposable
-{
-    private readonly string _anahtar = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!,
-        "LocalMachine", "software", "microsoft", "windows nt", "currentversion", "profilelist");
-
-    public ProfilKlasoru(string profiller)
-    {
-        Directory.CreateDirectory(_anahtar);
-        File.WriteAllText(Path.Combine(_anahtar, "values.xml"),
-            $"""<values><value name="ProfilesDirectory" type="expand">{profiller}</value></values>""");
-    }
-
-    public void Dispose() => Directory.Delete(_anahtar, true);
 }

@@ -5,7 +5,7 @@ using OtpNet;
 
 namespace EvleBex.Tests.Servis;
 
-/// <summary>The portal's jobs through the real WebPortali over HTTPS on a free loopback port.</summary>
+/// <summary>Portalin isleri: bos bir yerel portta HTTPS uzerinden gercek WebPortali.</summary>
 public class PortalTests
 {
     private const string Portali = "EvleBex Web - web portali";
@@ -24,7 +24,7 @@ public class PortalTests
         foreach (var b in new[] { "Strict-Transport-Security", "X-Content-Type-Options", "X-Frame-Options", "Content-Security-Policy" })
             Assert.True(yanit.Headers.Contains(b) || yanit.Content.Headers.Contains(b), b);
         Assert.True(File.Exists(Path.Combine(p.Veri, "web-sertifika.pfx")));
-        Assert.True(WindowsSatiri.Var("duvar/" + Portali, p.Port.ToString()));
+        Assert.True(SahteWindows.Var("duvar/" + Portali, p.Port.ToString()));
         Assert.Contains("kendi imzali sertifika uretildi", p.Gunluk);
         Assert.Contains($"Web portali acildi: {p.Port} portu, butun ag arayuzleri", p.Gunluk);
     }
@@ -45,7 +45,7 @@ public class PortalTests
     [Fact]
     public async Task Giris_TurkceIngilizce_BosYanlisDogru()
     {
-        using var hesap = WindowsSatiri.Hesap("ayse", "Gizli.123", "Muhasebe");
+        using var hesap = new SahteWindows().Ekle("hesaplar", "ayse:Gizli.123:Muhasebe");
         using var p = AcikPortal.Baslat();
 
         Assert.Contains("Uygulamalarınıza girmek için oturum açın.", await AcikPortal.Metin(p.Al("/")));
@@ -72,7 +72,7 @@ public class PortalTests
     [Fact]
     public async Task Giris_EsiktenSonra_AdresEngellenir()
     {
-        using var hesap = WindowsSatiri.Hesap("burak", "Gizli.123");
+        using var hesap = new SahteWindows().Ekle("hesaplar", "burak:Gizli.123:");
         using var p = AcikPortal.Baslat(a => (a.BasarisizEsik, a.EngelDakika) = (2, 15));
 
         await p.Giris("burak", "yanlis");
@@ -87,7 +87,7 @@ public class PortalTests
     [Fact]
     public async Task IkinciAdim_Zorunlu_KayitKodVeSonrakiGiris()
     {
-        using var hesap = WindowsSatiri.Hesap("cem", "Gizli.123");
+        using var hesap = new SahteWindows().Ekle("hesaplar", "cem:Gizli.123:");
         using var p = AcikPortal.Baslat(a => a.WebIkinciAdim = "zorunlu");
 
         var (ilk, cerez) = await p.Giris("cem", "Gizli.123");
@@ -112,7 +112,7 @@ public class PortalTests
     [Fact]
     public async Task Liste_YalnizYayinlananVeYetkili_YanlisAdresUyarisi()
     {
-        using var hesap = WindowsSatiri.Hesap("deniz", "Gizli.123", "Satis");
+        using var hesap = new SahteWindows().Ekle("hesaplar", "deniz:Gizli.123:Satis");
         using var uygulamalar = new Yayin(("herkes", true), ("gizli", false), ("muhasebe", true), ("satis", true));
         using var p = AcikPortal.Baslat(a =>
         {
@@ -135,7 +135,7 @@ public class PortalTests
     [Fact]
     public async Task Cikis_OturumuBitirir_EskiCerezGecmez()
     {
-        using var hesap = WindowsSatiri.Hesap("ece", "Gizli.123");
+        using var hesap = new SahteWindows().Ekle("hesaplar", "ece:Gizli.123:");
         using var p = AcikPortal.Baslat();
         var (_, cerez) = await p.Giris("ece", "Gizli.123");
 
@@ -150,7 +150,7 @@ public class PortalTests
         new(alanlar.Select(a => new KeyValuePair<string, string>(a.Item1, a.Item2)));
 }
 
-/// <summary>Apps published in the registry (the RemoteApp list) for one test, removed afterwards.</summary>
+/// <summary>Bir test icin kayit defterinde (RemoteApp listesi) yayinlanan uygulamalar; sonra kaldirilir.</summary>
 internal sealed class Yayin : IDisposable
 {
     private readonly string[] _takmalar;

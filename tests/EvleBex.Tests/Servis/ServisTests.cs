@@ -7,7 +7,7 @@ using EvleBex.Core.Lisans;
 
 namespace EvleBex.Tests.Servis;
 
-/// <summary>The service's background loops (WebServisi) and its <c>--deneme-bildir</c> mode.</summary>
+/// <summary>Servisin arka plan donguleri (WebServisi) ve <c>--deneme-bildir</c> kipi.</summary>
 public class ServisTests
 {
     private static (Ayarlar Ayar, string Yol) Hazirla(Action<Ayarlar>? ayarla = null)
@@ -26,7 +26,7 @@ public class ServisTests
         return (ayar, yol);
     }
 
-    /// <summary>Runs WebServisi until every expected line is in servis.log (or the time is up) and returns the log.</summary>
+    /// <summary>WebServisi'ni beklenen her satir servis.log'a dusene (ya da sure dolana) kadar calistirir; gunlugu doner.</summary>
     private static async Task<string> Calistir(Ayarlar ayar, string yol, int saniye, params string[] beklenen)
     {
         var gunlukYolu = Path.Combine(ayar.VeriKlasoru, "servis.log");
@@ -42,11 +42,12 @@ public class ServisTests
     [Fact]
     public async Task Donguler_Deneme_Bildirim_GuncellemeKapali_Sinir_Bekci()
     {
-        var simdi = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        using var s1 = WindowsSatiri.Oturum(71, "fatma", "Active", simdi - 3000, 0, simdi);
-        using var s2 = WindowsSatiri.Oturum(72, "fatma", "Active", simdi - 2000, 0, simdi);
-        using var s3 = WindowsSatiri.Oturum(73, "fatma", "Active", simdi - 1000, 0, simdi);
-        using var bosta = WindowsSatiri.Oturum(74, "gul", "Active", simdi - 5000, 0, simdi - 3600);
+        var sn = TimeSpan.FromSeconds(1);
+        using var w = new SahteWindows().Ekle("oturumlar",
+            SahteWindows.Oturum(71, "fatma", false, 3000 * sn, son: TimeSpan.Zero),
+            SahteWindows.Oturum(72, "fatma", false, 2000 * sn, son: TimeSpan.Zero),
+            SahteWindows.Oturum(73, "fatma", false, 1000 * sn, son: TimeSpan.Zero),
+            SahteWindows.Oturum(74, "gul", false, 5000 * sn, son: 3600 * sn));
         var (ayar, yol) = Hazirla(a => (a.WebAzamiOturum, a.OturumBostaDakika) = (2, 30));
 
         var gunluk = await Calistir(ayar, yol, 70, "#71", "#74", "Guncelleme denetimi kapali.");
@@ -56,9 +57,9 @@ public class ServisTests
         Assert.Contains("Guncelleme denetimi kapali.", gunluk);
         var kimlik = KisaKimlik.Uret(CihazParmakIzi.Uret(Path.Combine(ayar.VeriKlasoru, "cihaz.kimlik")));
         Assert.Contains(File.ReadLines(Path.Combine(Sunucu.Klasor, "deneme-bildirimleri.txt")), s => s.Contains(kimlik) && s.Contains("durum"));
-        Assert.False(WindowsSatiri.Var("oturumlar", "71|fatma"));
-        Assert.True(WindowsSatiri.Var("oturumlar", "72|fatma") && WindowsSatiri.Var("oturumlar", "73|fatma"));
-        Assert.False(WindowsSatiri.Var("oturumlar", "74|gul"));
+        Assert.False(SahteWindows.Var("oturumlar", "71|fatma"));
+        Assert.True(SahteWindows.Var("oturumlar", "72|fatma") && SahteWindows.Var("oturumlar", "73|fatma"));
+        Assert.False(SahteWindows.Var("oturumlar", "74|gul"));
         Assert.Contains("--- EvleBex Web durdu (durdurma istendi)", gunluk);
     }
 
@@ -76,20 +77,12 @@ public class ServisTests
     public void DenemeBildir_AliciAlirsa0_YoksaIki()
     {
         var (_, yol) = Hazirla();
-        Assert.Equal(0, Calistir(yol));
+        Assert.Equal(0, Bildir(yol));
         var (_, kapali) = Hazirla(a => a.BildirimAdresi = $"http://127.0.0.1:{Ortam.BosPort()}/api/eldatia/deneme");
-        Assert.Equal(2, Calistir(kapali));
+        Assert.Equal(2, Bildir(kapali));
 
-        static int Calistir(string ayarYolu)
-        {
-            var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (var a in new[] { Path.Combine(Ortam.Kok, "002_EvleBex/bin/Debug/net10.0/EldaTia.Servis.dll"), "--deneme-bildir", "kurulum", "--ayar", ayarYolu })
-                bilgi.ArgumentList.Add(a);
-            using var surec = Process.Start(bilgi)!;
-            surec.StandardOutput.ReadToEnd();
-            surec.WaitForExit();
-            return surec.ExitCode;
-        }
+        static int Bildir(string ayarYolu) => Surec(Ortam.Kok, "dotnet",
+            Path.Combine(Ortam.Kok, "002_EvleBex/bin/Debug/net10.0/EldaTia.Servis.dll"), "--deneme-bildir", "kurulum", "--ayar", ayarYolu);
     }
 
     [Fact]
@@ -115,15 +108,17 @@ public class ServisTests
             catch (System.Net.Sockets.SocketException) { return false; }
         }
 
-        int Kurulum(params string[] args)
-        {
-            var bilgi = new ProcessStartInfo("mono") { RedirectStandardOutput = true, WorkingDirectory = ayar.VeriKlasoru };
-            bilgi.ArgumentList.Add(Path.Combine(Ortam.Kok, "paket/EldaTia.Kurulum.exe"));
-            foreach (var a in args) bilgi.ArgumentList.Add(a);
-            using var surec = Process.Start(bilgi)!;
-            surec.StandardOutput.ReadToEnd();
-            surec.WaitForExit();
-            return surec.ExitCode;
-        }
+        int Kurulum(params string[] args) => Surec(ayar.VeriKlasoru, "mono", [Path.Combine(Ortam.Kok, "paket/EldaTia.Kurulum.exe"), .. args]);
+    }
+
+    /// <summary>Programi verilen klasorde calistirip bitmesini bekler; cikis kodunu doner.</summary>
+    private static int Surec(string klasor, string dosya, params string[] argumanlar)
+    {
+        var bilgi = new ProcessStartInfo(dosya) { RedirectStandardOutput = true, WorkingDirectory = klasor };
+        foreach (var a in argumanlar) bilgi.ArgumentList.Add(a);
+        using var surec = Process.Start(bilgi)!;
+        surec.StandardOutput.ReadToEnd();
+        surec.WaitForExit();
+        return surec.ExitCode;
     }
 }
