@@ -247,7 +247,7 @@ public sealed class WebSekmesi : UserControl
         return denetim;
     }
 
-    private static Control Aciklama(string metin) => new Label
+    internal static Control Aciklama(string metin) => new Label
     {
         Text = metin, ForeColor = Color.Gray, AutoSize = true,
         MaximumSize = new Size(760, 0), Margin = new Padding(0, 10, 0, 0),
@@ -269,7 +269,7 @@ public sealed class WebSekmesi : UserControl
         return dugme;
     }
 
-    private static Control Kutu(string baslik, params Control[] icerik)
+    internal static Control Kutu(string baslik, params Control[] icerik)
     {
         var kutu = new GroupBox
         {
