@@ -662,7 +662,7 @@ internal static class Denetim
         => Kurulum.GecidinPortu(Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.Windows), "system32", "inetsrv"));
 
-    private static JsonObject? AyariOku(string yol)
+    internal static JsonObject? AyariOku(string yol)
     {
         try
         {

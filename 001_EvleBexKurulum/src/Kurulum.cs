@@ -57,12 +57,12 @@ internal static class Kurulum
             // User records and the certificate live here, so only SYSTEM and Administrators may read it.
             if (Ortak.Calistir("icacls.exe", $"\"{veri}\" /inheritance:r /grant:r *S-1-5-18:(OI)(CI)F *S-1-5-32-544:(OI)(CI)F", 60000).cikis != 0)
                 Ortak.Uyari("Veri klasorunun izinleri daraltilamadi: " + veri);
+            var eski = Denetim.AyariOku(ayarYolu);
             a = Ayarlar.Oku(ayarYolu);
             a.VeriKlasoru = veri;
-            a.WebPort = s.Port;
-            a.WebKapsam = s.Kapsam;
-            a.WebAcik = true;
-            a.WebTarayici = true;
+            // What the command line leaves out stays as installed; a key not yet in the file gets the installer's default.
+            if (s.Port > 0 || eski?.ContainsKey("web_port") != true) a.WebPort = s.Port > 0 ? s.Port : 8443;
+            if (s.Kapsam.Length > 0 || eski?.ContainsKey("web_kapsam") != true) a.WebKapsam = s.Kapsam.Length > 0 ? s.Kapsam : "any";
             if (s.LisansAnahtari.Length > 0) a.LisansAnahtar = s.LisansAnahtari;
             if (s.SunucuAdi.Length > 0) a.WebSunucuAdi = s.SunucuAdi;
             if (string.IsNullOrWhiteSpace(a.WebSunucuAdi))

@@ -21,10 +21,10 @@ internal static class Program
             Ortak.Yaz("          EldaTia.Kurulum.exe /kaldir [/veriyisil]  |  /denetim");
             return 2;
         }
-        if (kip == "denetim")
+        // Folders not given on the command line come, as in Kaldirma, from what the install wrote to the
+        // registry, so /denetim checks and a reinstall keeps the installed folders.
+        using (var k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Progress Bilisim\\EldaTia"))
         {
-            // Folders not given on the command line come, as in Kaldirma, from what the install wrote to the registry.
-            using var k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Progress Bilisim\\EldaTia");
             if (s.Hedef == Ortak.VarsayilanHedef) s.Hedef = k?.GetValue("Kurulum") as string ?? s.Hedef;
             if (s.Veri == Ortak.VarsayilanVeri) s.Veri = k?.GetValue("Veri") as string ?? s.Veri;
         }

@@ -5,11 +5,12 @@ internal sealed class Secenekler
 {
     public string Hedef { get; set; } = Ortak.VarsayilanHedef;
     public string Veri { get; set; } = Ortak.VarsayilanVeri;
-    public int Port { get; set; } = 8443;
+    /// <summary>0 ise kurulu değer kalır; yeni kurulumda 8443.</summary>
+    public int Port { get; set; }
     /// <summary>Boşsa kurulum dış adresi kendisi bulur.</summary>
     public string SunucuAdi { get; set; } = "";
-    /// <summary>"any" ya da "LocalSubnet".</summary>
-    public string Kapsam { get; set; } = "any";
+    /// <summary>"any" ya da "LocalSubnet"; boşsa kurulu değer kalır, yeni kurulumda "any".</summary>
+    public string Kapsam { get; set; } = "";
     /// <summary>Boşsa 14 günlük deneme.</summary>
     public string LisansAnahtari { get; set; } = "";
     public bool Sessiz { get; set; }

@@ -4,7 +4,7 @@ namespace EvleBex.Core.Guncelleme;
 
 /// <summary>
 /// Güncelleme sunucusunun duyurusu:
-/// <c>{ "surum": "1.2.0", "adres": "EldaTia.Kurulum.exe", "sha256": "...", "notlar": "..." }</c>;
+/// <c>{ "surum": "1.2.0", "adres": "guncelleme.zip", "sha256": "...", "notlar": "..." }</c>;
 /// göreli paket adresi duyurunun adresine göre çözülür.
 /// </summary>
 public sealed class GuncellemeDuyurusu

@@ -1,8 +1,14 @@
 namespace EvleBex.Core.Guncelleme;
 
 /// <summary>Güncellemenin ilerleyişi: aşamanın adı ve yüzdesi (bilinmiyorsa -1).</summary>
-public sealed class GuncellemeIlerleme(string asama, int yuzde)
+public sealed class GuncellemeIlerleme
 {
-    public string Asama { get; } = asama;
-    public int Yuzde { get; } = yuzde;
+    public GuncellemeIlerleme(string asama, int yuzde)
+    {
+        Asama = asama;
+        Yuzde = yuzde;
+    }
+
+    public string Asama { get; }
+    public int Yuzde { get; }
 }

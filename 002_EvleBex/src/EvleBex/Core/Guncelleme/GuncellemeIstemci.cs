@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using EvleBex.Core.Ayar;
@@ -6,12 +7,21 @@ using EvleBex.Core.Ayar;
 namespace EvleBex.Core.Guncelleme;
 
 /// <summary>
-/// Güncelleme: ayarlardaki adresten duyuruyu alır; daha yeni sürüm varsa paketi indirir, duyurudaki
-/// SHA-256 ile doğrular ve kurulumu sessiz başlatır. Özet tutmayan paket çalıştırılmaz, silinir.
+/// Güncelleme: ayarlardaki adresten duyuruyu alır; daha yeni sürüm varsa paketi (kurulum klasörünün
+/// zip'i) indirir, duyurudaki SHA-256 ile doğrular, açar ve içindeki kurulumu sessiz başlatır. Özet
+/// tutmayan paket çalıştırılmaz, silinir; içinde kurulum olmayan paket de çalıştırılmaz.
 /// </summary>
-public sealed class GuncellemeIstemci(Ayarlar ayar, Action<string> gunluk) : IDisposable
+public sealed class GuncellemeIstemci : IDisposable
 {
+    private readonly Ayarlar ayar;
+    private readonly Action<string> gunluk;
     private readonly HttpClient _istemci = new() { Timeout = TimeSpan.FromMinutes(10) };
+
+    public GuncellemeIstemci(Ayarlar ayar, Action<string> gunluk)
+    {
+        this.ayar = ayar;
+        this.gunluk = gunluk;
+    }
 
     /// <summary>Duyuruyu getirir; alınamaz ya da okunamazsa null.</summary>
     public async Task<GuncellemeDuyurusu?> DuyuruAlAsync(CancellationToken iptal = default)
@@ -42,7 +52,7 @@ public sealed class GuncellemeIstemci(Ayarlar ayar, Action<string> gunluk) : IDi
         }
         gunluk($"Guncelleme: yeni surum {duyuru.Surum} indiriliyor.");
         var klasor = Path.Combine(Path.GetTempPath(), Urun.Kod + "-guncelleme");
-        var dosya = Path.Combine(klasor, Path.GetFileName(duyuru.Adres!.LocalPath) is { Length: > 0 } ad ? ad : "kurulum.exe");
+        var dosya = Path.Combine(klasor, Path.GetFileName(duyuru.Adres!.LocalPath) is { Length: > 0 } ad ? ad : "paket.zip");
         try
         {
             Directory.CreateDirectory(klasor);
@@ -58,8 +68,18 @@ public sealed class GuncellemeIstemci(Ayarlar ayar, Action<string> gunluk) : IDi
                 File.Delete(dosya);
                 return false;
             }
+            var paket = Path.Combine(klasor, "paket");
+            if (Directory.Exists(paket)) Directory.Delete(paket, true);
+            ZipFile.ExtractToDirectory(dosya, paket);
+            var kurulum = Path.Combine(paket, "EldaTia.Kurulum.exe");
+            if (!File.Exists(kurulum))
+            {
+                gunluk("Guncelleme paketinde EldaTia.Kurulum.exe yok; calistirilmadi.");
+                File.Delete(dosya);
+                return false;
+            }
             ilerleme?.Report(new GuncellemeIlerleme("Kurulum başlatılıyor", 100));
-            Process.Start(new ProcessStartInfo(dosya, "/sessiz") { UseShellExecute = false, WorkingDirectory = klasor });
+            Process.Start(new ProcessStartInfo(kurulum, "/sessiz") { UseShellExecute = false, WorkingDirectory = paket });
             gunluk($"Guncelleme: {duyuru.Surum} kurulumu baslatildi.");
             return true;
         }
