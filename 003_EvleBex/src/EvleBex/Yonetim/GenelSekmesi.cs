@@ -283,7 +283,8 @@ public sealed class GenelSekmesi : UserControl
         _durum(Dil.Al("Güncelleme soruluyor…"));
         try
         {
-            using var istemci = new GuncellemeIstemci(ayar, m => _durum(m));
+            string? neden = null;
+            using var istemci = new GuncellemeIstemci(ayar, m => _durum(neden = m));
             var bilgi = await istemci.DuyuruAlAsync();
             // A missing or invalid announcement is treated the same way and no install is offered.
             if (bilgi is null || !bilgi.Gecerli)
@@ -312,6 +313,8 @@ public sealed class GenelSekmesi : UserControl
             // throws, the using block still disposes it.
             ilerlemePenceresi.Close();
             _durum(Dil.Al(baslatildi ? "Güncelleme başlatıldı." : "Güncelleme yapılamadı."));
+            // Tazele overwrites the status line, so a refusal's reason (the last log line) is shown here.
+            if (!baslatildi) MessageBox.Show(this, neden, Dil.Al("Güncelleme yapılamadı."), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, Dil.Al("Güncelleme"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
         finally { _denetle.Enabled = true; Tazele(); }
