@@ -1,6 +1,6 @@
 // STAND-IN: the outside servers that EvleBex Web talks to, in one small program that listens on
 // 127.0.0.1 only: the outside-address echo, the RD web gateway, the licence server, the trial
-// notification receiver and the update server (one file a role). Runs and tests point the
+// notification receiver, the update server and the certificate authority (ACME) (one file a role). Runs and tests point the
 // product's settings at it; nothing here is reached from another address.
 //   dotnet Sunucular.dll [--http 18080] [--https 18443] [--klasor /tmp/evlebex-sunucular]
 using System.Net;
@@ -26,6 +26,7 @@ app.UseWebSockets();
 AdresRolu.Ekle(app);
 GecitRolu.Ekle(app, klasor);
 LisansRolu.Ekle(app, klasor);
+AcmeRolu.Ekle(app, klasor);
 Console.WriteLine($"Sunucular: http://127.0.0.1:{http}  https://127.0.0.1:{https}  klasor: {klasor}");
 app.Run();
 

@@ -19,15 +19,17 @@ internal static class Sunucu
     {
         var dll = Path.Combine(Ortam.Kok, "stubs/Sunucular/bin/Debug/net10.0/Sunucular.dll");
         var (http, https, klasor) = (Ortam.BosPort(), Ortam.BosPort(), Ortam.GeciciKlasor("sunucular"));
-        var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { dll, "--http", $"{http}", "--https", $"{https}", "--klasor", klasor })
-            bilgi.ArgumentList.Add(a);
+        // Built into both test projects (net48 has no ArgumentList); the paths hold no quotes.
+        var bilgi = new ProcessStartInfo("dotnet", $"\"{dll}\" --http {http} --https {https} --klasor \"{klasor}\"")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         var surec = Process.Start(bilgi)!;
         surec.OutputDataReceived += (_, _) => { };
         surec.ErrorDataReceived += (_, _) => { };
         surec.BeginOutputReadLine();
         surec.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { surec.Kill(true); } catch { } };
+        EventHandler bitir = (_, _) => { try { surec.Kill(); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += bitir;
+        AppDomain.CurrentDomain.DomainUnload += bitir;   // xunit runs net48 tests in an AppDomain of their own
 
         using var istemci = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
         for (var bitis = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < bitis; Thread.Sleep(200))

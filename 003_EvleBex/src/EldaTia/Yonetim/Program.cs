@@ -23,6 +23,12 @@ internal static class Program
 
         EvleBex.Core.Urun.Bildir("eldatia", "EvleBex Web", "EldaTia");
 
+        // The scheduled renewal run: before the password gate, with no window.
+        if (Array.Exists(args, a => a.Equals("--sertifika-yenile", StringComparison.OrdinalIgnoreCase)))
+        {
+            return SertifikaSekmesi.Yenile(ayarYolu);
+        }
+
         ApplicationConfiguration.Initialize();
         try
         {

@@ -522,7 +522,7 @@ public sealed class WebSekmesi : UserControl
             // The setting is saved before the restart, because the service reads it when it
             // starts.
             Kaydet(acmacAcik);
-            ServisiYenidenBaslat();
+            ServisiYenidenBaslat(_durum);
 
             // Portalın dinlemeye başlaması zaman alır; beklenmezse başarısız sanılır.
             for (var i = 0; i < 10 && PortalCalisiyorMu() != acmacAcik; i++)
@@ -1269,7 +1269,7 @@ public sealed class WebSekmesi : UserControl
     }
 
     /// <summary>Portal ayarlarının etkin olması için servisi durdurup yeniden başlatır.</summary>
-    private void ServisiYenidenBaslat()
+    internal static void ServisiYenidenBaslat(Action<string> durum)
     {
         // Stops and then starts the service through net.exe. Each step waits at most 30 s. If a
         // step cannot be launched, the loop breaks, so a start is not tried after a failed stop.
@@ -1289,7 +1289,7 @@ public sealed class WebSekmesi : UserControl
             }
             catch (Exception ex)
             {
-                _durum(Dil.Al("Servis yeniden başlatılamadı: ") + ex.Message);
+                durum(Dil.Al("Servis yeniden başlatılamadı: ") + ex.Message);
                 break;
             }
         }

@@ -41,6 +41,8 @@ public sealed class Ayarlar
     public string WebLogo { get; set; } = "";
     public string WebSunucuAdi { get; set; } = "";
     public string WebSertifika { get; set; } = "";
+    /// <summary>Ücretsiz sertifikanın alındığı sertifika makamının ACME dizin adresi.</summary>
+    public string AcmeAdresi { get; set; } = "https://acme-v02.api.letsencrypt.org/directory";
     public string WebAgGecidi { get; set; } = "";
 
     // Running in the browser (RD web gateway)
