@@ -44,6 +44,18 @@ public class IkinciAdimTests
     }
 
     [Fact]
+    public void IkiAcikDepo_IkisininKaydiDaKalir()
+    {
+        var ayar = new Ayarlar { VeriKlasoru = Ortam.GeciciKlasor() };
+        using var a = KullaniciDeposu.Ac(ayar);
+        using var b = KullaniciDeposu.Ac(ayar);
+        new Dogrulayici(ayar, a).TotpKaydiAc("ali");
+        new Dogrulayici(ayar, b).TotpKaydiAc("veli");
+        using var yeniden = KullaniciDeposu.Ac(ayar);
+        Assert.Equal(["ali", "veli"], yeniden.Hepsi().Select(k => k.Ad));
+    }
+
+    [Fact]
     public void Dogrula_YanlisKodReddedilir()
     {
         var (ayar, bilgi) = Kayitli();

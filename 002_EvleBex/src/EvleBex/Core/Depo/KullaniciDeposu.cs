@@ -11,6 +11,7 @@ public sealed class KullaniciDeposu : IDisposable
 {
     internal const string DosyaAdi = "kullanicilar.json";
     private static readonly JsonSerializerOptions Secenekler = new() { WriteIndented = true };
+    private static readonly object Kilit = new();
     private readonly string _yol;
     private readonly Dictionary<string, Kullanici> _kayitlar;
 
@@ -24,10 +25,15 @@ public sealed class KullaniciDeposu : IDisposable
     public static KullaniciDeposu Ac(Ayarlar ayar)
     {
         var yol = Path.Combine(ayar.VeriKlasoru, DosyaAdi);
+        return new KullaniciDeposu(yol, Oku(yol));
+    }
+
+    private static Dictionary<string, Kullanici> Oku(string yol)
+    {
         var liste = File.Exists(yol)
             ? JsonSerializer.Deserialize<List<Kullanici>>(File.ReadAllText(yol), Secenekler) ?? []
             : [];
-        return new KullaniciDeposu(yol, liste.ToDictionary(k => Anahtar(k.Ad)));
+        return liste.ToDictionary(k => Anahtar(k.Ad));
     }
 
     /// <summary>Bütün kayıtlar, ada göre sıralı.</summary>
@@ -36,9 +42,8 @@ public sealed class KullaniciDeposu : IDisposable
     /// <summary>Kaydı siler; varsa true.</summary>
     public bool Sil(string ad)
     {
-        if (!_kayitlar.Remove(Anahtar(ad))) return false;
-        Kaydet();
-        return true;
+        _kayitlar.Remove(Anahtar(ad));
+        return Degistir(k => k.Remove(Anahtar(ad)));
     }
 
     internal Kullanici? Bul(string ad) => _kayitlar.TryGetValue(Anahtar(ad), out var k) ? k : null;
@@ -48,16 +53,26 @@ public sealed class KullaniciDeposu : IDisposable
     {
         kayit.Ad = Anahtar(kayit.Ad);
         _kayitlar[kayit.Ad] = kayit;
-        Kaydet();
+        Degistir(k => { k[kayit.Ad] = kayit; return true; });
     }
 
-    internal void Kaydet()
+    /// <summary>
+    /// Dosyayı süreç genelindeki kilit altında yeniden okur, yalnız bu değişikliği uygular ve yazar;
+    /// böylece aynı anda açık iki depo birbirinin kayıtlarını silmez. Değişiklik yoksa yazmaz.
+    /// </summary>
+    private bool Degistir(Func<Dictionary<string, Kullanici>, bool> degisiklik)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(_yol)!);
-        var gecici = _yol + ".yeni";
-        File.WriteAllText(gecici, JsonSerializer.Serialize(Hepsi(), Secenekler));
-        if (File.Exists(_yol)) File.Replace(gecici, _yol, null);
-        else File.Move(gecici, _yol);
+        lock (Kilit)
+        {
+            var kayitlar = Oku(_yol);
+            if (!degisiklik(kayitlar)) return false;
+            Directory.CreateDirectory(Path.GetDirectoryName(_yol)!);
+            var gecici = _yol + ".yeni";
+            File.WriteAllText(gecici, JsonSerializer.Serialize(kayitlar.Values.OrderBy(k => k.Ad, StringComparer.Ordinal), Secenekler));
+            if (File.Exists(_yol)) File.Replace(gecici, _yol, null);
+            else File.Move(gecici, _yol);
+            return true;
+        }
     }
 
     private static string Anahtar(string ad) => Kurtarma.Sadelestir(ad);

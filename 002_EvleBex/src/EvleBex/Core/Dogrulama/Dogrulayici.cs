@@ -54,7 +54,7 @@ public sealed class Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
         if (kayit is null || kayit.Gizli.Length == 0 || !TotpTutar(kayit, kod)) return false;
         kayit.Kurulu = true;
         kayit.SonGiris = DateTimeOffset.Now;
-        depo.Kaydet();
+        depo.Yaz(kayit);
         return true;
     }
 
@@ -70,7 +70,7 @@ public sealed class Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
         if (gecerli)
         {
             kayit.SonGiris = DateTimeOffset.Now;
-            depo.Kaydet();
+            depo.Yaz(kayit);
         }
         return new Sonuc(gecerli);
     }
