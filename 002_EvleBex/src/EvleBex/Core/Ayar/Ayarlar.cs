@@ -93,9 +93,9 @@ public sealed class Ayarlar
     public int BildirimDakika { get; set; } = 360;
     public GuncellemeKipi GuncellemeKipi { get; set; } = GuncellemeKipi.Otomatik;
     public int GuncellemeSaat { get; set; } = 24;
-    public string LisansAdresi { get; set; } = "https://lisans.evlebex.com.tr/api/eldatia/dogrula";
-    public string BildirimAdresi { get; set; } = "https://lisans.evlebex.com.tr/api/eldatia/deneme";
-    public string GuncellemeAdresi { get; set; } = "https://guncelleme.evlebex.com.tr/eldatia/duyuru.json";
+    public string LisansAdresi { get; set; } = "";
+    public string BildirimAdresi { get; set; } = "";
+    public string GuncellemeAdresi { get; set; } = "";
 
     /// <summary>Yönetim konsolunun parolası: tuzlu özet, düz parola hiç saklanmaz.</summary>
     public string YonetimParolasi { get; set; } = "";

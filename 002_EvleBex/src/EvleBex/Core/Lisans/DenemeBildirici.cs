@@ -33,7 +33,8 @@ public sealed class DenemeBildirici : IDisposable
             return yanit.IsSuccessStatusCode;
         }
         // HttpClient reports its timeout as a cancellation too; only the caller's cancellation goes up.
-        catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !iptal.IsCancellationRequested)
+        // An address left empty (not set) is refused with InvalidOperationException.
+        catch (Exception e) when (e is HttpRequestException or InvalidOperationException || e is TaskCanceledException && !iptal.IsCancellationRequested)
         {
             return false;
         }

@@ -42,7 +42,8 @@ public sealed class LisansYonetici : IDisposable
             }
             return new LisansSonucu("sunucu", yanit.IsSuccessStatusCode && cevap.Gecerli, cevap, null);
         }
-        catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !iptal.IsCancellationRequested)
+        // An address left empty (not set) is refused by HttpClient with InvalidOperationException.
+        catch (Exception e) when (e is HttpRequestException or InvalidOperationException || e is TaskCanceledException && !iptal.IsCancellationRequested)
         {
             return new LisansSonucu("sunucuya ulasilamadi", false, null, "Lisans sunucusuna ulasilamadi: " + e.Message);
         }
