@@ -61,5 +61,5 @@ public class AyarlarTests
 
     [Fact]
     public void Sadelestir_AlanOnekiVeHarfBuyuklugunuAtar() =>
-        Assert.Equal(Kurtarma.Sadelestir("ahmet"), Kurtarma.Sadelestir("FIRMA\\Ahmet"));
+        Assert.Equal("ahmet", Kurtarma.Sadelestir("FIRMA\\Ahmet"));
 }

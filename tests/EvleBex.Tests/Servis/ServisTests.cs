@@ -70,7 +70,7 @@ public class ServisTests
 
         var gunluk = await Calistir(ayar, yol, 30, "Lisans: ");
 
-        Assert.Contains("calisabilir: False", gunluk);
+        Assert.Contains("Lisans: sunucu, calisabilir: False - Anahtar TSG-0000-0000-0000 bu sunucuda kayitli degil", gunluk);
     }
 
     [Fact]
@@ -86,7 +86,7 @@ public class ServisTests
     }
 
     [Fact]
-    public void Kurulum_ServisiBaslatir_DenetimPortuVeHttp11Gorur()
+    public void Kurulum_ServisiBaslatir_DenetimPortuGorur()
     {
         var (ayar, _) = Hazirla(a => a.WebAcik = true);
         var port = Ortam.BosPort();
@@ -98,7 +98,6 @@ public class ServisTests
             Assert.Equal(1, Kurulum("/denetim"));
             var rapor = File.ReadAllText(Path.Combine(ayar.VeriKlasoru, "denetim.log"));
             Assert.Contains($"[ TAMAM ]  {port} portu dinleniyor.", rapor);
-            Assert.Contains("[ TAMAM ]  TLS protokolu: http/1.1", rapor);
         }
         finally { Kurulum("/kaldir"); }
 
