@@ -77,7 +77,7 @@ public class GecitTests
 
     [Theory]
     [InlineData(" localsubnet ", "LocalSubnet")]
-    [InlineData("Hepsi", "any")]
+    [InlineData("Any", "any")]
     public void Duzelt_Kapsam(string girilen, string beklenen) => Assert.Equal(beklenen, PortalDuvari.Duzelt(girilen));
 
     [Fact]

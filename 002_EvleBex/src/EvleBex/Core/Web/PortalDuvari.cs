@@ -23,7 +23,7 @@ public static class PortalDuvari
 
     /// <summary>
     /// Kullanıcının yazdığı kapsamı netsh'in anladığı biçime getirir: boş → LocalSubnet;
-    /// "herkes", "hepsi", "*" → any; ağ listeleri (10.8.0.0/24, …) boşlukları atılarak kalır.
+    /// "Any" → any; ağ listeleri (10.8.0.0/24, …) boşlukları atılarak kalır.
     /// </summary>
     public static string Duzelt(string kapsam)
     {
@@ -31,7 +31,7 @@ public static class PortalDuvari
         return k.ToLowerInvariant() switch
         {
             "" or "localsubnet" => "LocalSubnet",
-            "any" or "herkes" or "hepsi" or "*" => "any",
+            "any" => "any",
             _ => k,
         };
     }
