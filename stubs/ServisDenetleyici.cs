@@ -7,8 +7,12 @@ using System.Text.RegularExpressions;
 
 namespace System.ServiceProcess;
 
-internal sealed class ServiceController(string ad) : IDisposable
+internal sealed class ServiceController : IDisposable
 {
+    private readonly string ad;
+
+    public ServiceController(string ad) => this.ad = ad;
+
     /// <summary>Servisin durumu; servis kayıtlı değilse InvalidOperationException.</summary>
     public ServiceControllerStatus Status
     {

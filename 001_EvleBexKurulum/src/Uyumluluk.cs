@@ -42,8 +42,10 @@ namespace System.Net.Security
     }
 
     /// <summary>ALPN protokol adı (h2, http/1.1).</summary>
-    internal readonly struct SslApplicationProtocol(string ad)
+    internal readonly struct SslApplicationProtocol
     {
+        private readonly string ad;
+        public SslApplicationProtocol(string ad) => this.ad = ad;
         public static readonly SslApplicationProtocol Http2 = new("h2");
         public static readonly SslApplicationProtocol Http11 = new("http/1.1");
         public override string ToString() => ad ?? "";

@@ -128,8 +128,10 @@ public class GecitTests
 
     private static string Jeton(string sayfa) => Regex.Match(sayfa, "var jeton = \"([0-9a-f]+)\";").Groups[1].Value;
 
-    private sealed class Temiz(params IDisposable[] hepsi) : IDisposable
+    private sealed class Temiz : IDisposable
     {
+        private readonly IDisposable[] hepsi;
+        public Temiz(params IDisposable[] hepsi) => this.hepsi = hepsi;
         public void Dispose() { foreach (var d in hepsi) d.Dispose(); }
     }
 }

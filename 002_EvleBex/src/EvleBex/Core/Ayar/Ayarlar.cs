@@ -57,14 +57,18 @@ public sealed class Ayarlar
     public bool WebAyrinti { get; set; }
     public int WebUyandirmaSaniye { get; set; } = 90;
 
+    private Dictionary<string, string> _webMakineler = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> _webMakineMac = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string[]> _webYetkiler = new(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>Kişi ya da grup → o kişinin kendi bilgisayarı.</summary>
-    public Dictionary<string, string> WebMakineler { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string> WebMakineler { get => _webMakineler; set => _webMakineler = new(value ?? [], StringComparer.OrdinalIgnoreCase); }
 
     /// <summary>Bilgisayar adı → MAC adresi (uyandırma için).</summary>
-    public Dictionary<string, string> WebMakineMac { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string> WebMakineMac { get => _webMakineMac; set => _webMakineMac = new(value ?? [], StringComparer.OrdinalIgnoreCase); }
 
     /// <summary>Uygulama takma adı → girebilecek kişi ve gruplar; yoksa herkes.</summary>
-    public Dictionary<string, string[]> WebYetkiler { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string[]> WebYetkiler { get => _webYetkiler; set => _webYetkiler = new(value ?? [], StringComparer.OrdinalIgnoreCase); }
 
     // Second step
     /// <summary>"kayitliysa", "secili" ya da "zorunlu".</summary>

@@ -9,9 +9,17 @@ namespace EvleBex.Core.Dogrulama;
 /// <summary>
 /// İkinci adım: TOTP kaydının açılması ve tamamlanması, kodların (yedek kodlar dahil) doğrulanması.
 /// </summary>
-public sealed class Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
+public sealed class Dogrulayici
 {
     private const int YedekSayisi = 8;
+    private readonly Ayarlar ayar;
+    private readonly KullaniciDeposu depo;
+
+    public Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
+    {
+        this.ayar = ayar;
+        this.depo = depo;
+    }
 
     /// <summary>Kodun sonucu.</summary>
     public sealed record Sonuc(bool Gecerli);

@@ -35,11 +35,17 @@ public sealed class Deneme
 }
 
 /// <summary>Deneme süresinin o anki durumu.</summary>
-public sealed class DenemeDurumu(DateTimeOffset bitis, int kalanGun)
+public sealed class DenemeDurumu
 {
-    public DateTimeOffset Bitis { get; } = bitis;
-    public int KalanGun { get; } = kalanGun;
+    public DateTimeOffset Bitis { get; }
+    public int KalanGun { get; }
     public bool Doldu => KalanGun <= 0;
+
+    public DenemeDurumu(DateTimeOffset bitis, int kalanGun)
+    {
+        Bitis = bitis;
+        KalanGun = kalanGun;
+    }
 
     /// <summary>Günlüğe ve konsola yazılan durum.</summary>
     public string Mesaj => Doldu

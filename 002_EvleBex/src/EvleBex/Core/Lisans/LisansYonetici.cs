@@ -67,12 +67,20 @@ public sealed class LisansYonetici : IDisposable
 }
 
 /// <summary>Lisans denetiminin sonucu: kararın nereden geldiği, çalışılabilir mi, sunucunun cevabı, not.</summary>
-public sealed class LisansSonucu(string kaynak, bool calisabilir, LisansCevabi? cevap, string? not)
+public sealed class LisansSonucu
 {
-    public string Kaynak { get; } = kaynak;
-    public bool Calisabilir { get; } = calisabilir;
-    public LisansCevabi? Cevap { get; } = cevap;
-    public string? Not { get; } = not;
+    public string Kaynak { get; }
+    public bool Calisabilir { get; }
+    public LisansCevabi? Cevap { get; }
+    public string? Not { get; }
+
+    public LisansSonucu(string kaynak, bool calisabilir, LisansCevabi? cevap, string? not)
+    {
+        Kaynak = kaynak;
+        Calisabilir = calisabilir;
+        Cevap = cevap;
+        Not = not;
+    }
 }
 
 /// <summary>Lisans sunucusunun cevabı: <c>{ "gecerli": bool, "mesaj": "..." }</c>.</summary>

@@ -7,8 +7,17 @@ namespace EvleBex.Core.Oturumlar;
 /// duran oturumları kapatır; 0 o denetimi kapatır. Etkin görünen oturumun boşta süresi son
 /// girdiden sayılır.
 /// </summary>
-public sealed class OturumBekcisi(Ayarlar ayar, Action<string> gunluk)
+public sealed class OturumBekcisi
 {
+    private Ayarlar ayar;
+    private readonly Action<string> gunluk;
+
+    public OturumBekcisi(Ayarlar ayar, Action<string> gunluk)
+    {
+        this.ayar = ayar;
+        this.gunluk = gunluk;
+    }
+
     /// <summary>Yeni ayarları bir sonraki denetimden başlayarak kullanır.</summary>
     public void AyarYenile(Ayarlar yeni) => ayar = yeni;
 

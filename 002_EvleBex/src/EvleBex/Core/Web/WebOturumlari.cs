@@ -7,7 +7,7 @@ namespace EvleBex.Core.Web;
 /// Portalın sunucu tarafı oturumları: çerezdeki tahmin edilemez anahtar → oturum. Açılıştan
 /// <c>dakika</c> sonra oturum geçersizdir.
 /// </summary>
-public sealed class WebOturumlari(int dakika)
+public sealed class WebOturumlari
 {
     /// <summary>Giriş yapmış bir tarayıcı oturumu.</summary>
     public sealed class Oturum
@@ -31,6 +31,9 @@ public sealed class WebOturumlari(int dakika)
     }
 
     private readonly ConcurrentDictionary<string, Oturum> _oturumlar = new(StringComparer.Ordinal);
+    private readonly int dakika;
+
+    public WebOturumlari(int dakika) => this.dakika = dakika;
 
     /// <summary>Yeni oturum açar ve çerez anahtarını döner; <paramref name="simdi"/> boşsa şimdiki zaman.</summary>
     public string Ac(string kullanici, IReadOnlyList<string> gruplar, DateTimeOffset? simdi, string? parolaOzeti, bool kayitBekliyor)
