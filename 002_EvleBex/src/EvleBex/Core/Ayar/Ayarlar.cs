@@ -59,14 +59,18 @@ public sealed class Ayarlar
     public bool WebAyrinti { get; set; }
     public int WebUyandirmaSaniye { get; set; } = 90;
 
+    private Dictionary<string, string> _webMakineler = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> _webMakineMac = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string[]> _webYetkiler = new(StringComparer.OrdinalIgnoreCase);
+
     /// <summary>Kişi ya da grup → o kişinin kendi bilgisayarı.</summary>
-    public Dictionary<string, string> WebMakineler { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string> WebMakineler { get => _webMakineler; set => _webMakineler = new(value ?? [], StringComparer.OrdinalIgnoreCase); }
 
     /// <summary>Bilgisayar adı → MAC adresi (uyandırma için).</summary>
-    public Dictionary<string, string> WebMakineMac { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string> WebMakineMac { get => _webMakineMac; set => _webMakineMac = new(value ?? [], StringComparer.OrdinalIgnoreCase); }
 
     /// <summary>Uygulama takma adı → girebilecek kişi ve gruplar; yoksa herkes.</summary>
-    public Dictionary<string, string[]> WebYetkiler { get; set => field = new(value ?? [], StringComparer.OrdinalIgnoreCase); } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string[]> WebYetkiler { get => _webYetkiler; set => _webYetkiler = new(value ?? [], StringComparer.OrdinalIgnoreCase); }
 
     // Second step
     /// <summary>"kayitliysa", "secili" ya da "zorunlu".</summary>
@@ -95,9 +99,9 @@ public sealed class Ayarlar
     public int BildirimDakika { get; set; } = 360;
     public GuncellemeKipi GuncellemeKipi { get; set; } = GuncellemeKipi.Otomatik;
     public int GuncellemeSaat { get; set; } = 24;
-    public string LisansAdresi { get; set; } = "https://lisans.evlebex.com.tr/api/eldatia/dogrula";
-    public string BildirimAdresi { get; set; } = "https://lisans.evlebex.com.tr/api/eldatia/deneme";
-    public string GuncellemeAdresi { get; set; } = "https://guncelleme.evlebex.com.tr/eldatia/duyuru.json";
+    public string LisansAdresi { get; set; } = "";
+    public string BildirimAdresi { get; set; } = "";
+    public string GuncellemeAdresi { get; set; } = "";
 
     /// <summary>Yönetim konsolunun parolası: tuzlu özet, düz parola hiç saklanmaz.</summary>
     public string YonetimParolasi { get; set; } = "";

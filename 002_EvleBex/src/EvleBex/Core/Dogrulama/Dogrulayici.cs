@@ -9,9 +9,17 @@ namespace EvleBex.Core.Dogrulama;
 /// <summary>
 /// İkinci adım: TOTP kaydının açılması ve tamamlanması, kodların (yedek kodlar dahil) doğrulanması.
 /// </summary>
-public sealed class Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
+public sealed class Dogrulayici
 {
     private const int YedekSayisi = 8;
+    private readonly Ayarlar ayar;
+    private readonly KullaniciDeposu depo;
+
+    public Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
+    {
+        this.ayar = ayar;
+        this.depo = depo;
+    }
 
     /// <summary>Kodun sonucu.</summary>
     public sealed record Sonuc(bool Gecerli);
@@ -54,7 +62,7 @@ public sealed class Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
         if (kayit is null || kayit.Gizli.Length == 0 || !TotpTutar(kayit, kod)) return false;
         kayit.Kurulu = true;
         kayit.SonGiris = DateTimeOffset.Now;
-        depo.Kaydet();
+        depo.Yaz(kayit);
         return true;
     }
 
@@ -70,7 +78,7 @@ public sealed class Dogrulayici(Ayarlar ayar, KullaniciDeposu depo)
         if (gecerli)
         {
             kayit.SonGiris = DateTimeOffset.Now;
-            depo.Kaydet();
+            depo.Yaz(kayit);
         }
         return new Sonuc(gecerli);
     }

@@ -42,7 +42,8 @@ public sealed class LisansYonetici : IDisposable
             }
             return new LisansSonucu("sunucu", yanit.IsSuccessStatusCode && cevap.Gecerli, cevap, null);
         }
-        catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !iptal.IsCancellationRequested)
+        // An address left empty (not set) is refused by HttpClient with InvalidOperationException.
+        catch (Exception e) when (e is HttpRequestException or InvalidOperationException || e is TaskCanceledException && !iptal.IsCancellationRequested)
         {
             return new LisansSonucu("sunucuya ulasilamadi", false, null, "Lisans sunucusuna ulasilamadi: " + e.Message);
         }
@@ -66,12 +67,20 @@ public sealed class LisansYonetici : IDisposable
 }
 
 /// <summary>Lisans denetiminin sonucu: kararın nereden geldiği, çalışılabilir mi, sunucunun cevabı, not.</summary>
-public sealed class LisansSonucu(string kaynak, bool calisabilir, LisansCevabi? cevap, string? not)
+public sealed class LisansSonucu
 {
-    public string Kaynak { get; } = kaynak;
-    public bool Calisabilir { get; } = calisabilir;
-    public LisansCevabi? Cevap { get; } = cevap;
-    public string? Not { get; } = not;
+    public string Kaynak { get; }
+    public bool Calisabilir { get; }
+    public LisansCevabi? Cevap { get; }
+    public string? Not { get; }
+
+    public LisansSonucu(string kaynak, bool calisabilir, LisansCevabi? cevap, string? not)
+    {
+        Kaynak = kaynak;
+        Calisabilir = calisabilir;
+        Cevap = cevap;
+        Not = not;
+    }
 }
 
 /// <summary>Lisans sunucusunun cevabı: <c>{ "gecerli": bool, "mesaj": "..." }</c>.</summary>
