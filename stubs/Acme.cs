@@ -6,10 +6,12 @@
 // has no CertificateRequest and throws on joining a key to a certificate.
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using EvleBex.Core;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -94,8 +96,8 @@ internal sealed class AcmeIstemci
         var eklentiler = new X509ExtensionsGenerator();
         eklentiler.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new GeneralName(GeneralName.DnsName, ad)));
         var istek = new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name("CN=" + ad), cift.Public,
-            new Org.BouncyCastle.Asn1.DerSet(new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest,
-                new Org.BouncyCastle.Asn1.DerSet(eklentiler.Generate()))), cift.Private);
+            new DerSet(new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest,
+                new DerSet(eklentiler.Generate()))), cift.Private);
         await a.Gonder((string)JsonNode.Parse(siparis.Metin)!["finalize"]!, new JsonObject { ["csr"] = B64(istek.GetEncoded()) });
         var son = await a.Bekle(siparisAdresi);
         if (son["status"]?.ToString() != "valid")
@@ -132,7 +134,7 @@ internal sealed class AcmeIstemci
         var icerik = yuk is null ? "" : B64(Encoding.UTF8.GetBytes(yuk.ToJsonString()));
         var imza = B64(_anahtar.SignData(Encoding.ASCII.GetBytes(korunan + "." + icerik), "SHA256"));
         var govde = new StringContent(new JsonObject { ["protected"] = korunan, ["payload"] = icerik, ["signature"] = imza }.ToJsonString());
-        govde.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/jose+json");
+        govde.Headers.ContentType = new MediaTypeHeaderValue("application/jose+json");
         using var yanit = await Http.PostAsync(adres, govde);
         _nonce = Nonce(yanit);
         var metin = await yanit.Content.ReadAsStringAsync();
