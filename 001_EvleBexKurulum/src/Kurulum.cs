@@ -35,6 +35,11 @@ internal static class Kurulum
             Ortak.Yaz("Calisan servis yok.");
         }
 
+        // Open management consoles are closed before the file step, because they can lock files in
+        // the install folder.
+        var acik = Ortak.SurecleriBitir(["EldaTia.Yonetim"]);
+        if (acik > 0) Ortak.Yaz($"{acik} acik yonetim konsolu kapatildi.");
+
         Ortak.Adim("Program dosyalari");
         try
         {
