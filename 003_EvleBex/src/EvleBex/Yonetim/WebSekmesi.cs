@@ -255,14 +255,14 @@ public sealed class WebSekmesi : UserControl
 
     private static Control Bosluk() => new Label { Height = 6, Width = 1, Margin = new Padding(0) };
 
-    private static Control Dugmeler(params Control[] icerik)
+    internal static Control Dugmeler(params Control[] icerik)
     {
         var satir = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Margin = new Padding(0, 8, 0, 0) };
         satir.Controls.AddRange(icerik);
         return satir;
     }
 
-    private static Button Dugme(string metin, EventHandler islev)
+    internal static Button Dugme(string metin, EventHandler islev)
     {
         var dugme = new Button { Text = metin, AutoSize = true, MinimumSize = new Size(120, 28), FlatStyle = FlatStyle.Flat, Margin = new Padding(0, 0, 8, 0) };
         dugme.Click += islev;
