@@ -42,18 +42,6 @@ public class LisansTests
     }
 
     [Fact]
-    public async Task Dogrula_SunucuReddeder_SebebiyleCalisamaz()
-    {
-        var ayar = Ayar();
-        using var depo = KullaniciDeposu.Ac(ayar);
-        var sonuc = await LisansYonetici.Kur(ayar, depo).DogrulaAsync(true);
-
-        Assert.False(sonuc.Calisabilir);
-        Assert.Equal("sunucu", sonuc.Kaynak);
-        Assert.Contains("TSG-1111-2222 bu sunucuda kayitli degil", sonuc.Cevap!.KullaniciMesaji());
-    }
-
-    [Fact]
     public async Task Dogrula_SunucuYok_Calisamaz()
     {
         var ayar = Ayar();

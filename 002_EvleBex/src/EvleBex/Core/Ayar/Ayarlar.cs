@@ -11,7 +11,7 @@ namespace EvleBex.Core.Ayar;
 /// </summary>
 public sealed class Ayarlar
 {
-    private static readonly JsonSerializerOptions Secenekler = new()
+    internal static readonly JsonSerializerOptions Secenekler = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         WriteIndented = true,

@@ -34,12 +34,6 @@ public static class Aktarim
 
     private static readonly byte[] Imza = Encoding.ASCII.GetBytes("EVLB\u0001");
     private const int Tur = 100_000;
-    private static readonly JsonSerializerOptions AyarSecenekleri = new()
-    {
-        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-        WriteIndented = true,
-        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower) },
-    };
 
     /// <summary>Seçilen parçaları parolayla şifreli yedek baytlarına çevirir.</summary>
     public static byte[] DisaAktar(Ayarlar ayar, KullaniciDeposu depo, string sifre, Kapsam kapsam)
@@ -47,7 +41,7 @@ public static class Aktarim
         var icerik = new Icerik
         {
             Kapsam = kapsam,
-            AyarMetni = kapsam.HasFlag(Kapsam.Ayarlar) ? JsonSerializer.Serialize(ayar, AyarSecenekleri) : null,
+            AyarMetni = kapsam.HasFlag(Kapsam.Ayarlar) ? JsonSerializer.Serialize(ayar, Ayarlar.Secenekler) : null,
             Kullanicilar = kapsam.HasFlag(Kapsam.Kullanicilar) ? depo.Hepsi().ToList() : [],
         };
         var duz = JsonSerializer.SerializeToUtf8Bytes(icerik);
@@ -106,7 +100,7 @@ public static class Aktarim
         }
         if (kapsam.HasFlag(Kapsam.Ayarlar) && icerik.AyarMetni is not null)
         {
-            var yeni = JsonSerializer.Deserialize<Ayarlar>(icerik.AyarMetni, AyarSecenekleri)!;
+            var yeni = JsonSerializer.Deserialize<Ayarlar>(icerik.AyarMetni, Ayarlar.Secenekler)!;
             yeni.VeriKlasoru = ayar.VeriKlasoru;
             yeni.Yaz(ayarYolu);
         }
