@@ -67,6 +67,10 @@ public class PortalTests
         var liste = await AcikPortal.Metin(p.Al("/", cerez));
         Assert.Contains("<span class=\"kim\">ayse</span>", liste);
         Assert.Contains("Portal: giris, ikinci adim kaydi yok (ayse)", p.Gunluk);
+
+        // Girisin geri donus hedefi yalniz bu sitenin bir yolu olabilir.
+        foreach (var (hedef, yer) in new[] { ("/ac/notepad", "/ac/notepad"), ("/\\baska.test/", "/") })
+            Assert.Equal(yer, (await p.Gonder("/giris", Form(("kullanici", "ayse"), ("parola", "Gizli.123"), ("hedef", hedef)))).Headers.Location?.ToString());
     }
 
     [Fact]

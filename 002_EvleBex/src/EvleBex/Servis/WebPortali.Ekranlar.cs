@@ -243,10 +243,11 @@ internal sealed partial class WebPortali
 
         // Yalniz ayni siteye ait goreli hedeflere geri donulur.
         string hedef = (gelen["hedef"].ToString() ?? "").Trim();
-        // Only local paths below 256 characters; "//" is excluded because a browser treats it as
-        // another host.
+        // Only local paths below 256 characters; "//" and "/\" are excluded because a browser
+        // treats them as another host.
         bool guvenli = hedef.StartsWith('/')
                        && !hedef.StartsWith("//")
+                       && !hedef.StartsWith("/\\")
                        && hedef.Length < 256;
 
         if (kayit)
