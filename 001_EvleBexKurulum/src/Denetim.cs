@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace EvleBex.Kurulum;
@@ -337,7 +338,7 @@ internal static class Denetim
                     : "Servisi yeniden baslatin; kurali kendisi olusturur."));
         }
         else if (!cikti.Contains("Enabled:                              Yes", StringComparison.OrdinalIgnoreCase)
-            && !cikti.Contains("Etkin:", StringComparison.OrdinalIgnoreCase))
+            && !Regex.IsMatch(cikti, @"Etkin:\s+Evet", RegexOptions.IgnoreCase))
         {
             Uyari("Guvenlik duvari kurali kapali gorunuyor.",
                 "Kurali etkinlestirin ya da servisi yeniden baslatin.");
