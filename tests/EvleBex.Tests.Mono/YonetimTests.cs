@@ -76,6 +76,21 @@ public class YonetimTests
     }
 
     [Fact]
+    public void KisiSecPenceresi_HerkesSecenegiyleHicbiriSecilmedenYalnizSectiklerimKaydedilmez()
+    {
+        using var pencere = new KisiSecPenceresi("Not Defteri — kimler görebilir", "", ["ali"], "Herkes görebilir");
+        pencere.Show();
+        var kaydet = Bul<Button>(pencere).First(b => b.Text == "Kaydet");
+        Bul<Button>(pencere).First(b => b.Text == "Seçimi temizle").PerformClick();
+        kaydet.PerformClick();
+        Assert.NotEqual(DialogResult.OK, pencere.DialogResult);
+
+        Bul<RadioButton>(pencere).First(r => r.Text == "Herkes görebilir").Checked = true;
+        kaydet.PerformClick();
+        Assert.Equal((DialogResult.OK, 0), (pencere.DialogResult, pencere.Sonuc.Length));
+    }
+
+    [Fact]
     public void YedekPenceresi_GeriYuklemedeYalnizDosyadakiBolumSecilirHicbiriSecilmezseDevamEdilmez()
     {
         using (var yedek = new YedekPenceresi(aktar: false, kapsam: Aktarim.Kapsam.Tumu))

@@ -95,7 +95,7 @@ public sealed class GenelSekmesi : UserControl
         // When settings cannot be read, only the service and version lines are filled in and the
         // rest show a dash; the error itself has already been reported through the status callback
         // by Oku.
-        if (ayar is null) { _portal.Text = Dil.Al("Portal: ayar okunamadı"); _lisans.Text = Dil.Al("Lisans: ") + "-"; _kimlik.Text = Dil.Al("Kurulum kimliği: -"); return; }
+        if (ayar is null) { _portal.Text = Dil.Al("Portal: ayar okunamadı"); _sertifika.Text = Dil.Al("Sertifika: {0} ", "-"); _lisans.Text = Dil.Al("Lisans: ") + "-"; _kimlik.Text = Dil.Al("Kurulum kimliği: -"); return; }
 
         _portal.Text = ayar.WebAcik ? Dil.Al("Portal: açık, {0} portu", ayar.WebPort) : Dil.Al("Portal: kapalı");
         var sert = EvleBex.Core.Web.Sertifika.Bak(ayar);

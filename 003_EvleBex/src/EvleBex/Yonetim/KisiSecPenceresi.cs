@@ -183,7 +183,12 @@ public sealed class KisiSecPenceresi : Form
 		kaydet.Click += (_, _) =>
 		{
 			// An empty result stands for "everyone"; otherwise the checked names are returned
-			// without duplicates.
+			// without duplicates. "Only selected" with nothing checked is not saved, since it would
+			// read as everyone; the summary shows "Hiçbiri seçilmedi." meanwhile.
+			if (_herkesVar && !_herkes.Checked && !Secilenler().Any())
+			{
+				return;
+			}
 			Sonuc = !_herkesVar || !_herkes.Checked ? [.. Secilenler()] : [];
 			DialogResult = DialogResult.OK;
 			Close();
@@ -277,9 +282,12 @@ public sealed class KisiSecPenceresi : Form
 		{
 			return;
 		}
-		// A typed name is added to the typed set even if it matches a listed account; Secilenler's
-		// Distinct keeps it from being returned twice.
-		_elleEklenen.Add(ad);
+		// A typed name that matches a listed account or group is only checked there, as in
+		// HesaplariOku, so it is neither shown nor counted twice.
+		if (!_kisiler.Contains(ad, StringComparer.OrdinalIgnoreCase) && !_gruplar.Contains(ad, StringComparer.OrdinalIgnoreCase))
+		{
+			_elleEklenen.Add(ad);
+		}
 		_secili.Add(ad);
 		_secilenler.Checked = true;
 		_elle.Clear();

@@ -215,8 +215,8 @@ public sealed class WebSekmesi : UserControl
             Aciklama("Ağ geçidi boşsa doğrudan bağlanılır; bu alan yalnız indirilen bağlantı dosyası için geçerlidir (tarayıcıda çalıştırma kapalıysa). Sertifika boşsa ürün kendi sertifikasını üretir — dış adres yazılmışsa sertifikaya o da konur, yoksa tarayıcı ad uyuşmuyor diye daha sert uyarır.")));
 
         var kaydet = new Button { Text = "Ayarları kaydet", Size = new Size(150, 30), FlatStyle = FlatStyle.Flat, Margin = new Padding(0, 4, 0, 0) };
-        // The status message runs even when `Kaydet` showed an error box or refused to save.
-        kaydet.Click += (_, _) => { Kaydet(); _durum("Web ayarları kaydedildi."); };
+        // The status message runs only when `Kaydet` wrote the file.
+        kaydet.Click += (_, _) => { if (Kaydet()) _durum("Web ayarları kaydedildi."); };
         govde.Controls.Add(kaydet);
 
         Controls.Add(govde);
@@ -1177,9 +1177,10 @@ public sealed class WebSekmesi : UserControl
     /// <summary>
     /// Saves by reading the file again and overwriting only the fields this tab owns, so settings
     /// kept in the file that this tab does not show are carried over. With a value, `acik` also
-    /// sets the portal on/off flag; with null, the saved flag stays as it was.
+    /// sets the portal on/off flag; with null, the saved flag stays as it was. Returns whether the
+    /// file was written.
     /// </summary>
-    private void Kaydet(bool? acik = null)
+    private bool Kaydet(bool? acik = null)
     {
         // `_yuklendi` is set only at the end of `Yukle`, so saving before that would write
         // half-filled controls over the real settings.
@@ -1189,7 +1190,7 @@ public sealed class WebSekmesi : UserControl
             MessageBox.Show(this,
                 "Ayarlar tam yüklenemedi; kaydetmek mevcut ayarları bozardı.\r\n\r\nKonsolu kapatıp yeniden açın. Sürmesi durumunda ayarlar.json dosyasını yöneticinize gösterin.",
                 "Kaydedilmedi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
+            return false;
         }
 
         try
@@ -1261,10 +1262,12 @@ public sealed class WebSekmesi : UserControl
             _sertifika.Text = a.WebSertifika;
             _sunucuAdiYuklenen = _sunucuAdi.Text;
             _sertifikaYuklenen = _sertifika.Text;
+            return true;
         }
         catch (Exception ex)
         {
             MessageBox.Show(this, ex.Message, "Kaydedilemedi", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return false;
         }
     }
 
