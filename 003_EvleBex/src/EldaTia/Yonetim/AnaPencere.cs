@@ -38,8 +38,8 @@ internal sealed class AnaPencere : Form
 
         // Önce ayar okunur, sonra sekmeler kurulur: dil ve Web sekmesinin başlangıç
         // değerleri bu ayardan gelir.
-        Ayarlar iskelet = Ayarlar.Oku(ayarYolu, out string? udari);
-        Dil.Ayarla(iskelet.DilKodu);
+        Ayarlar ayar = Ayarlar.Oku(ayarYolu, out string? uyari);
+        Dil.Ayarla(ayar.DilKodu);
 
         TabControl sekmeler = new() { Dock = DockStyle.Fill, Padding = new Point(14, 6) };
 
@@ -49,7 +49,7 @@ internal sealed class AnaPencere : Form
         TabPage genel = new("Genel") { BackColor = Color.White };
         genel.Controls.Add(_genel);
 
-        _web = new WebSekmesi(ayarYolu, iskelet, Durum);
+        _web = new WebSekmesi(ayarYolu, ayar, Durum);
         TabPage web = new("Web") { BackColor = Color.White };
         web.Controls.Add(_web);
 
@@ -74,7 +74,7 @@ internal sealed class AnaPencere : Form
 
         // Dil en sonda uygulanır: dizgiler sekmeler kurulurken yerleşiyor.
         DilArayuz.Cevir(this);
-        Durum(udari is null ? "Hazır." : $"UYARI: {udari}");
+        Durum(uyari is null ? "Hazır." : $"UYARI: {uyari}");
     }
 
     /// <summary>

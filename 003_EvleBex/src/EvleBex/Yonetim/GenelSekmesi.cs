@@ -37,11 +37,11 @@ public sealed class GenelSekmesi : UserControl
 
     private void Kur()
     {
-        var kapsam = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, AutoSize = true,
+        var ozet = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0, 0, 0, 16),
             Padding = new Padding(16), BackColor = Color.FromArgb(248, 250, 252) };
-        kapsam.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        kapsam.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        ozet.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        ozet.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 
         var bilgiler = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Margin = Padding.Empty };
@@ -61,12 +61,12 @@ public sealed class GenelSekmesi : UserControl
         eylemler.Controls.Add(Dugme("Yedekle / geri yükle", (_, _) => Yedek()));
         eylemler.Controls.Add(Dugme("Yenile", (_, _) => Tazele()));
 
-        kapsam.Controls.Add(bilgiler, 0, 0);
-        kapsam.Controls.Add(eylemler, 1, 0);
+        ozet.Controls.Add(bilgiler, 0, 0);
+        ozet.Controls.Add(eylemler, 1, 0);
 
         var sarici = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Dock = DockStyle.Top };
-        sarici.Controls.Add(kapsam);
+        sarici.Controls.Add(ozet);
         sarici.Controls.Add(new Label
         {
             Text = Dil.Al("Portal ve uygulamalar Web sekmesinde yönetiliyor; tarayıcıda çalıştırmayı kurulum kendisi kurar ve çalışır durumda tutar.\r\n\r\nLisans anahtarı bu ürüne özeldir (ürün kodu: {0}); EvleBex'nun anahtarı burada çalışmaz. Anahtar girilmemişse ürün deneme süresiyle çalışır — süre dolduğunda portal kapanmaz, durum burada ve günlükte yazar.", "eldatia"),
@@ -100,12 +100,12 @@ public sealed class GenelSekmesi : UserControl
         _portal.Text = ayar.WebAcik ? Dil.Al("Portal: açık, {0} portu", ayar.WebPort) : Dil.Al("Portal: kapalı");
         var sert = EvleBex.Core.Web.Sertifika.Bak(ayar);
         var sorun = EvleBex.Core.Web.Sertifika.Uyari(sert);
-        var lanaAdi = (ayar.WebSunucuAdi ?? "").Trim();
+        var alanAdi = (ayar.WebSunucuAdi ?? "").Trim();
         // The portal name is compared with the certificate name ignoring case, and a note is added
         // only when a name is set and differs.
         _sertifika.Text = sert == null
             ? Dil.Al("Sertifika: okunamadı — Sertifika sekmesinden alabilirsiniz")
-            : Dil.Al("Sertifika: {0} ", sert.Ad) + Dil.Al(sert.Guvenilir ? "(güvenilir)" : "(GÜVENİLİR DEĞİL)") + Dil.Al(", bitiş {0}", sert.Bitis.ToString("dd.MM.yyyy")) + ((lanaAdi.Length > 0 && !lanaAdi.Equals(sert.Ad, StringComparison.OrdinalIgnoreCase)) ? Dil.Al("  —  portalın adı: {0} (Sertifika sekmesinden değiştirilir)", lanaAdi) : "");
+            : Dil.Al("Sertifika: {0} ", sert.Ad) + Dil.Al(sert.Guvenilir ? "(güvenilir)" : "(GÜVENİLİR DEĞİL)") + Dil.Al(", bitiş {0}", sert.Bitis.ToString("dd.MM.yyyy")) + ((alanAdi.Length > 0 && !alanAdi.Equals(sert.Ad, StringComparison.OrdinalIgnoreCase)) ? Dil.Al("  —  portalın adı: {0} (Sertifika sekmesinden değiştirilir)", alanAdi) : "");
         _sertifika.ForeColor = sorun == null ? Color.SeaGreen : Color.Firebrick;
         // Every certificate warning is also sent to the status callback, so it appears again on
         // each refresh.
@@ -258,8 +258,8 @@ public sealed class GenelSekmesi : UserControl
             // The backup is opened once with the password only to learn its scope, so the restore
             // window can offer just the parts the file actually holds; a wrong password or damaged
             // file fails here, before any dialog or store is opened.
-            var elMiz = EvleBex.Core.Depo.Aktarim.Incele(dosya, sifre);     // önce hangi kapsamda olduğu bilinir, sonra denetim çizilir
-            using var yukleyici = new YedekPenceresi(aktar: true, kapsam: elMiz.Kapsam);
+            var icerik = EvleBex.Core.Depo.Aktarim.Incele(dosya, sifre);     // önce hangi kapsamda olduğu bilinir, sonra denetim çizilir
+            using var yukleyici = new YedekPenceresi(aktar: true, kapsam: icerik.Kapsam);
             if (yukleyici.ShowDialog(this) != DialogResult.OK) return;
             using var depo = EvleBex.Core.Depo.KullaniciDeposu.Ac(ayar);
             // The same bytes read earlier are passed again, so the file is read once and what was

@@ -13,7 +13,7 @@ namespace EvleBex.Yonetim;
 public sealed class WebSekmesi : UserControl
 {
     /// <summary>Etiket sütunu sabit genişlikte; böylece tüm kutular aynı başlangıçta hizalanır.</summary>
-    private const int EtiketGenisligi = 250;
+    internal const int EtiketGenisligi = 250;
 
     private const int KutuGenisligi = 800;
 
@@ -473,9 +473,9 @@ public sealed class WebSekmesi : UserControl
         // Dış adres, kapsam yalnız yerel ağdaysa işe yaramaz: güvenlik duvarı dışarıdan gelen istekleri geçirmez.
         if (!PortalDuvari.Duzelt(_kapsam.Text).Equals("any", StringComparison.OrdinalIgnoreCase))
         {
-            const string sorum = "Güvenlik duvarı şu an yalnız yerel ağa izin veriyor; bu haliyle dışarıdan bağlantı sessizce düşer.\r\n\r\n" +
-                                 "İzin verilen ağlar \"any\" yapılsın mı?";
-            if (MessageBox.Show(this, sorum, "Dışarıdan erişim", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            const string soru = "Güvenlik duvarı şu an yalnız yerel ağa izin veriyor; bu haliyle dışarıdan bağlantı sessizce düşer.\r\n\r\n" +
+                                "İzin verilen ağlar \"any\" yapılsın mı?";
+            if (MessageBox.Show(this, soru, "Dışarıdan erişim", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 _kapsam.Text = "any";
             }
@@ -496,11 +496,11 @@ public sealed class WebSekmesi : UserControl
     /// </summary>
     private void AcKapat()
     {
-        var acmacAcik = !PortalCalisiyorMu();
+        var acilacak = !PortalCalisiyorMu();
 
         // Confirmation is asked only when opening with network-wide access. Closing, or opening
         // for this server only, goes ahead without a question.
-        if (acmacAcik && _erisim.SelectedIndex == 0)
+        if (acilacak && _erisim.SelectedIndex == 0)
         {
             var soru = Dil.Al("Portal ağdaki bilgisayarlara açılacak: sunucuda {0} portu dinlenmeye başlar ve güvenlik duvarında yerel ağa izin verilir.\r\n\r\nDevam edilsin mi?", (int)_port.Value);
             if (MessageBox.Show(this, soru, "Portalı aç", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
@@ -515,17 +515,17 @@ public sealed class WebSekmesi : UserControl
             _acKapat.Enabled = false;
             // DoEvents lets the "Açılıyor…"/"Kapatılıyor…" text and the disabled button paint
             // before the blocking save and service restart.
-            _portalDurumu.Text = acmacAcik ? "Açılıyor…" : "Kapatılıyor…";
+            _portalDurumu.Text = acilacak ? "Açılıyor…" : "Kapatılıyor…";
             _portalDurumu.ForeColor = Color.DimGray;
             Application.DoEvents();
 
             // The setting is saved before the restart, because the service reads it when it
             // starts.
-            Kaydet(acmacAcik);
+            Kaydet(acilacak);
             ServisiYenidenBaslat(_durum);
 
             // Portalın dinlemeye başlaması zaman alır; beklenmezse başarısız sanılır.
-            for (var i = 0; i < 10 && PortalCalisiyorMu() != acmacAcik; i++)
+            for (var i = 0; i < 10 && PortalCalisiyorMu() != acilacak; i++)
             {
                 Thread.Sleep(500);
             }
@@ -542,9 +542,9 @@ public sealed class WebSekmesi : UserControl
         var acik = PortalCalisiyorMu();
         _durum(acik
             ? Dil.Al("Portal açık: {0}", _adresBaglantisi.Text)
-            : Dil.Al(acmacAcik ? "Portal açılamadı; servis günlüğüne bakın." : "Portal kapatıldı."));
+            : Dil.Al(acilacak ? "Portal açılamadı; servis günlüğüne bakın." : "Portal kapatıldı."));
         // The log hint appears only when opening was requested and the port still does not answer.
-        if (acmacAcik && !acik)
+        if (acilacak && !acik)
         {
             var gunluk = Path.Combine(Ayarlar.Oku(_ayarYolu).VeriKlasoru, "servis.log");
             MessageBox.Show(this,
@@ -570,8 +570,8 @@ public sealed class WebSekmesi : UserControl
     // ------------------------------------------------------------------
     private void UygulamaEkle(object? kaynak, EventArgs e)
     {
-        using var penzere = new UygulamaPenceresi(null);
-        if (penzere.ShowDialog(this) != DialogResult.OK || penzere.Sonuc is not { } uygulama)
+        using var pencere = new UygulamaPenceresi(null);
+        if (pencere.ShowDialog(this) != DialogResult.OK || pencere.Sonuc is not { } uygulama)
         {
             return;
         }
@@ -593,8 +593,8 @@ public sealed class WebSekmesi : UserControl
             return;
         }
 
-        using var penzere = new UygulamaPenceresi(mevcut);
-        if (penzere.ShowDialog(this) != DialogResult.OK || penzere.Sonuc is not { } uygulama)
+        using var pencere = new UygulamaPenceresi(mevcut);
+        if (pencere.ShowDialog(this) != DialogResult.OK || pencere.Sonuc is not { } uygulama)
         {
             return;
         }
@@ -664,12 +664,12 @@ public sealed class WebSekmesi : UserControl
         var ayar = Ayarlar.Oku(_ayarYolu);
         var simdiki = Izinliler(ayar, uygulama.Takma);
 
-        using var penzere = new KisiSecPenceresi(
+        using var pencere = new KisiSecPenceresi(
             Dil.Al("{0} — kimler görebilir", uygulama.GorunenAd),
             "Liste boşsa uygulamayı herkes görür. Grup seçmek kişi seçmekten iyi: yeni çalışanı gruba eklemek yetiyor, bu ekrana dönmek gerekmiyor.",
             simdiki,
             "Herkes görebilir");
-        if (penzere.ShowDialog(this) != DialogResult.OK || penzere.Sonuc is not { } secilenler)
+        if (pencere.ShowDialog(this) != DialogResult.OK || pencere.Sonuc is not { } secilenler)
         {
             return;
         }
@@ -811,27 +811,27 @@ public sealed class WebSekmesi : UserControl
 
     private void LogoSec()
     {
-        using var penzere = new OpenFileDialog
+        using var pencere = new OpenFileDialog
         {
             Title = Dil.Al("Logo seç"),
             Filter = Dil.Al("Resim (*.png;*.jpg;*.jpeg;*.gif;*.webp;*.svg)|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.svg"),
             CheckFileExists = true,
         };
-        if (penzere.ShowDialog(this) != DialogResult.OK)
+        if (pencere.ShowDialog(this) != DialogResult.OK)
         {
             return;
         }
 
         // The same check runs here and in `LogoDurumunuYaz`, so a file that fails it is never
         // placed in the box.
-        var sorun = Marka.Sorun(penzere.FileName);
+        var sorun = Marka.Sorun(pencere.FileName);
         if (sorun is not null)
         {
             MessageBox.Show(this, Dil.Al(sorun), Dil.Al("Logo"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
-        _logo.Text = penzere.FileName;
+        _logo.Text = pencere.FileName;
         LogoDurumunuYaz();
         _durum(Dil.Al("Logo seçildi. \"Ayarları kaydet\" demeyi unutmayın."));
     }
@@ -976,8 +976,8 @@ public sealed class WebSekmesi : UserControl
 
     private void MakineEkle()
     {
-        using var penzere = new MakinePenceresi(null, null, null);
-        if (penzere.ShowDialog(FindForm()) != DialogResult.OK || penzere.Kisi is null || penzere.Makine is null)
+        using var pencere = new MakinePenceresi(null, null, null);
+        if (pencere.ShowDialog(FindForm()) != DialogResult.OK || pencere.Kisi is null || pencere.Makine is null)
         {
             return;
         }
@@ -985,13 +985,13 @@ public sealed class WebSekmesi : UserControl
         // The MAC map is updated before the rows are written, because `MakineYaz` reads the MAC
         // column from that map. In the other order, a newly added row would show the computer's
         // previous MAC.
-        MacYaz(penzere.Makine, penzere.Mac);
+        MacYaz(pencere.Makine, pencere.Mac);
 
         // Birden çok kişi seçildiyse her birine aynı bilgisayar yazılır.
-        var kisiler = penzere.Coklu.Length > 0 ? penzere.Coklu : new[] { penzere.Kisi };
+        var kisiler = pencere.Coklu.Length > 0 ? pencere.Coklu : new[] { pencere.Kisi };
         foreach (var kisi in kisiler)
         {
-            MakineYaz(kisi, penzere.Makine);
+            MakineYaz(kisi, pencere.Makine);
         }
 
         MakineOzetiTazele();
@@ -1007,17 +1007,17 @@ public sealed class WebSekmesi : UserControl
         var item = _makineler.SelectedItems[0];
         // Columns are person or group, computer and MAC. They are passed to the dialog so it opens
         // prefilled.
-        using var penzere = new MakinePenceresi(item.Text, item.SubItems[1].Text, item.SubItems[2].Text);
-        if (penzere.ShowDialog(FindForm()) != DialogResult.OK || penzere.Kisi is null || penzere.Makine is null)
+        using var pencere = new MakinePenceresi(item.Text, item.SubItems[1].Text, item.SubItems[2].Text);
+        if (pencere.ShowDialog(FindForm()) != DialogResult.OK || pencere.Kisi is null || pencere.Makine is null)
         {
             return;
         }
 
-        MacYaz(penzere.Makine, penzere.Mac);
+        MacYaz(pencere.Makine, pencere.Mac);
 
         // Anahtar kişi olduğu için ad değişince eski satır da silinmeli.
         item.Remove();
-        MakineYaz(penzere.Kisi, penzere.Makine);
+        MakineYaz(pencere.Kisi, pencere.Makine);
         MakineOzetiTazele();
     }
 
@@ -1029,21 +1029,21 @@ public sealed class WebSekmesi : UserControl
     {
         // Names are trimmed so that "PC1 " and "PC1" share one MAC entry. An empty MAC removes the
         // entry for that computer.
-        var tutar = makine.Trim();
+        var anahtar = makine.Trim();
         var yeni = (mac ?? "").Trim();
         if (yeni.Length == 0)
         {
-            _macler.Remove(tutar);
+            _macler.Remove(anahtar);
         }
         else
         {
-            _macler[tutar] = yeni;
+            _macler[anahtar] = yeni;
         }
 
         // Aynı bilgisayarı gösteren satırların MAC sütunu da güncellensin.
         foreach (ListViewItem o in _makineler.Items)
         {
-            if (o.SubItems[1].Text.Trim().Equals(tutar, StringComparison.OrdinalIgnoreCase))
+            if (o.SubItems[1].Text.Trim().Equals(anahtar, StringComparison.OrdinalIgnoreCase))
             {
                 o.SubItems[2].Text = yeni;
             }
@@ -1084,12 +1084,12 @@ public sealed class WebSekmesi : UserControl
 
     private void KimlerDuzenle(object? kaynak, EventArgs e)
     {
-        using var penzere = new KisiSecPenceresi(
+        using var pencere = new KisiSecPenceresi(
             "İkinci adım — kimlerde zorunlu",
             "Seçilen kişi, portala girerken authenticator kaydı yoksa önce kendi kaydını açar; kodu doğrulayana kadar uygulama listesini göremez. Liste boşsa kimse zorlanmaz.",
             _ikinciAdimKimler,
             null);
-        if (penzere.ShowDialog(this) != DialogResult.OK || penzere.Sonuc is not { } secilenler)
+        if (pencere.ShowDialog(this) != DialogResult.OK || pencere.Sonuc is not { } secilenler)
         {
             return;
         }
