@@ -547,11 +547,11 @@ internal static class Denetim
             // The session segment must sit in the path or the handler has no session to attach to.
             // The key is fixed because only the status code of the reply is read, never the
             // Sec-WebSocket-Accept header.
-            var el = $"GET /Myrtille/{yol}/handlers/SocketHandler.ashx HTTP/1.1\r\n" +
-                     $"Host: 127.0.0.1:{port}\r\n" +
-                     "Connection: Upgrade\r\nUpgrade: websocket\r\nSec-WebSocket-Version: 13\r\n" +
-                     "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n";
-            var bayt = Encoding.ASCII.GetBytes(el);
+            var istek = $"GET /Myrtille/{yol}/handlers/SocketHandler.ashx HTTP/1.1\r\n" +
+                        $"Host: 127.0.0.1:{port}\r\n" +
+                        "Connection: Upgrade\r\nUpgrade: websocket\r\nSec-WebSocket-Version: 13\r\n" +
+                        "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n";
+            var bayt = Encoding.ASCII.GetBytes(istek);
             akim.Write(bayt, 0, bayt.Length);
             akim.Flush();
 

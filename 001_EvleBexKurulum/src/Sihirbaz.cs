@@ -144,10 +144,10 @@ internal sealed class Sihirbaz : Form
         _iptal.Visible = !_kurulumBasladi;
 
         var son = adim == _adimlar.Length - 1;
-        var kuruluyor = adim == _adimlar.Length - 2;
+        var ozet = adim == _adimlar.Length - 2;
         // On the summary page the forward button reads "Kur"; on the log page it shows "…" and
         // stays disabled until Bitir sets _kuruldu.
-        _ileri.Text = kuruluyor ? "Kur ▶" : son ? (_kuruldu ? "Kapat" : "…") : "İleri ▶";
+        _ileri.Text = ozet ? "Kur ▶" : son ? (_kuruldu ? "Kapat" : "…") : "İleri ▶";
         _ileri.Enabled = !son || _kuruldu;
     }
 
