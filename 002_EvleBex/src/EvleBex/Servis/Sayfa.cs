@@ -300,11 +300,11 @@ internal static class Sayfa
 
         // Adresin sorgu kısmı çerçeveye verilmiyor; alanlar geçidin
         // formuna yazılıp form gönderiliyor.
-        var noktaIsareti = adres.IndexOf('?');
+        var soruIsareti = adres.IndexOf('?');
         // A question mark at index 0 is not treated as a query start, so the address is kept whole
         // in that case. For example, "/gecit/Default.aspx?a=1" becomes "/gecit/Default.aspx" and
         // the fields reach the gateway through its form instead of the query string.
-        var gecitSayfa = noktaIsareti > 0 ? adres[..noktaIsareti] : adres;
+        var gecitSayfa = soruIsareti > 0 ? adres[..soruIsareti] : adres;
 
         // EtkiAlan falls back to an empty string so the domain field is written as empty rather
         // than as the text "null". The same default serializer escaping keeps the password digest
@@ -672,7 +672,7 @@ internal static class Sayfa
                     // myrtille.js:307 su kapiyi tutuyor:
                     //   if (connectionState == null || (... != 'CONNECTING'
                     //       && ... != 'CONNECTED')) return;
-                    // yani ilk argÃ¼man null ise istemci hic kurulmuyor.
+                    // yani ilk argüman null ise istemci hic kurulmuyor.
                     try {
                       d.baslat = cb && cb.body
                         ? (cb.body.getAttribute('onload') || '(onload yok)')
@@ -953,7 +953,7 @@ internal static class Sayfa
       .kutu { max-width: 380px; margin: 8vh auto; background: #fff;
               border: 1px solid #e2e8f0; border-radius: 16px; padding: 32px;
               box-shadow: 0 10px 30px rgba(15,23,42,.08); }
-      .kuto h1, .kutu h1 { margin: 0 0 4px; font-size: 22px; }
+      .kutu h1 { margin: 0 0 4px; font-size: 22px; }
 
       /* Musterinin logosu. Yuksekligi sinirli: cok buyuk bir dosya
          giris kutusunu asagi itip formu ekran disina birakirdi. */

@@ -14,7 +14,7 @@ namespace EvleBex.Servis;
 // WebPortali'nin ekranlari: giris, kayit, liste, uygulama acma ve dosya indirme.
 internal sealed partial class WebPortali
 {
-    // <summary>Kayit ekrani gosteriliyor; QR adresi uretiliyor.</summary>
+    /// <summary>Kayit ekrani gosteriliyor; QR adresi uretiliyor.</summary>
     private IResult KayitEkrani(HttpContext b, string? hata)
     {
         // Only a session that is waiting for enrolment may see this screen.
@@ -43,10 +43,10 @@ internal sealed partial class WebPortali
                 }
             }
         }
-        catch (Exception hata2)
+        catch (Exception e)
         {
             _gunluk.Yaz("Portal: kayit acilamadi: " +
-                   hata2.GetType().Name + ": " + hata2.Message);
+                   e.GetType().Name + ": " + e.Message);
             return Sayfa.Giris(Guncel(),
                 "Kayıt açılamadı. Yöneticinize başvurun.",
                 IstekDili(b));
@@ -140,7 +140,7 @@ internal sealed partial class WebPortali
         }
     }
 
-    // <summary>Giris sonrasi liste: kullanicinin acabilecegi uygulamalar.</summary>
+    /// <summary>Giris sonrasi liste: kullanicinin acabilecegi uygulamalar.</summary>
     private IResult Liste(HttpContext b)
     {
         string? anahtar = b.Request.Cookies[Cerez];
@@ -162,7 +162,7 @@ internal sealed partial class WebPortali
             IstekDili(b, g), AdresUyarisi(b));
     }
 
-    // <summary>Girisin kendisi.</summary>
+    /// <summary>Girisin kendisi.</summary>
     private async Task<IResult> Giris(HttpContext b)
     {
         IFormCollection gelen = await b.Request.ReadFormAsync().ConfigureAwait(false);

@@ -141,13 +141,13 @@ internal static class WebSertifikasi
         if (!string.IsNullOrWhiteSpace(tam) && !tam.Equals(konu, StringComparison.OrdinalIgnoreCase))
             san.AddDnsName(tam);
         san.AddDnsName("localhost");
-        var ayni = (disAdres ?? "").Trim();
-        if (ayni.Length > 0 && !ayni.Equals(konu, StringComparison.OrdinalIgnoreCase))
+        var disAd = (disAdres ?? "").Trim();
+        if (disAd.Length > 0 && !disAd.Equals(konu, StringComparison.OrdinalIgnoreCase))
         {
             // An outside address is added as an IP entry when it parses as one, since clients
             // check IPs against IP entries rather than DNS names.
-            if (IPAddress.TryParse(ayni, out var ipAdres)) san.AddIpAddress(ipAdres);
-            else san.AddDnsName(ayni);
+            if (IPAddress.TryParse(disAd, out var ipAdres)) san.AddIpAddress(ipAdres);
+            else san.AddDnsName(disAd);
         }
         istek.CertificateExtensions.Add(san.Build());
 
