@@ -45,23 +45,23 @@ internal sealed class AcmeIstemci
     /// </summary>
     public static async Task<byte[]> SertifikaAl(string dizinAdresi, string ad, Action<string> ilerleme)
     {
-        var a = new AcmeIstemci();
-        using var hesapAnahtari = a._anahtar;
+        var istemci = new AcmeIstemci();
+        using var hesapAnahtari = istemci._anahtar;
         ilerleme(Dil.Al("Sertifika makamına bağlanılıyor…"));
         var dizin = JsonNode.Parse(await Http.GetStringAsync(dizinAdresi))!;
         using (var yanit = await Http.SendAsync(new HttpRequestMessage(HttpMethod.Head, (string)dizin["newNonce"]!)))
-            a._nonce = Nonce(yanit);
-        a._hesap = (await a.Gonder((string)dizin["newAccount"]!, new JsonObject { ["termsOfServiceAgreed"] = true })).Konum;
-        var siparis = await a.Gonder((string)dizin["newOrder"]!,
+            istemci._nonce = Nonce(yanit);
+        istemci._hesap = (await istemci.Gonder((string)dizin["newAccount"]!, new JsonObject { ["termsOfServiceAgreed"] = true })).Konum;
+        var siparis = await istemci.Gonder((string)dizin["newOrder"]!,
             new JsonObject { ["identifiers"] = new JsonArray(new JsonObject { ["type"] = "dns", ["value"] = ad }) });
         var siparisAdresi = siparis.Konum!;
 
         ilerleme(Dil.Al("Alan adı doğrulanıyor…"));
         var yetkiAdresi = (string)JsonNode.Parse(siparis.Metin)!["authorizations"]![0]!;
-        var cagri = JsonNode.Parse((await a.Gonder(yetkiAdresi, null)).Metin)!["challenges"]!.AsArray()
+        var cagri = JsonNode.Parse((await istemci.Gonder(yetkiAdresi, null)).Metin)!["challenges"]!.AsArray()
             .First(c => (string?)c!["type"] == "http-01")!;
         var belirtec = (string)cagri["token"]!;
-        var yetki = belirtec + "." + B64(Sha256(a._jwk));
+        var yetki = belirtec + "." + B64(Sha256(istemci._jwk));
         using (var dinleyici = new HttpListener())
         {
             dinleyici.Prefixes.Add("http://+:80/.well-known/acme-challenge/");
@@ -82,8 +82,8 @@ internal sealed class AcmeIstemci
                 }
                 catch (Exception) { }
             });
-            await a.Gonder((string)cagri["url"]!, new JsonObject());
-            var durum = await a.Bekle(yetkiAdresi);
+            await istemci.Gonder((string)cagri["url"]!, new JsonObject());
+            var durum = await istemci.Bekle(yetkiAdresi);
             if (durum["status"]?.ToString() != "valid")
                 throw new InvalidOperationException(durum["challenges"]!.AsArray().Select(c => (string?)c!["error"]?["detail"]).FirstOrDefault(d => d != null)
                     ?? Dil.Al("Alan adı doğrulanamadı."));
@@ -98,11 +98,11 @@ internal sealed class AcmeIstemci
         var istek = new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name("CN=" + ad), cift.Public,
             new DerSet(new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest,
                 new DerSet(eklentiler.Generate()))), cift.Private);
-        await a.Gonder((string)JsonNode.Parse(siparis.Metin)!["finalize"]!, new JsonObject { ["csr"] = B64(istek.GetEncoded()) });
-        var son = await a.Bekle(siparisAdresi);
+        await istemci.Gonder((string)JsonNode.Parse(siparis.Metin)!["finalize"]!, new JsonObject { ["csr"] = B64(istek.GetEncoded()) });
+        var son = await istemci.Bekle(siparisAdresi);
         if (son["status"]?.ToString() != "valid")
             throw new InvalidOperationException((string?)son["error"]?["detail"] ?? Dil.Al("Sertifika verilmedi."));
-        var pem = (await a.Gonder((string)son["certificate"]!, null)).Metin;
+        var pem = (await istemci.Gonder((string)son["certificate"]!, null)).Metin;
 
         var depo = new Pkcs12StoreBuilder().SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
             .SetKeyAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();

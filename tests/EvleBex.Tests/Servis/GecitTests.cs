@@ -117,9 +117,9 @@ public class GecitTests
 
         File.WriteAllText(Path.Combine(belgeler, "rapor.xlsx"), "rapor");
         await Task.Delay(2500);
-        using var var = JsonDocument.Parse(await AcikPortal.Metin(p.Al("/dosya-var?j=" + jeton, cerez)));
-        Assert.Equal("rapor.xlsx", var.RootElement.GetProperty("ad").GetString());
-        var kimlik = var.RootElement.GetProperty("kimlik").GetString();
+        using var dosyaVar = JsonDocument.Parse(await AcikPortal.Metin(p.Al("/dosya-var?j=" + jeton, cerez)));
+        Assert.Equal("rapor.xlsx", dosyaVar.RootElement.GetProperty("ad").GetString());
+        var kimlik = dosyaVar.RootElement.GetProperty("kimlik").GetString();
 
         var dosya = await p.Al($"/dosya-al?j={jeton}&k={Uri.EscapeDataString(kimlik!)}", cerez);
         Assert.Equal("rapor", await dosya.Content.ReadAsStringAsync());

@@ -72,8 +72,8 @@ public static class TarayiciGecidi
         if (!Uri.TryCreate(adres ?? "", UriKind.Absolute, out var kok)) return null;
         // The gateway sits on this machine or next to it, often with its own self-signed
         // certificate; the portal already accepts it for the proxy, so it is accepted here too.
-        using var el = new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true };
-        using var http = new HttpClient(el) { Timeout = TimeSpan.FromSeconds(10) };
+        using var yardimci = new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true };
+        using var http = new HttpClient(yardimci) { Timeout = TimeSpan.FromSeconds(10) };
         try
         {
             var yanit = await http.GetAsync(kok.GetLeftPart(UriPartial.Path).TrimEnd('/') +
@@ -91,8 +91,8 @@ public static class TarayiciGecidi
         var k = (deger ?? "").Trim();
         if (k.Length == 0) return null;
         if (k.StartsWith("[")) return k.IndexOf(']') is var s and > 0 ? k.Substring(0, s + 1) : null;
-        var iki = k.IndexOf(':');
-        if (iki < 0) return k;
-        return iki == k.LastIndexOf(':') ? k.Substring(0, iki) : "[" + k + "]";
+        var ikiNokta = k.IndexOf(':');
+        if (ikiNokta < 0) return k;
+        return ikiNokta == k.LastIndexOf(':') ? k.Substring(0, ikiNokta) : "[" + k + "]";
     }
 }
