@@ -17,7 +17,7 @@ dotnet build EvleBex.slnx -nologo -v q -clp:ErrorsOnly
 # The installer's package: the service (its apphost named EldaTia.Servis.exe, as on Windows),
 # the console and the installer in one folder.
 rm -rf paket && mkdir -p paket
-for cikti in 002_EvleBex/bin/Debug/net10.0 003_EvleBex/bin/Debug/net48 001_EvleBexKurulum/bin/Debug/net48; do
+for cikti in src/EldaTia/Servis/bin/Debug/net10.0 src/EldaTia/Yonetim/bin/Debug/net48 src/EvleBex/Kurulum/bin/Debug/net48; do
     cp -r "$cikti"/. paket/
 done
 mv paket/EldaTia.Servis paket/EldaTia.Servis.exe

@@ -8,7 +8,7 @@ public class DilTests
     [Fact]
     public void Cevir_SayfaninHerMetniIngilizcedeVar()
     {
-        var sayfa = File.ReadAllText(Path.Combine(Ortam.Kok, "002_EvleBex/src/EvleBex/Servis/Sayfa.cs"));
+        var sayfa = File.ReadAllText(Path.Combine(Ortam.Kok, "src/EvleBex/Servis/Sayfa.cs"));
         var metinler = Regex.Matches(sayfa, @"(?:\bC\(|Dil\.Cevir\(dil, )""([^""]+)""").Select(m => m.Groups[1].Value).ToList();
         Assert.True(metinler.Count > 30);
         Assert.All(metinler, m => Assert.NotEqual(m, Dil.Cevir("en", m)));

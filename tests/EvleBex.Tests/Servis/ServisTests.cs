@@ -82,7 +82,7 @@ public class ServisTests
         Assert.Equal(2, Bildir(kapali));
 
         static int Bildir(string ayarYolu) => Surec(Ortam.Kok, "dotnet",
-            Path.Combine(Ortam.Kok, "002_EvleBex/bin/Debug/net10.0/EldaTia.Servis.dll"), "--deneme-bildir", "kurulum", "--ayar", ayarYolu);
+            Path.Combine(Ortam.Kok, "src/EldaTia/Servis/bin/Debug/net10.0/EldaTia.Servis.dll"), "--deneme-bildir", "kurulum", "--ayar", ayarYolu);
     }
 
     [Fact]
